@@ -1,0 +1,107 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace EldeVex.Core.Serialization;
+
+// These options apply to both backend traffic and the local files listed below (drafts, outbox,
+// printer state, secrets), so changing them changes what is written to disk too, and files already
+// saved must still read back.
+[JsonSourceGenerationOptions(DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull, PropertyNameCaseInsensitive = true)]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.DevicePairRequestDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.DevicePairResponseDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.BackendErrorDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.MenuResponseDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.MenuSectionDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.CreateMenuSectionRequestDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.PaymentSettingsResponseDto))]
+[JsonSerializable(typeof(List<EldeVex.Core.Networking.Dto.PaymentSettingDto>), TypeInfoPropertyName = "PaymentSettingsCache")]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.AcquiringSettingsDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.TerminalMetaDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.FiscalConfigDto))]
+// --- Local-table orders ---
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.TablesListResponseDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.TableDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.CreateTableRequestDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.UpdateTableRequestDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.OrderEnvelopeDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.UpsertTableOrderRequestDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.OrdersListResponseDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.OrderDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.PayOrderRequestDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.CancelOrderRequestDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.MoveOrderRequestDto))]
+// --- Kitchen tickets ---
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.KitchenTicketsResponseDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.KitchenTicketsFrameDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.ClaimKitchenTicketsRequestDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.ClaimKitchenTicketsResponseDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.KitchenTicketIdsRequestDto))]
+// --- Sync ---
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.SyncRequestDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.SyncResponseDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.HeartbeatRequestDto))]
+// --- Customer display ---
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.PublishDisplayStateRequestDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.CustomerDisplaySnapshotDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.CustomerDisplayStateDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.CustomerDisplaySourcesResponseDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.MenuBoardDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.UpdateMenuBoardRequestDto))]
+// --- Shifts ---
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.ShiftEnvelopeDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.ShiftResponseDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.OpenShiftRequestDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.CloseShiftRequestDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.DeviceConfigDto))]
+// --- Warehouse ---
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.StoreSuppliersResponseDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.StoreSupplierDetailDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.PurchaseOrdersResponseDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.PurchaseOrderDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.CreatePurchaseOrderRequestDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.CreatePurchaseOrderRequestDto.Item), TypeInfoPropertyName = "CreatePurchaseOrderItem")]
+[JsonSerializable(typeof(List<EldeVex.Core.Networking.Dto.CreatePurchaseOrderRequestDto.Item>), TypeInfoPropertyName = "CreatePurchaseOrderItems")]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.ReceivePurchaseOrderRequestDto))]
+[JsonSerializable(typeof(List<EldeVex.Core.Networking.Dto.StockItemDto>), TypeInfoPropertyName = "StockItems")]
+[JsonSerializable(typeof(List<EldeVex.Core.Networking.Dto.SupplyDto>), TypeInfoPropertyName = "Supplies")]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.SupplyDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.CreateSupplyRequestDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.CreateSupplyRequestDto.Item), TypeInfoPropertyName = "CreateSupplyItem")]
+[JsonSerializable(typeof(List<EldeVex.Core.Networking.Dto.CreateSupplyRequestDto.Item>), TypeInfoPropertyName = "CreateSupplyItems")]
+// --- Write-offs ---
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.WriteOffListDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.WriteOffItemDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.WriteOffStockRef))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.CreateWriteOffRequestDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.CreateWriteOffRequestDto.Item), TypeInfoPropertyName = "CreateWriteOffItem")]
+[JsonSerializable(typeof(List<EldeVex.Core.Networking.Dto.CreateWriteOffRequestDto.Item>), TypeInfoPropertyName = "CreateWriteOffItems")]
+// --- Kassa expenses ---
+[JsonSerializable(typeof(List<EldeVex.Core.Networking.Dto.ExpenseCategoryDto>), TypeInfoPropertyName = "ExpenseCategories")]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.KassaExpenseListDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.KassaExpenseDto))]
+[JsonSerializable(typeof(EldeVex.Core.Networking.Dto.CreateKassaExpenseRequestDto))]
+[JsonSerializable(typeof(Core.Services.TableDraftsFile))]
+[JsonSerializable(typeof(Core.Services.MenuCatalogStore.CacheFile), TypeInfoPropertyName = "MenuCache")]
+[JsonSerializable(typeof(Core.Services.ShiftStore.Snapshot), TypeInfoPropertyName = "ShiftSnapshot")]
+[JsonSerializable(typeof(Core.Offline.Outbox.OutboxFile))]
+[JsonSerializable(typeof(Core.Services.AppSettings.Snapshot), TypeInfoPropertyName = "SettingsSnapshot")]
+[JsonSerializable(typeof(Printing.PrintersFile))]
+[JsonSerializable(typeof(Printing.PrintedItemsFile))]
+[JsonSerializable(typeof(Printing.TicketLedgerFile))]
+[JsonSerializable(typeof(Printing.UnfinishedPrintsFile))]
+[JsonSerializable(typeof(Dictionary<string, List<Networking.Dto.ItemChangeDto>>),
+    TypeInfoPropertyName = "ItemChangeJournal")]
+[JsonSerializable(typeof(Dictionary<string, string>), TypeInfoPropertyName = "SecretsFile")]
+// --- Fiscal audit outbox ---
+[JsonSerializable(typeof(Networking.Dto.FiscalConfigSnapshot))]
+[JsonSerializable(typeof(Fiscal.FiscalIntent))]
+[JsonSerializable(typeof(Networking.Dto.FiscalPayDto))]
+[JsonSerializable(typeof(Networking.Dto.FiscalDocumentRequestDto))]
+[JsonSerializable(typeof(Networking.Dto.FiscalDocumentAckDto))]
+// --- Fiscal tasks ---
+[JsonSerializable(typeof(Networking.Dto.FiscalTasksResponseDto))]
+[JsonSerializable(typeof(Networking.Dto.FiscalTaskIdsRequestDto))]
+[JsonSerializable(typeof(Networking.Dto.FiscalTaskClaimResponseDto))]
+[JsonSerializable(typeof(Networking.Dto.FiscalTaskReleaseRequestDto))]
+[JsonSerializable(typeof(Networking.Dto.FiscalTaskReleaseResponseDto))]
+internal sealed partial class AppJsonContext : JsonSerializerContext;

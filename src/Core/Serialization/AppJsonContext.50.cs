@@ -1,0 +1,108 @@
+using System.Text.Json.Serialization;
+using EldeVex.Core.Fiscal;
+using EldeVex.Core.Networking.Dto;
+using EldeVex.Core.Offline.Outbox;
+using EldeVex.Core.Printing;
+using EldeVex.Core.Services;
+
+namespace EldeVex.Core.Serialization;
+
+// Each nested type named Item, and each generic list or dictionary, carries an explicit
+// TypeInfoPropertyName because the generated property is otherwise named after the bare type name.
+// The three Item types would collide on one name. Callers reach the metadata through these names,
+// as in AppJsonContext.Default.MenuCache, so renaming one breaks those call sites. A type that is
+// not listed here has no generated metadata, and serializing it through this context fails at run
+// time rather than at build time. WhenWritingNull drops only null members, so zero, false and
+// empty collections are still written, and readers must treat a missing member as null.
+// Case-insensitive reading applies to back office responses and to locally saved files alike, so
+// changing either option here changes both the wire format and the on-disk format.
+[JsonSourceGenerationOptions(
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+    PropertyNameCaseInsensitive = true)]
+[JsonSerializable(typeof(DevicePairRequestDto))]
+[JsonSerializable(typeof(DevicePairResponseDto))]
+[JsonSerializable(typeof(BackendErrorDto))]
+[JsonSerializable(typeof(MenuResponseDto))]
+[JsonSerializable(typeof(MenuSectionDto))]
+[JsonSerializable(typeof(CreateMenuSectionRequestDto))]
+[JsonSerializable(typeof(PaymentSettingsResponseDto))]
+[JsonSerializable(typeof(List<PaymentSettingDto>), TypeInfoPropertyName = "PaymentSettingsCache")]
+[JsonSerializable(typeof(AcquiringSettingsDto))]
+[JsonSerializable(typeof(TerminalMetaDto))]
+[JsonSerializable(typeof(TablesListResponseDto))]
+[JsonSerializable(typeof(TableDto))]
+[JsonSerializable(typeof(CreateTableRequestDto))]
+[JsonSerializable(typeof(UpdateTableRequestDto))]
+[JsonSerializable(typeof(OrderEnvelopeDto))]
+[JsonSerializable(typeof(UpsertTableOrderRequestDto))]
+[JsonSerializable(typeof(OrdersListResponseDto))]
+[JsonSerializable(typeof(OrderDto))]
+[JsonSerializable(typeof(PayOrderRequestDto))]
+[JsonSerializable(typeof(CancelOrderRequestDto))]
+[JsonSerializable(typeof(MoveOrderRequestDto))]
+[JsonSerializable(typeof(KitchenTicketsResponseDto))]
+[JsonSerializable(typeof(KitchenTicketsFrameDto))]
+[JsonSerializable(typeof(ClaimKitchenTicketsRequestDto))]
+[JsonSerializable(typeof(ClaimKitchenTicketsResponseDto))]
+[JsonSerializable(typeof(KitchenTicketIdsRequestDto))]
+[JsonSerializable(typeof(SyncRequestDto))]
+[JsonSerializable(typeof(SyncResponseDto))]
+[JsonSerializable(typeof(HeartbeatRequestDto))]
+[JsonSerializable(typeof(PublishDisplayStateRequestDto))]
+[JsonSerializable(typeof(CustomerDisplaySnapshotDto))]
+[JsonSerializable(typeof(CustomerDisplayStateDto))]
+[JsonSerializable(typeof(CustomerDisplaySourcesResponseDto))]
+[JsonSerializable(typeof(MenuBoardDto))]
+[JsonSerializable(typeof(UpdateMenuBoardRequestDto))]
+[JsonSerializable(typeof(ShiftEnvelopeDto))]
+[JsonSerializable(typeof(ShiftResponseDto))]
+[JsonSerializable(typeof(OpenShiftRequestDto))]
+[JsonSerializable(typeof(CloseShiftRequestDto))]
+[JsonSerializable(typeof(DeviceConfigDto))]
+[JsonSerializable(typeof(StoreSuppliersResponseDto))]
+[JsonSerializable(typeof(StoreSupplierDetailDto))]
+[JsonSerializable(typeof(PurchaseOrdersResponseDto))]
+[JsonSerializable(typeof(PurchaseOrderDto))]
+[JsonSerializable(typeof(CreatePurchaseOrderRequestDto))]
+[JsonSerializable(typeof(CreatePurchaseOrderRequestDto.Item), TypeInfoPropertyName = "CreatePurchaseOrderItem")]
+[JsonSerializable(typeof(List<CreatePurchaseOrderRequestDto.Item>), TypeInfoPropertyName = "CreatePurchaseOrderItems")]
+[JsonSerializable(typeof(ReceivePurchaseOrderRequestDto))]
+[JsonSerializable(typeof(List<StockItemDto>), TypeInfoPropertyName = "StockItems")]
+[JsonSerializable(typeof(List<SupplyDto>), TypeInfoPropertyName = "Supplies")]
+[JsonSerializable(typeof(SupplyDto))]
+[JsonSerializable(typeof(CreateSupplyRequestDto))]
+[JsonSerializable(typeof(CreateSupplyRequestDto.Item), TypeInfoPropertyName = "CreateSupplyItem")]
+[JsonSerializable(typeof(List<CreateSupplyRequestDto.Item>), TypeInfoPropertyName = "CreateSupplyItems")]
+[JsonSerializable(typeof(WriteOffListDto))]
+[JsonSerializable(typeof(WriteOffItemDto))]
+[JsonSerializable(typeof(WriteOffStockRef))]
+[JsonSerializable(typeof(CreateWriteOffRequestDto))]
+[JsonSerializable(typeof(CreateWriteOffRequestDto.Item), TypeInfoPropertyName = "CreateWriteOffItem")]
+[JsonSerializable(typeof(List<CreateWriteOffRequestDto.Item>), TypeInfoPropertyName = "CreateWriteOffItems")]
+[JsonSerializable(typeof(List<ExpenseCategoryDto>), TypeInfoPropertyName = "ExpenseCategories")]
+[JsonSerializable(typeof(KassaExpenseListDto))]
+[JsonSerializable(typeof(KassaExpenseDto))]
+[JsonSerializable(typeof(CreateKassaExpenseRequestDto))]
+[JsonSerializable(typeof(TableDraftsFile))]
+[JsonSerializable(typeof(MenuCatalogStore.CacheFile), TypeInfoPropertyName = "MenuCache")]
+[JsonSerializable(typeof(ShiftStore.Snapshot), TypeInfoPropertyName = "ShiftSnapshot")]
+[JsonSerializable(typeof(OutboxFile))]
+[JsonSerializable(typeof(AppSettings.Snapshot), TypeInfoPropertyName = "SettingsSnapshot")]
+[JsonSerializable(typeof(PrintersFile))]
+[JsonSerializable(typeof(PrintedItemsFile))]
+[JsonSerializable(typeof(TicketLedgerFile))]
+[JsonSerializable(typeof(UnfinishedPrintsFile))]
+[JsonSerializable(typeof(Dictionary<string, List<ItemChangeDto>>), TypeInfoPropertyName = "ItemChangeJournal")]
+[JsonSerializable(typeof(Dictionary<string, string>), TypeInfoPropertyName = "SecretsFile")]
+[JsonSerializable(typeof(FiscalConfigDto))]
+[JsonSerializable(typeof(FiscalConfigSnapshot))]
+[JsonSerializable(typeof(FiscalIntent))]
+[JsonSerializable(typeof(FiscalPayDto))]
+[JsonSerializable(typeof(FiscalDocumentRequestDto))]
+[JsonSerializable(typeof(FiscalDocumentAckDto))]
+[JsonSerializable(typeof(FiscalTasksResponseDto))]
+[JsonSerializable(typeof(FiscalTaskIdsRequestDto))]
+[JsonSerializable(typeof(FiscalTaskClaimResponseDto))]
+[JsonSerializable(typeof(FiscalTaskReleaseRequestDto))]
+[JsonSerializable(typeof(FiscalTaskReleaseResponseDto))]
+internal sealed partial class AppJsonContext : JsonSerializerContext;

@@ -1,0 +1,118 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+using EldeVex.Core.Fiscal;
+using EldeVex.Core.Networking.Dto;
+using EldeVex.Core.Offline.Outbox;
+using EldeVex.Core.Printing;
+using EldeVex.Core.Services;
+
+namespace EldeVex.Core.Serialization;
+
+// Source-generated metadata for every type the app reads or writes as JSON; a type not listed here
+// has no metadata in this context, so a new DTO or store file needs its own entry. The generator
+// names each generated property after the type, so the three nested Item classes would all claim
+// the same name; TypeInfoPropertyName keeps them apart, and it also names the generic lists and
+// dictionaries. Those names become members such as AppJsonContext.Default.SettingsSnapshot, so
+// renaming one breaks every caller that uses it. Because nulls are omitted on write, a property
+// set to null comes back on read with its initializer value rather than null, for example an empty
+// list. Case-insensitive matching only affects reading, and with no naming policy set, output
+// keeps the declared C# property names.
+[JsonSourceGenerationOptions(
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+    PropertyNameCaseInsensitive = true)]
+[JsonSerializable(typeof(DevicePairRequestDto))]
+[JsonSerializable(typeof(DevicePairResponseDto))]
+[JsonSerializable(typeof(BackendErrorDto))]
+[JsonSerializable(typeof(MenuResponseDto))]
+[JsonSerializable(typeof(MenuSectionDto))]
+[JsonSerializable(typeof(CreateMenuSectionRequestDto))]
+[JsonSerializable(typeof(PaymentSettingsResponseDto))]
+[JsonSerializable(typeof(List<PaymentSettingDto>), TypeInfoPropertyName = "PaymentSettingsCache")]
+[JsonSerializable(typeof(AcquiringSettingsDto))]
+[JsonSerializable(typeof(TerminalMetaDto))]
+[JsonSerializable(typeof(TablesListResponseDto))]
+[JsonSerializable(typeof(TableDto))]
+[JsonSerializable(typeof(CreateTableRequestDto))]
+[JsonSerializable(typeof(UpdateTableRequestDto))]
+[JsonSerializable(typeof(OrderEnvelopeDto))]
+[JsonSerializable(typeof(UpsertTableOrderRequestDto))]
+[JsonSerializable(typeof(OrdersListResponseDto))]
+[JsonSerializable(typeof(OrderDto))]
+[JsonSerializable(typeof(PayOrderRequestDto))]
+[JsonSerializable(typeof(CancelOrderRequestDto))]
+[JsonSerializable(typeof(MoveOrderRequestDto))]
+[JsonSerializable(typeof(KitchenTicketsResponseDto))]
+[JsonSerializable(typeof(KitchenTicketsFrameDto))]
+[JsonSerializable(typeof(ClaimKitchenTicketsRequestDto))]
+[JsonSerializable(typeof(ClaimKitchenTicketsResponseDto))]
+[JsonSerializable(typeof(KitchenTicketIdsRequestDto))]
+[JsonSerializable(typeof(SyncRequestDto))]
+[JsonSerializable(typeof(SyncResponseDto))]
+[JsonSerializable(typeof(HeartbeatRequestDto))]
+[JsonSerializable(typeof(PublishDisplayStateRequestDto))]
+[JsonSerializable(typeof(CustomerDisplaySnapshotDto))]
+[JsonSerializable(typeof(CustomerDisplayStateDto))]
+[JsonSerializable(typeof(CustomerDisplaySourcesResponseDto))]
+[JsonSerializable(typeof(MenuBoardDto))]
+[JsonSerializable(typeof(UpdateMenuBoardRequestDto))]
+[JsonSerializable(typeof(ShiftEnvelopeDto))]
+[JsonSerializable(typeof(ShiftResponseDto))]
+[JsonSerializable(typeof(OpenShiftRequestDto))]
+[JsonSerializable(typeof(CloseShiftRequestDto))]
+[JsonSerializable(typeof(DeviceConfigDto))]
+[JsonSerializable(typeof(StoreSuppliersResponseDto))]
+[JsonSerializable(typeof(StoreSupplierDetailDto))]
+[JsonSerializable(typeof(PurchaseOrdersResponseDto))]
+[JsonSerializable(typeof(PurchaseOrderDto))]
+[JsonSerializable(typeof(CreatePurchaseOrderRequestDto))]
+[JsonSerializable(typeof(CreatePurchaseOrderRequestDto.Item), TypeInfoPropertyName = "CreatePurchaseOrderItem")]
+[JsonSerializable(typeof(List<CreatePurchaseOrderRequestDto.Item>), TypeInfoPropertyName = "CreatePurchaseOrderItems")]
+[JsonSerializable(typeof(ReceivePurchaseOrderRequestDto))]
+[JsonSerializable(typeof(List<StockItemDto>), TypeInfoPropertyName = "StockItems")]
+// Supplies (supply invoices).
+[JsonSerializable(typeof(List<SupplyDto>), TypeInfoPropertyName = "Supplies")]
+[JsonSerializable(typeof(SupplyDto))]
+[JsonSerializable(typeof(CreateSupplyRequestDto))]
+[JsonSerializable(typeof(CreateSupplyRequestDto.Item), TypeInfoPropertyName = "CreateSupplyItem")]
+[JsonSerializable(typeof(List<CreateSupplyRequestDto.Item>), TypeInfoPropertyName = "CreateSupplyItems")]
+// Write-offs.
+[JsonSerializable(typeof(WriteOffListDto))]
+[JsonSerializable(typeof(WriteOffItemDto))]
+[JsonSerializable(typeof(WriteOffStockRef))]
+[JsonSerializable(typeof(CreateWriteOffRequestDto))]
+[JsonSerializable(typeof(CreateWriteOffRequestDto.Item), TypeInfoPropertyName = "CreateWriteOffItem")]
+[JsonSerializable(typeof(List<CreateWriteOffRequestDto.Item>), TypeInfoPropertyName = "CreateWriteOffItems")]
+// Kassa expenses.
+[JsonSerializable(typeof(List<ExpenseCategoryDto>), TypeInfoPropertyName = "ExpenseCategories")]
+[JsonSerializable(typeof(KassaExpenseListDto))]
+[JsonSerializable(typeof(KassaExpenseDto))]
+[JsonSerializable(typeof(CreateKassaExpenseRequestDto))]
+// Local table drafts.
+[JsonSerializable(typeof(TableDraftsFile))]
+// Local-persistence store file shapes.
+[JsonSerializable(typeof(MenuCatalogStore.CacheFile), TypeInfoPropertyName = "MenuCache")]
+[JsonSerializable(typeof(ShiftStore.Snapshot), TypeInfoPropertyName = "ShiftSnapshot")]
+[JsonSerializable(typeof(OutboxFile))]
+[JsonSerializable(typeof(AppSettings.Snapshot), TypeInfoPropertyName = "SettingsSnapshot")]
+[JsonSerializable(typeof(PrintersFile))]
+[JsonSerializable(typeof(PrintedItemsFile))]
+[JsonSerializable(typeof(TicketLedgerFile))]
+[JsonSerializable(typeof(UnfinishedPrintsFile))]
+[JsonSerializable(typeof(Dictionary<string, List<ItemChangeDto>>), TypeInfoPropertyName = "ItemChangeJournal")]
+// Per-instance secrets bag.
+[JsonSerializable(typeof(Dictionary<string, string>), TypeInfoPropertyName = "SecretsFile")]
+// Fiscal.
+[JsonSerializable(typeof(FiscalConfigDto))]
+[JsonSerializable(typeof(FiscalConfigSnapshot))]
+[JsonSerializable(typeof(FiscalIntent))]
+[JsonSerializable(typeof(FiscalPayDto))]
+[JsonSerializable(typeof(FiscalDocumentRequestDto))]
+[JsonSerializable(typeof(FiscalDocumentAckDto))]
+[JsonSerializable(typeof(FiscalTasksResponseDto))]
+[JsonSerializable(typeof(FiscalTaskIdsRequestDto))]
+[JsonSerializable(typeof(FiscalTaskClaimResponseDto))]
+[JsonSerializable(typeof(FiscalTaskReleaseRequestDto))]
+[JsonSerializable(typeof(FiscalTaskReleaseResponseDto))]
+internal sealed partial class AppJsonContext : JsonSerializerContext
+{
+}

@@ -1,0 +1,4 @@
+namespace EldeVex.Features.Payment;
+
+// Одна строка платёжной части чека.
+public sealed record ReceiptPart(string Title, string Amount);
