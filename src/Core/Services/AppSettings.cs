@@ -218,7 +218,7 @@ public sealed partial class AppSettings : ObservableObject
         }
         catch (Exception ex)
         {
-            Logger.Error(nameof(AppSettings), "save failed", ex);
+            AppLog.Error(nameof(AppSettings), "save failed: " + ex.Message);
         }
     }
 

@@ -231,9 +231,9 @@ public sealed class InstanceDirectory : ObservableObject
         }
         var address = ServerInstances.ResolveAddress(
             _instances, _settings.ApiBaseUrl, _mainApiUrl, _settings.InstanceCode,
-            paired: _auth.IsPaired,
-            custom: _settings.ServerAddressIsCustom,
-            region: _region());
+            isPaired: _auth.IsPaired,
+            addressIsCustom: _settings.ServerAddressIsCustom,
+            regionCode: _region());
         // null means the current address stays.
         if (address is null) return;
         Write(() => _settings.ApiBaseUrl = address);

@@ -11,7 +11,7 @@ namespace EldeVex.Core.Services;
 /// Cashier queue state: first page of orders, server search.
 /// Client side shows what it has; server side filters.
 /// </summary>
-public sealed class OrdersStore : ObservableObject
+public sealed partial class OrdersStore : ObservableObject
 {
     private readonly OrdersApi _api;
     private readonly LocalCache? _cache;
