@@ -266,14 +266,7 @@ public sealed class Outbox : IDisposable
             case OutboxKind.UpsertOrder:
                 return new(await _tables.UpsertOrderAsync(Required(op.TableId), Required(op.Upsert), default, op.Id));
             case OutboxKind.PayOrder:
-                var paid = await _sync.PushAsync(new SyncRequestDto
-                {
-                    OrderId = op.OrderServerId,
-                    ClientRequestId = op.OrderClientRequestId,
-                    Pay = Required(op.Pay),
-                    CreatedAt = op.CreatedAt,
-                }, op.Id);
-                return new(paid.Order);
+                return new(await PushPaymentAsync(op));
             case OutboxKind.CancelOrder:
                 await _orders.CancelAsync(ServerId(op), op.Changes ?? [], default, op.Id);
                 return new(null);
@@ -285,6 +278,25 @@ public sealed class Outbox : IDisposable
             default:
                 throw new ApiException(ApiFailure.Rejected, "неизвестная операция " + op.Kind);
         }
+    }
+
+    /// <summary>
+    /// An offline payment goes out as a sync operation carrying the time it was taken, so it
+    /// lands in the shift it belongs to. The server answers per operation.
+    /// </summary>
+    private async Task<OrderDto?> PushPaymentAsync(OutboxOperation op)
+    {
+        var body = JsonSerializer.SerializeToNode(Required(op.Pay), AppJsonContext.Default.PayOrderRequestDto)!.AsObject();
+        body["order_id"] = op.OrderServerId;
+        body["order_client_request_id"] = op.OrderClientRequestId;
+        var response = await _sync.PushAsync(new SyncRequestDto
+        {
+            Operations = [new SyncRequestDto.SyncOperation { Id = op.Id, Kind = "pay", CreatedAt = op.CreatedAt, Body = body }],
+        }, op.Id);
+        var result = response.Results.FirstOrDefault(r => r.Id == op.Id);
+        if (result?.Error is { } error)
+            throw new ApiException(ApiFailure.Rejected, error.Message ?? error.Detail ?? "Сервер не принял оплату", code: error.Code);
+        return result?.Order;
     }
 
     /// <summary>An order never saved on the server cannot be cancelled or moved there.</summary>

@@ -61,7 +61,7 @@ internal sealed class TicketLedger
     }
 
     private static readonly JsonSerializerOptions FileOptions =
-        EldeVex.Core.Serialization.AppJsonContext.CreateOptions(writeIndented: true);
+        EldeVex.Core.Serialization.AppJsonContext.CreateOptions(indented: true);
 
     public bool HasHeld
     {

@@ -1,8 +1,10 @@
 using System.Collections.Generic;
+using System.Text.Encodings.Web;
+using System.Text.Json;
 using System.Text.Json.Serialization;
 using EldeVex.Core.Fiscal;
 using EldeVex.Core.Networking.Dto;
-using EldeVex.Core.Offline.Outbox;
+using static EldeVex.Core.Offline.Outbox;
 using EldeVex.Core.Printing;
 using EldeVex.Core.Services;
 
@@ -90,6 +92,7 @@ namespace EldeVex.Core.Serialization;
 [JsonSerializable(typeof(TicketLedgerFile))]
 [JsonSerializable(typeof(UnfinishedPrintsFile))]
 [JsonSerializable(typeof(Dictionary<string, List<ItemChangeDto>>), TypeInfoPropertyName = "ItemChangeJournal")]
+[JsonSerializable(typeof(ItemChangeDto))]
 [JsonSourceGenerationOptions(
     DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
     PropertyNameCaseInsensitive = true)]
@@ -108,4 +111,35 @@ namespace EldeVex.Core.Serialization;
 [JsonSerializable(typeof(FiscalTaskReleaseResponseDto))]
 internal sealed partial class AppJsonContext : JsonSerializerContext
 {
+    /// <summary>
+    /// Options for AOT-safe JSON round-trip: non-indented by default, with an
+    /// optional escaping encoder supplied by the caller.
+    /// </summary>
+    public static JsonSerializerOptions CreateOptions(bool indented = false, JavaScriptEncoder? encoder = null)
+    {
+        // The first two settings repeat the JsonSourceGenerationOptions attribute on this class,
+        // so options built here read and write exactly like the context's own defaults. Null
+        // properties are left out when writing, and property names match regardless of case when
+        // reading. Dropping either setting here would make output or cache loading differ
+        // depending on which path a caller uses.
+        var options = new JsonSerializerOptions
+        {
+            DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+            PropertyNameCaseInsensitive = true,
+            WriteIndented = indented,
+            TypeInfoResolver = Default,
+        };
+        if (encoder is not null)
+        {
+            // The encoder is assigned only when one was given, so an explicit null never replaces
+            // the default encoder.
+            options.Encoder = encoder;
+        }
+        // Every call returns a new instance with no shared state between callers. System.Text.Json
+        // locks an options instance against changes once it has been used to serialize or
+        // deserialize, so any adjustment must happen before that first use. Callers that serialize
+        // often can keep the returned instance, because rebuilding it on every call discards the
+        // metadata already cached in it.
+        return options;
+    }
 }

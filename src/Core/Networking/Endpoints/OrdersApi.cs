@@ -35,7 +35,7 @@ public sealed class OrdersApi
     public async Task<OrderDto> MoveAsync(string orderId, string targetTableId, CancellationToken ct,
         string idempotencyKey)
         => (await _client.PostAsync<OrderEnvelopeDto>(OrderPath(orderId) + "move/",
-               new MoveOrderRequestDto { TableId = targetTableId },
+               new MoveOrderRequestDto { TargetTableId = targetTableId },
                headers: Idempotency.Header(idempotencyKey), cancellationToken: ct))?.Order
            ?? throw ApiException.Decoding("в ответе нет заказа");
 
