@@ -48,8 +48,11 @@ public sealed class LedgerPanel : Panel
         base.ChildrenChanged(sender, e);
 
         // Whatever the change did to the visuals, the line layer ends up last, over the rows.
-        VisualChildren.Remove(_separators);
-        VisualChildren.Add(_separators);
+        if (VisualChildren.Count == 0 || VisualChildren[^1] != _separators)
+        {
+            VisualChildren.Remove(_separators);
+            VisualChildren.Add(_separators);
+        }
     }
 
     protected override Size MeasureOverride(Size availableSize)
