@@ -9,8 +9,8 @@ namespace EldeVex.Core.Networking.Dto;
 /// </summary>
 public sealed record SupplyItemDto
 {
-    [JsonPropertyName("name")]          public string? Name { get; init; }
-    [JsonPropertyName("unit")]          public string? Unit { get; init; }
+    [JsonPropertyName("name")]          public string Name { get; init; } = string.Empty;
+    [JsonPropertyName("unit")]          public string Unit { get; init; } = string.Empty;
     [JsonPropertyName("quantity")]      public double Quantity { get; init; }
     [JsonPropertyName("cost_per_unit")] public long CostPerUnit { get; init; }
     [JsonPropertyName("line_total")]    public long LineTotal { get; init; }
