@@ -23,6 +23,7 @@ public sealed class Outbox : IDisposable
     private readonly string _path;
     private readonly Lock _gate = new();
     private Task _flush = Task.CompletedTask;
+    private bool _flushAgain;
     private readonly List<OutboxOperation> _pending = new();
     private readonly List<OutboxOperation> _rejected = new();
     private Task _diskWrite = Task.CompletedTask;
@@ -46,7 +47,7 @@ public sealed class Outbox : IDisposable
         return Path.Combine(AppPaths.DataDirectory, "outbox-" + safe + ".json");
     }
 
-    /// <summary>Операция дошла до сервера и убрана из очереди.</summary>
+    /// <summary>Операция дошла до сервера и убрана из очереди. События очереди приходят на UI-потоке.</summary>
     public event Action<OutboxOperation, OutboxResult>? Applied;
     /// <summary>Сервер отказал навсегда; операция перешла в отвергнутые.</summary>
     public event Action<OutboxOperation>? Rejected;
@@ -165,8 +166,9 @@ public sealed class Outbox : IDisposable
     }
 
     /// <summary>
-    /// Отправляет очередь по порядку, пока она не кончится или не пропадёт связь. Во время
-    /// отправки возвращает ту же, уже идущую.
+    /// Отправляет очередь по порядку, пока она не кончится или не пропадёт связь. Если отправка
+    /// уже идёт, следом за ней пройдёт ещё одна (одна на всех, кто попросил), — идущая могла уже
+    /// миновать новые операции или остановиться на сбое.
     /// </summary>
     public Task FlushAsync()
     {
@@ -174,8 +176,20 @@ public sealed class Outbox : IDisposable
         {
             if (_disposed) return Task.CompletedTask;
             if (_flush.IsCompleted) _flush = Task.Run(SendAllAsync);
+            else if (!_flushAgain)
+            {
+                _flushAgain = true;
+                _flush = SendAfterAsync(_flush);
+            }
             return _flush;
         }
+    }
+
+    private async Task SendAfterAsync(Task running)
+    {
+        await running;
+        lock (_gate) _flushAgain = false;
+        await SendAllAsync();
     }
 
     private async Task SendAllAsync()
@@ -196,7 +210,7 @@ public sealed class Outbox : IDisposable
                 op.InFlight = false;
                 applied++;
                 Changed(op, "доставлено");
-                Applied?.Invoke(op, result);
+                UiThread.Post(() => Applied?.Invoke(op, result));
             }
             catch (Exception ex) when (IsOutage(ex))
             {
@@ -215,8 +229,12 @@ public sealed class Outbox : IDisposable
                     _rejected.Add(op);
                 }
                 Changed(op, "отвергнуто: " + ex.Message);
-                Rejected?.Invoke(op);
-                Warning?.Invoke($"{op.Title}: сервер не принял — {ex.Message}");
+                var warning = $"{op.Title}: сервер не принял — {ex.Message}";
+                UiThread.Post(() =>
+                {
+                    Rejected?.Invoke(op);
+                    Warning?.Invoke(warning);
+                });
             }
             catch (Exception ex)
             {
@@ -227,7 +245,7 @@ public sealed class Outbox : IDisposable
                 break;
             }
         }
-        FlushCompleted?.Invoke(applied);
+        UiThread.Post(() => FlushCompleted?.Invoke(applied));
     }
 
     /// <summary>Дожидается записи очереди на диск.</summary>

@@ -18,13 +18,10 @@ public static class UiThread
         else Dispatcher.UIThread.Post(action);
     }
 
-    private static bool HasDispatcher
-    {
-        get
-        {
-            // If this throws, IsCurrent is true and Post runs actions on the caller's thread.
-            try { return Dispatcher.UIThread != null; }
-            catch { return false; }
-        }
-    }
+    /// <summary>
+    /// Dispatcher.UIThread always exists, so a running Avalonia application is what tells that the
+    /// dispatcher is set up. Without one, IsCurrent is true and Post runs actions on the caller's
+    /// thread.
+    /// </summary>
+    private static bool HasDispatcher => Avalonia.Application.Current is not null;
 }
