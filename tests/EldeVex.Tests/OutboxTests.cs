@@ -1,6 +1,7 @@
 using EldeVex.Core.Networking.Dto;
 using EldeVex.Core.Networking.Endpoints;
 using EldeVex.Core.Offline;
+using EldeVex.Core.Services;
 using Xunit;
 
 namespace EldeVex.Tests;
@@ -32,6 +33,17 @@ public class OutboxTests
         return (upsert, move);
     }
 
+    /// <summary>
+    /// Flushes, then waits for the events the flush posted to the UI thread (posts run in order).
+    /// </summary>
+    private static async Task FlushAndSettleAsync(Outbox outbox)
+    {
+        await outbox.FlushAsync();
+        var settled = new TaskCompletionSource();
+        UiThread.Post(() => settled.TrySetResult());
+        await settled.Task.WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
     [Fact]
     public async Task Queue_survives_a_restart_and_replays_in_order_with_the_same_keys()
     {
@@ -52,7 +64,7 @@ public class OutboxTests
         var applied = new List<OutboxKind>();
         second.Applied += (op, _) => applied.Add(op.Kind);
 
-        await second.FlushAsync();
+        await FlushAndSettleAsync(second);
 
         Assert.Equal(
             [("POST", "/api/cashier/tables/t1/order/", upsert.Id), ("POST", "/api/cashier/orders/srv-1/move/", move.Id)],
@@ -73,7 +85,7 @@ public class OutboxTests
             ? TestServer.Json(409, """{"message":"Стол занят"}""")
             : TestServer.Json(200, "{}");
 
-        await outbox.FlushAsync();
+        await FlushAndSettleAsync(outbox);
 
         // The move of an order the server never saved is refused too, without a request.
         Assert.Equal([upsert.Id, move.Id], rejected);
