@@ -48,7 +48,7 @@ public class App : Application
                     auth.EstablishmentName,
                     settings.CashierName is { Length: > 0 } cashier ? cashier : auth.DeviceName,
                     Money.Symbol),
-                journalPath: Path.Combine(AppPaths.DataDirectory, "printed-items.json"));
+                printedPath: Path.Combine(AppPaths.DataDirectory, "printed-items.json"));
             var fiscalDevice = new FiscalSettingsStore();
             var fiscalRegistrar = new FiscalRegistrar(fiscalDevice);
             var fiscalGate = new FiscalGate();

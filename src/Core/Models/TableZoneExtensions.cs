@@ -38,7 +38,7 @@ public static class TableZoneExtensions
     /// Only "takeaway", in any letter case, gives Takeaway. Null, empty or any other value gives
     /// Hall.
     /// </summary>
-    public static TableZone FromBackend(string raw) =>
+    public static TableZone FromBackend(this string raw) =>
         string.Equals(raw, "takeaway", System.StringComparison.OrdinalIgnoreCase)
             ? TableZone.Takeaway
             : TableZone.Hall;

@@ -514,7 +514,7 @@ public sealed class PrintService
         // задерживает остальные.
         var tickets = targets.Select(profile => Queue.Submit(profile, "Пречек · " + OrderLabel(order),
             PrintPolicy.Interactive,
-            render: p => ReceiptContent.Order(priced, ctx, ReceiptKind.Precheck, profile: p)))
+            render: p => ReceiptContent.Order(priced, ctx, ReceiptKind.Precheck, paymentTitle: null, profile: p)))
             .ToList();
         // All targets are awaited together. The list is never empty here because targets were
         // checked above.
@@ -543,7 +543,7 @@ public sealed class PrintService
         foreach (var profile in targets)
         {
             var ticket = Queue.Submit(profile, "Пречек официанта · " + OrderLabel(order),
-                PrintPolicy.Auto, render: p => ReceiptContent.Order(priced, ctx, ReceiptKind.Precheck, profile: p));
+                PrintPolicy.Auto, render: p => ReceiptContent.Order(priced, ctx, ReceiptKind.Precheck, paymentTitle: null, profile: p));
             submitted.Add(new SubmittedJob(profile, ticket));
         }
         return submitted;
