@@ -24,4 +24,9 @@ public sealed class KitchenTicketsApi
     public Task AckAsync(IReadOnlyList<string> ids, CancellationToken ct = default)
         => _client.PostAsync<KitchenTicketsResponseDto>(Root + "ack/",
             new KitchenTicketIdsRequestDto { Ids = ids.ToList() }, cancellationToken: ct);
+
+    /// <summary>Тикеты не напечатаны: сервер снова предложит их кассам.</summary>
+    public Task ReleaseAsync(IReadOnlyList<string> ids, CancellationToken ct = default)
+        => _client.PostAsync<KitchenTicketsResponseDto>(Root + "release/",
+            new KitchenTicketIdsRequestDto { Ids = ids.ToList() }, cancellationToken: ct);
 }
