@@ -30,8 +30,11 @@ public sealed class EscPos(int lineWidth, TextEncoding encoding)
     public void BoldOn() => Add(Esc, 0x45, 1);
     public void BoldOff() => Add(Esc, 0x45, 0);
 
-    /// <summary>Двойная высота (GS ! 0x01): ширина знака прежняя.</summary>
-    public void SizeDoubleHeight() => Add(Gs, 0x21, 0x01);
+    /// <summary>
+    /// Крупный шрифт (GS ! 0x11): знак вдвое выше и вдвое шире, поэтому крупные строки
+    /// раскладываются на половину ширины бумаги.
+    /// </summary>
+    public void SizeDoubleHeight() => Add(Gs, 0x21, 0x11);
     public void SizeNormal() => Add(Gs, 0x21, 0x00);
 
     /// <summary>Черта во всю ширину бумаги.</summary>
@@ -45,7 +48,7 @@ public sealed class EscPos(int lineWidth, TextEncoding encoding)
     public void TwoCols(string left, string right, int width)
     {
         var room = width - right.Length - 1;
-        if (room < Math.Min(8, width / 2))
+        if (left.Length > room && room < Math.Min(8, width / 2))
         {
             foreach (var row in Wrap(left, width)) Line(row);
             Line(right.PadLeft(width));

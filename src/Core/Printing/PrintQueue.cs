@@ -123,10 +123,10 @@ public sealed class PrintQueue
         }
         if (dropped.Count == 0) return;
         AppLog.Warn("printer", "кассир снял печать: " + string.Join("; ", dropped.Select(j => j.Ticket.Title)));
+        Publish();
         foreach (var job in dropped)
             job.Ticket.Complete(PrintOutcome.Abandoned("Печать снята кассиром"));
         if (dropped.Any(j => j.Own)) ScheduleSave();
-        Publish();
     }
 
     /// <summary>
@@ -209,6 +209,8 @@ public sealed class PrintQueue
                 }
             }
 
+            // Состояние — раньше итога: дождавшийся итога видит очередь уже без задания.
+            Publish();
             if (finished)
             {
                 Finish(job, error is null ? PrintOutcome.Printed
@@ -219,7 +221,6 @@ public sealed class PrintQueue
             {
                 AppLog.Warn("printer", $"«{job.Ticket.Title}» не напечатан ({job.Key ?? "—"}): {error!.Message} — повторим");
             }
-            Publish();
             await wait.ConfigureAwait(false);
         }
         Publish();
@@ -235,8 +236,8 @@ public sealed class PrintQueue
             if (error is null && _lines.TryGetValue(job.Profile.Id, out var line) && line.Failures > 0)
                 line.Wake.TrySetResult();
         }
-        Finish(job, error is null ? PrintOutcome.Printed : PrintOutcome.Failed(error.Message));
         Publish();
+        Finish(job, error is null ? PrintOutcome.Printed : PrintOutcome.Failed(error.Message));
     }
 
     /// <summary>Одна попытка. null — напечатано.</summary>
