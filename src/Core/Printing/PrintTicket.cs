@@ -1,16 +1,24 @@
 namespace EldeVex.Core.Printing;
 
-/// <summary>Лист в очереди печати: номер задания и исход, который наступит, когда лист выйдет или не выйдет.</summary>
+/// <summary>Задание, поданное в очередь печати: по нему ждут итога.</summary>
 public sealed class PrintTicket
 {
-    private readonly TaskCompletionSource<PrintOutcome> _done = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly TaskCompletionSource<PrintOutcome> _done =
+        new(TaskCreationOptions.RunContinuationsAsynchronously);
 
-    public PrintTicket(long id) => Id = id;
+    internal PrintTicket(long id, string title)
+    {
+        Id = id;
+        Title = title;
+    }
 
+    /// <summary>Номер задания в очереди, растёт с каждым заданием.</summary>
     public long Id { get; }
 
+    public string Title { get; }
+
+    /// <summary>Итог задания: напечатано, не напечатано или снято кассиром.</summary>
     public Task<PrintOutcome> Completion => _done.Task;
 
-    /// <summary>Only the first outcome counts; later ones are ignored.</summary>
-    public void Complete(PrintOutcome outcome) => _done.TrySetResult(outcome);
+    internal bool Complete(PrintOutcome outcome) => _done.TrySetResult(outcome);
 }
