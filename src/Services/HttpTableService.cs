@@ -53,6 +53,7 @@ public sealed class HttpTableService : ITableService
             var needsPositionSync = new List<TableViewModel>();
             // Positions are pushed one at a time in load order, after the snapshot is already set.
             var tables = Materialize(dtos.ToList(), needsPositionSync);
+            WriteCache();
             foreach (var t in needsPositionSync)
                 await PushPositionAsync(t, t.NormalizedX, t.NormalizedY, ct);
             return tables;

@@ -7,6 +7,7 @@ using EldeVex.Core.Networking.Dto;
 using static EldeVex.Core.Offline.Outbox;
 using EldeVex.Core.Printing;
 using EldeVex.Core.Services;
+using EldeVex.Services;
 
 namespace EldeVex.Core.Serialization;
 
@@ -93,6 +94,7 @@ namespace EldeVex.Core.Serialization;
 [JsonSerializable(typeof(UnfinishedPrintsFile))]
 [JsonSerializable(typeof(Dictionary<string, List<ItemChangeDto>>), TypeInfoPropertyName = "ItemChangeJournal")]
 [JsonSerializable(typeof(ItemChangeDto))]
+[JsonSerializable(typeof(HttpTableService.TablesFile), TypeInfoPropertyName = "TablesCache")]
 [JsonSourceGenerationOptions(
     DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
     PropertyNameCaseInsensitive = true)]
