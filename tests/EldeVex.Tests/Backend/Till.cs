@@ -1,0 +1,89 @@
+extern alias backend;
+using System.Net;
+using System.Net.Sockets;
+using backend::EldeVex.Stubs.Backend;
+using EldeVex.Core.Networking;
+using EldeVex.Core.Networking.Endpoints;
+using EldeVex.Core.Offline;
+using EldeVex.Core.Security;
+using EldeVex.Core.Services;
+using Microsoft.AspNetCore.Builder;
+
+namespace EldeVex.Tests.Backend;
+
+/// <summary>
+/// The backend stand-in on a free loopback port, and the program's classes joined as App.axaml.cs
+/// joins them (settings → auth → connectivity → ApiClient → endpoints → stores), with their files
+/// in a temp folder.
+/// </summary>
+internal sealed class Till : IAsyncDisposable
+{
+    /// <summary>The first pairing code in stubs/Backend/seed.json.</summary>
+    public const string Code = "482913";
+
+    private readonly WebApplication _server;
+    public readonly string Folder = Directory.CreateTempSubdirectory("eldevex-till-").FullName;
+
+    private Till(WebApplication server)
+    {
+        _server = server;
+        Address = BackendHost.Address(server);
+        Settings = new AppSettings(Path.Combine(Folder, "settings.json")) { ApiBaseUrl = Address, ServerAddressIsCustom = true };
+        Auth = new AuthStore(new SecretStore(Path.Combine(Folder, "secrets.json")));
+        Instances = new InstanceDirectory(Settings, Auth, "https://api.galvitec.example");
+        Net = new Connectivity(Settings);
+        Api = new ApiClient(Settings, Auth, Net);
+        Pairing = new PairingApi(Api, Auth, Settings, Instances);
+        Tables = new TablesApi(Api);
+        Orders = new OrdersApi(Api);
+        var shifts = new ShiftsApi(Api);
+        Cache = new LocalCache(Path.Combine(Folder, "cache"));
+        Outbox = new Outbox(shifts, Tables, Orders, Net, Path.Combine(Folder, "outbox.json"), new SyncApi(Api));
+        Shift = new ShiftStore(shifts, Cache, Outbox, Net);
+        Menu = new MenuCatalogStore(new MenuApi(Api), Cache, Net);
+        OrderList = new OrdersStore(Orders, Cache, Net);
+        Config = new DeviceConfigStore(new StoreApi(Api), Settings, Path.Combine(Folder, "fiscal-config.json"));
+    }
+
+    public string Address { get; }
+    public AppSettings Settings { get; }
+    public AuthStore Auth { get; }
+    public InstanceDirectory Instances { get; }
+    public Connectivity Net { get; }
+    public ApiClient Api { get; }
+    public PairingApi Pairing { get; }
+    public TablesApi Tables { get; }
+    public OrdersApi Orders { get; }
+    public LocalCache Cache { get; }
+    public Outbox Outbox { get; }
+    public ShiftStore Shift { get; }
+    public MenuCatalogStore Menu { get; }
+    public OrdersStore OrderList { get; }
+    public DeviceConfigStore Config { get; }
+
+    /// <summary>A stand-in with its seed; the till paired with <see cref="Code"/> unless told otherwise.</summary>
+    public static async Task<Till> StartAsync(bool paired = true)
+    {
+        var till = new Till(await BackendHost.StartAsync("http://127.0.0.1:0"));
+        if (paired) await till.Pairing.PairAsync(Code);
+        return till;
+    }
+
+    /// <summary>A loopback address where nothing listens: the server as a till without a connection sees it.</summary>
+    public static string DeadAddress()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return "http://127.0.0.1:" + port;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        Outbox.Dispose();
+        Net.Dispose();
+        await _server.DisposeAsync();
+        try { Directory.Delete(Folder, recursive: true); } catch (IOException) { }
+    }
+}
