@@ -67,6 +67,7 @@ public class CoreJobsTests
         Assert.Equal("VAT10", till.Menu.FiscalByDish["dish-syrniki"].VatCode);
         Assert.Equal(["Бар", "Кухня"], till.Menu.SectionNames);
 
+        await till.Cache.FlushAsync();
         till.Settings.ApiBaseUrl = Till.DeadAddress();
         var offline = new MenuCatalogStore(new MenuApi(till.Api), till.Cache, till.Net);
         await offline.EnsureLoadedAsync();
