@@ -23,7 +23,7 @@ public abstract record FiscalCashOutcome
     public sealed record Done(long Amount) : FiscalCashOutcome;
 
     /// The fiscal refused us (unplugged, agent down) — not a QR receipt by design.
-    public sealed record Failed(long Amount, string Message, string Rc) : FiscalCashOutcome;
+    public sealed record Failed(long Amount, string Message, string? Rc = null) : FiscalCashOutcome;
 
     /// No answer that can be trusted — outage, timeout, stale Unknown record.
     public sealed record Unknown(long Amount, string ExternalId, string? Message = null) : FiscalCashOutcome;

@@ -123,7 +123,7 @@ public sealed class FiscalDocumentReporter
 
         // Request is omitted when it parses to null or an empty object.
         var request = FiscatJson.ParseObject(doc.RequestJson);
-        // The whole receipt sum goes to Cash; NonCash is 0 when the sum is known, else null.
+        var (cash, nonCash) = SplitOf(doc);
         return new FiscalDocumentRequestDto
         {
             ExternalId = doc.ExternalId,
@@ -137,14 +137,25 @@ public sealed class FiscalDocumentReporter
             Online = doc.Online,
             SerialNumber = doc.SerialNumber,
             ReceiptSum = doc.ReceiptSum,
-            Cash = doc.ReceiptSum,
-            NonCash = doc.ReceiptSum is null ? null : 0,
+            Cash = cash,
+            NonCash = nonCash,
             Change = doc.Change,
             PrintedAt = IsoInstant(doc.CreatedAt),
             Note = doc.Note,
             Request = request is { Count: > 0 } ? request : null,
             Response = FiscatJson.ParseObject(doc.ResponseJson),
         };
+    }
+
+    /// <summary>
+    /// The cash and non-cash parts as the document sent them to the register. Without a stored
+    /// body (slimmed old records) the whole sum counts as cash.
+    /// </summary>
+    internal static (long? Cash, long? NonCash) SplitOf(FiscalIntent doc)
+    {
+        var request = FiscatJson.ParseObject(doc.RequestJson);
+        if (request is null) return (doc.ReceiptSum, doc.ReceiptSum is null ? null : 0);
+        return (FiscatJson.Whole(request, "receiptCash") ?? 0, FiscatJson.Whole(request, "receiptNonCash") ?? 0);
     }
 
     internal static string IsoInstant(long epochMs)

@@ -8,6 +8,20 @@ namespace EldeVex.Core.Fiscal;
 /// <summary>One record of the off-line fiscal journal.</summary>
 public sealed record FiscalIntent
 {
+    /// <summary>Чек продажи.</summary>
+    public const string KindReceipt = "RECEIPT";
+    /// <summary>Чек возврата по заданию сервера.</summary>
+    public const string KindRefund = "REFUND";
+
+    /// <summary>Записано до отправки на ФР, ответа ещё нет.</summary>
+    public const string Sending = "SENDING";
+    /// <summary>Ответа не было: пробит ли документ, знает только ФР.</summary>
+    public const string Unknown = "UNKNOWN";
+    /// <summary>ФР документ пробил.</summary>
+    public const string Done = "DONE";
+    /// <summary>ФР документ не пробил.</summary>
+    public const string Rejected = "REJECTED";
+
     /// <summary>
     /// The JSON names form the on-disk journal format; renaming one leaves that field unread in
     /// existing lines.
@@ -32,7 +46,7 @@ public sealed record FiscalIntent
     [JsonPropertyName("responseJson")] public string? ResponseJson { get; init; }
     [JsonPropertyName("rc")] public string? Rc { get; init; }
     /// <summary>
-    /// Sent for receipts as both ReceiptSum and Cash.
+    /// Sent for receipts as ReceiptSum; the cash and non-cash parts are read from RequestJson.
     /// </summary>
     [JsonPropertyName("receiptSum")] public long? ReceiptSum { get; init; }
     [JsonPropertyName("change")] public long? Change { get; init; }

@@ -3,7 +3,7 @@ namespace EldeVex.Core.Fiscal;
 /// <summary>
 /// What went wrong, and whether the cashier may retry or skip it.
 /// </summary>
-public sealed record FiscalProblem(FiscalProblemKind Kind, string Message, string? Rc, bool CanRetry, bool CanSkip);
+public sealed record FiscalProblem(FiscalProblemKind Kind, string Message, string? Rc, bool Retryable, bool CanSkip);
 
 /// <summary>
 /// How a sale met its fiscalization requirement.

@@ -237,8 +237,8 @@ public static class FiscalReceiptBuilder
             ["taxType"] = input.TaxType,
             ["products"] = products,
             ["receiptSum"] = receiptSum,
-            ["receiptCash"] = receiptSum,
-            ["receiptNonCash"] = 0,
+            ["receiptCash"] = cash,
+            ["receiptNonCash"] = receiptSum - cash,
         };
         if (change > 0)
         {

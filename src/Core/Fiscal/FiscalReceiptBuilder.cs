@@ -1,5 +1,5 @@
 using EldeVex.Core.Models;
-using EldeVex.Core.Money;
+using EldeVex.Core.Formatting;
 
 namespace EldeVex.Core.Fiscal;
 

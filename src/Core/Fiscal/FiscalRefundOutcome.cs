@@ -9,9 +9,9 @@ public abstract record FiscalRefundOutcome
     /// </summary>
     private FiscalRefundOutcome() { }
 
-    public sealed record Done(long? FdNumber, bool Reused) : FiscalRefundOutcome();
+    public sealed record Done(long? FdNumber, bool Retried) : FiscalRefundOutcome();
     public sealed record NotEnoughCash(long? OnFr, long Needed, long? Shortfall) : FiscalRefundOutcome();
-    public sealed record Failed(string Message, string? Rc) : FiscalRefundOutcome();
+    public sealed record Failed(string Message, string? Rc = null) : FiscalRefundOutcome();
     public sealed record Taken : FiscalRefundOutcome;
     public sealed record NoDevice : FiscalRefundOutcome;
     public sealed record Unknown(string Message) : FiscalRefundOutcome();

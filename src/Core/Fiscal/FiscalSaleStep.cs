@@ -136,9 +136,9 @@ public sealed class FiscalSaleStep
         // --- Журнал: а не печатали ли мы этот чек раньше --------------------------
         FiscalIntent? reusable = null;   // с таким же содержимым и уже пробитый → не печатаем
         FiscalIntent? resend = null;     // ФР его не знает — перепосылаем тот же ключ
-        foreach (var intent in EarlierReceipts(sale))
+        foreach (var earlier in EarlierReceipts(sale))
         {
-            var current = intent;
+            var current = earlier;
             // SENDING or UNKNOWN means an earlier send ended without a known result. Until the
             // device answers, nothing may be printed, so one silent check stops the whole sale.
             if (current.State is "SENDING" or "UNKNOWN")
@@ -554,10 +554,10 @@ public sealed class FiscalSaleStep
     }
 
     private static FiscalSaleOutcome FiscalizedFromJournal(FiscalIntent intent)
-        => new FiscalSaleOutcome.Fiscalized(PayOf(intent), intent.ExternalId, intent.OrderKey);
+        => new FiscalSaleOutcome.Fiscalized(PayOf(intent), intent.ExternalId, intent.OrderKey, false);
 
     /// <summary>
-    /// The whole ReceiptSum is reported as Cash with NonCash 0. PrintedAt is the intent's
+    /// Cash and NonCash are the parts sent to the register. PrintedAt is the intent's
     /// CreatedAt, not a device time.
     /// </summary>
     internal static FiscalPayDto PayOf(FiscalIntent intent) => new FiscalPayDto
@@ -571,8 +571,8 @@ public sealed class FiscalSaleStep
         Online = intent.Online,
         SerialNumber = intent.SerialNumber,
         ReceiptSum = intent.ReceiptSum,
-        Cash = intent.ReceiptSum,
-        NonCash = 0,
+        Cash = FiscalDocumentReporter.SplitOf(intent).Cash,
+        NonCash = FiscalDocumentReporter.SplitOf(intent).NonCash,
         Change = intent.Change,
         PrintedAt = FiscalDocumentReporter.IsoInstant(intent.CreatedAt),
         Request = FiscatJson.ParseObject(intent.RequestJson),

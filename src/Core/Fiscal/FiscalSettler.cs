@@ -67,7 +67,7 @@ public sealed class FiscalSettler
     /// Записывает интент <c>DONE</c> с ФД и ФПД документа устройства. Если ответ устройства
     /// <paramref name="raw"/> не передан, он собирается из <paramref name="doc"/>.
     /// </summary>
-    internal FiscalIntent Done(FiscalIntent intent, FiscalDocRef doc, System.Text.Json.Nodes.JsonObject? raw)
+    internal FiscalIntent Done(FiscalIntent intent, FiscalDocRef doc, System.Text.Json.Nodes.JsonObject? raw = null)
     {
         var response = raw ?? new System.Text.Json.Nodes.JsonObject
         {

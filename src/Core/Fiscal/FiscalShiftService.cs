@@ -69,7 +69,7 @@ public sealed class FiscalShiftService
     /// <see cref="FiscalIfOpen.Ask"/> возвращает исход «смена уже открыта», <see cref="FiscalIfOpen.Keep"/>
     /// оставляет открытую смену, иначе смена закрывается и открывается заново.</param>
     public Task<FiscalShiftOutcome> OpenForShiftAsync(FiscalShiftContext ctx, FiscalIfOpen ifOpen = FiscalIfOpen.Ask) =>
-        _gate.ExclusiveAsync(async () =>
+        _gate.ExclusiveAsync<FiscalShiftOutcome>(async () =>
         {
             var driver = _registrar.Driver();
             if (driver is null) return new FiscalShiftOutcome.NoDevice();
@@ -118,7 +118,7 @@ public sealed class FiscalShiftService
     /// <summary>Закрыть смену. Пока на ФР есть операции без ответа, смена без
     /// <paramref name="force"/> не закрывается.</summary>
     public Task<FiscalShiftOutcome> CloseAsync(FiscalShiftContext ctx, bool force = false) =>
-        _gate.ExclusiveAsync(async () =>
+        _gate.ExclusiveAsync<FiscalShiftOutcome>(async () =>
         {
             var driver = _registrar.Driver();
             if (driver is null) return new FiscalShiftOutcome.NoDevice();
@@ -217,7 +217,7 @@ public sealed class FiscalShiftService
     });
 
     /// <summary>X-отчёт.</summary>
-    public Task<FiscalReportOutcome<FiscalReportSummary>> XReportAsync() => _gate.ExclusiveAsync(async () =>
+    public Task<FiscalReportOutcome<FiscalReportSummary>> XReportAsync() => _gate.ExclusiveAsync<FiscalReportOutcome<FiscalReportSummary>>(async () =>
     {
         var driver = _registrar.Driver();
         if (driver is null) return new FiscalReportOutcome<FiscalReportSummary>.NoDevice();
@@ -228,7 +228,7 @@ public sealed class FiscalShiftService
     });
 
     /// <summary>Отчёт по наличным.</summary>
-    public Task<FiscalReportOutcome<FiscalCashReport>> CashReportAsync(bool print = true) => _gate.ExclusiveAsync(async () =>
+    public Task<FiscalReportOutcome<FiscalCashReport>> CashReportAsync(bool print = true) => _gate.ExclusiveAsync<FiscalReportOutcome<FiscalCashReport>>(async () =>
     {
         var driver = _registrar.Driver();
         if (driver is null) return new FiscalReportOutcome<FiscalCashReport>.NoDevice();
@@ -270,7 +270,7 @@ public sealed class FiscalShiftService
         }
         catch (FiscalJournalException) { return new OpenStep.Failed(JournalFailure); }
 
-        var outcome = await driver.OpenShiftAsync(ctx.Cashier, entry.ExternalId, gatewayVerification: true).ConfigureAwait(false);
+        var outcome = await driver.OpenShiftAsync(ctx.Cashier, entry.ExternalId).ConfigureAwait(false);
         if (outcome.IsSuccess)
         {
             _settler.Done(entry, outcome.Data, null);
@@ -348,7 +348,7 @@ public sealed class FiscalShiftService
 
     private async Task<CloseStep> CloseAttemptAsync(FiscatDriver driver, FiscalShiftContext ctx, FiscalIntent entry, bool retry)
     {
-        var outcome = await driver.CloseShiftAsync(ctx.Cashier, entry.ExternalId, gatewayVerification: true).ConfigureAwait(false);
+        var outcome = await driver.CloseShiftAsync(ctx.Cashier, entry.ExternalId).ConfigureAwait(false);
         if (outcome.IsSuccess)
         {
             var data = outcome.Data;
@@ -486,8 +486,8 @@ public sealed class FiscalShiftService
     {
         long amount = entry.Amount ?? 0;
         var outcome = entry.Kind == "ADD_CASH"
-            ? await driver.AddCashAsync(amount, gatewayVerification: true).ConfigureAwait(false)
-            : await driver.RemoveCashAsync(amount, gatewayVerification: true).ConfigureAwait(false);
+            ? await driver.AddCashAsync(amount).ConfigureAwait(false)
+            : await driver.RemoveCashAsync(amount).ConfigureAwait(false);
         if (outcome.IsSuccess) return CashDone(entry);
         // Any failure other than a lost reply that may have reached the register is treated as a
         // final rejection.
@@ -650,8 +650,8 @@ public sealed class FiscalShiftService
             if (entry.Kind != "REMOVE_CASH" || entry.CreatedAt < notBefore || entry.Amount is not > 0) continue;
             // Unconfirmed removals are listed as in flight. Otherwise only rejected removals that
             // may be retried are listed.
-            if (CashUnconfirmed(entry, nowMs)) dues.Add(new FiscalRemovalDue(entry.ExternalId, entry.Amount.Value, entry.Note, InFlight: true));
-            else if (RemovalNotDone(entry)) dues.Add(new FiscalRemovalDue(entry.ExternalId, entry.Amount.Value, entry.Note));
+            if (CashUnconfirmed(entry, nowMs)) dues.Add(new FiscalRemovalDue(entry.ExternalId, entry.Amount.Value, entry.Note, Unconfirmed: true));
+            else if (RemovalNotDone(entry)) dues.Add(new FiscalRemovalDue(entry.ExternalId, entry.Amount.Value, entry.Note, false));
         }
         return dues;
     }

@@ -147,11 +147,11 @@ static class FiscatHttp
     internal sealed record Response(int Status, byte[] Body);
 
     /// <summary>Ответ ФР не получен или оборван; <see cref="RequestStarted"/> — начал ли уходить запрос.</summary>
-    internal sealed class ExchangeException : IOException
+    internal sealed class ExchangeException(bool requestStarted, Exception error) : IOException(error.Message, error)
     {
-        public bool RequestStarted { get; }
+        public bool RequestStarted { get; } = requestStarted;
 
-        public Exception Error { get; }
+        public Exception Error { get; } = error;
     }
 
     /// <summary>Таймаут обмена с ФР.</summary>

@@ -345,7 +345,7 @@ public sealed partial class FiscalSettingsViewModel : ObservableObject, IDisposa
 
     private void OnConfigChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (e.PropertyName is nameof(DeviceConfig.IsFiscat) or nameof(DeviceConfig.Fiscal))
+        if (e.PropertyName is nameof(DeviceConfigStore.IsFiscat) or nameof(DeviceConfigStore.Fiscal))
         {
             UiThread.Post(Refresh);
         }

@@ -10,7 +10,7 @@ using EldeVex.Core.Models;
 using EldeVex.Core.Services;
 using EldeVex.Features.Grid;
 using EldeVex.Features.Shell;
-using EldeVex.Features.Shifts;
+using EldeVex.Features.Shift;
 
 namespace EldeVex.Features.Settings;
 
