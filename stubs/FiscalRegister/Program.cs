@@ -2,18 +2,17 @@
 // src/Core/Fiscal/FiscatHttp.cs and FiscatDriver.cs speak it: one POST per connection to
 // /api/<method> with a compact UTF-8 JSON object whose first key is formCode, answered with a JSON
 // object {"rc": "...", "message"?: "...", "data"?: {...}}. Plain HTTP on loopback, port 8002 by
-// default (FiscatProtocol.DefaultPort). State and the methods are in Register.cs.
+// default (FiscatProtocol.DefaultPort). State and the methods are in Register.cs, the server in
+// RegisterServer.cs.
 //
 // Two small routes outside /api/ help tests reach the program's recovery paths:
-//   POST /stub/drop-next  the next /api/ request is carried out, then the connection is cut with no
-//                         reply (the driver sees DROPPED and asks getFDByExternalID / the cash report);
+//   POST /stub/drop-next  the next /api/ request (?method=addCash: the next of that method) is carried
+//                         out, then the connection is cut with no reply (the driver sees DROPPED and
+//                         asks getFDByExternalID / the cash report);
 //   GET  /stub/state      the register's state as JSON.
 //
 // Usage: dotnet run --project stubs/FiscalRegister -- [--port 8002] [--busy 1] [--shift-hours 24]
 
-using System.Net;
-using System.Text;
-using System.Text.Json.Nodes;
 using EldeVex.Stubs.FiscalRegister;
 
 var port = 8002;
@@ -36,37 +35,7 @@ for (var i = 0; i < args.Length; i++)
     }
 }
 
-var builder = WebApplication.CreateSlimBuilder();
-builder.Logging.SetMinimumLevel(LogLevel.Warning);
-builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port));
-var app = builder.Build();
-var register = new Register(busyAfterPrint, TimeSpan.FromHours(shiftHours));
-var dropNext = 0;
-
-app.MapPost("/api/{method}", async (string method, HttpContext context) =>
-{
-    using var reader = new StreamReader(context.Request.Body, Encoding.UTF8);
-    var text = await reader.ReadToEndAsync();
-    var answer = register.Handle(method, text);
-    Console.WriteLine($"fiscal register stand-in: {method} -> {answer.Rc}");
-    if (Interlocked.Exchange(ref dropNext, 0) == 1)
-    {
-        Console.WriteLine("fiscal register stand-in: reply dropped on purpose");
-        context.Abort();
-        return Results.Empty;
-    }
-
-    return answer.Body is null
-        ? Results.NotFound()
-        : Results.Text(answer.Body.ToJsonString(Register.Json), "application/json; charset=utf-8", Encoding.UTF8);
-});
-app.MapPost("/stub/drop-next", () =>
-{
-    Volatile.Write(ref dropNext, 1);
-    return Results.Text("the next /api/ reply will be dropped\n");
-});
-app.MapGet("/stub/state", () => Results.Text(register.State().ToJsonString(Register.Json), "application/json; charset=utf-8"));
-
-Console.WriteLine($"fiscal register stand-in: listening on http://127.0.0.1:{port}/api/ (busy answers after each printed document: {busyAfterPrint}, shift limit {shiftHours} h)");
-await app.RunAsync();
+await using var server = await RegisterServer.StartAsync(port, busyAfterPrint, TimeSpan.FromHours(shiftHours), Console.WriteLine);
+Console.WriteLine($"fiscal register stand-in: listening on http://127.0.0.1:{server.Port}/api/ (busy answers after each printed document: {busyAfterPrint}, shift limit {shiftHours} h)");
+await server.WaitForShutdownAsync();
 return 0;

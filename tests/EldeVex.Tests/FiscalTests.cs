@@ -1,0 +1,230 @@
+using System.Text.Json.Nodes;
+using EldeVex.Core.Fiscal;
+using Xunit;
+
+namespace EldeVex.Tests;
+
+/// <summary>The program's fiscal classes against the fiscal register stand-in.</summary>
+public sealed class FiscalTests
+{
+    private static readonly FiscalShiftContext Ctx = new("shift-1", "Анна");
+
+    /// <summary>Борщ ×2 (500,00) and tea with lemon (150,00): 650,00 to pay.</summary>
+    private static FiscalSale Sale(string payKey, string method, long cashPart = 0, long? received = null)
+    {
+        var input = new FiscalReceiptInput
+        {
+            ExternalId = "pending", LocalDate = "2026-06-01", TaxType = "GENERAL",
+            DefaultVatCode = "VAT20", DefaultCommodity = "GOODS",
+            Lines =
+            [
+                new FiscalReceiptLine { Name = "Борщ", Quantity = 2, Total = 50000 },
+                new FiscalReceiptLine { Name = "Чай", Modifiers = ["лимон"], Quantity = 1, Total = 15000 },
+            ],
+            Payable = 65000, Method = method, CashPart = cashPart, Received = received,
+        };
+        var receipt = FiscalReceiptBuilder.Build(input, [new FiscalVatRate("VAT20", 2000, "2020-01-01", null)]);
+        return new FiscalSale { PayKey = payKey, Receipt = (FiscalReceiptOutcome.Receipt)receipt, Cashier = "Анна" };
+    }
+
+    // ---------------------------------------------------------------- sales
+
+    [Theory]
+    [InlineData("cash", 0L, 70000L, 65000L, 0L, 5000L)]
+    [InlineData("card", 0L, null, 0L, 65000L, 0L)]
+    [InlineData("mixed", 20000L, null, 20000L, 45000L, 0L)]
+    public async Task A_sale_is_registered_with_the_cash_and_non_cash_parts_of_its_payment(
+        string method, long cashPart, long? received, long cash, long nonCash, long change)
+    {
+        await using var stand = await FiscalStand.StartAsync();
+
+        // No shift is open yet: the sale opens it and prints under a new key.
+        var outcome = await stand.Services.Sales.RunAsync(Sale("order-1", method, cashPart, received));
+
+        var pay = Assert.IsType<FiscalSaleOutcome.Fiscalized>(outcome).Data;
+        Assert.Equal((65000L, cash, nonCash, change), (pay.ReceiptSum, pay.Cash, pay.NonCash, pay.Change));
+        Assert.Equal((cash, nonCash), (pay.Request!["receiptCash"]!.GetValue<long>(), pay.Request!["receiptNonCash"]!.GetValue<long>()));
+        Assert.Equal((1L, cash), (stand.Number("receiptNumber"), stand.Number("exchangeBalance")));
+    }
+
+    [Fact]
+    public async Task Paying_the_same_order_again_reuses_its_receipt()
+    {
+        await using var stand = await FiscalStand.StartAsync();
+        var first = Assert.IsType<FiscalSaleOutcome.Fiscalized>(await stand.Services.Sales.RunAsync(Sale("order-2", "card")));
+
+        var again = Assert.IsType<FiscalSaleOutcome.Fiscalized>(await stand.Services.Sales.RunAsync(Sale("order-2", "card")));
+
+        Assert.Equal((first.ExternalId, false, true), (again.ExternalId, first.Reused, again.Reused));
+        Assert.Equal(1L, stand.Number("receiptNumber"));
+    }
+
+    [Fact]
+    public async Task A_receipt_whose_reply_is_lost_is_found_by_its_external_id_and_not_printed_twice()
+    {
+        await using var stand = await FiscalStand.StartAsync();
+        await stand.Services.Shifts.OpenForShiftAsync(Ctx);
+        stand.Server.DropNextReply("formReceipt");
+
+        var outcome = Assert.IsType<FiscalSaleOutcome.Fiscalized>(await stand.Services.Sales.RunAsync(Sale("order-3", "cash")));
+
+        Assert.Equal(1L, stand.Number("receiptNumber"));
+        Assert.Equal(FiscalIntent.Done, stand.Services.Journal.Get(outcome.ExternalId)!.State);
+        Assert.Equal(outcome.Data.FdNumber, stand.Number("fdNumber"));
+    }
+
+    [Fact]
+    public async Task A_receipt_the_register_refuses_stops_the_sale_unless_the_card_is_charged()
+    {
+        await using var stand = await FiscalStand.StartAsync();
+        var sale = Sale("order-4", "cash") with { Receipt = Sale("x", "cash").Receipt! with { Body = WithTax("NOT_A_TAX") } };
+
+        var stopped = Assert.IsType<FiscalSaleOutcome.Stopped>(await stand.Services.Sales.RunAsync(sale));
+        var skipped = Assert.IsType<FiscalSaleOutcome.Skipped>(await stand.Services.Sales.RunAsync(sale with { CardCharged = true }));
+
+        Assert.Equal((FiscalProblemKind.Rejected, "INVALID_DOC", false), (stopped.Problem.Kind, stopped.Problem.Rc, stopped.Problem.Retryable));
+        Assert.Equal(("skipped", "INVALID_DOC"), (skipped.Data.Status, skipped.Data.Rc));
+        Assert.Equal(0L, stand.Number("receiptNumber"));
+        Assert.Contains("отклонён, rc=INVALID_DOC", stand.State["customLog"]!.AsArray()[0]!.GetValue<string>());
+
+        static JsonObject WithTax(string taxType)
+        {
+            var body = (JsonObject)Sale("x", "cash").Receipt!.Body.DeepClone();
+            body["taxType"] = taxType;
+            return body;
+        }
+    }
+
+    [Fact]
+    public async Task A_sale_with_no_register_set_up_is_stopped_with_the_settings_hint()
+    {
+        await using var stand = await FiscalStand.StartAsync();
+        stand.Services.Device.Clear();
+
+        var stopped = Assert.IsType<FiscalSaleOutcome.Stopped>(await stand.Services.Sales.RunAsync(Sale("order-5", "cash")));
+
+        Assert.Equal((FiscalSaleStep.RcNoDevice, FiscalSaleStep.MessageNoDevice), (stopped.Problem.Rc, stopped.Problem.Message));
+    }
+
+    // ---------------------------------------------------------------- shift
+
+    [Fact]
+    public async Task A_shift_opens_with_its_change_and_closes_with_the_z_report()
+    {
+        await using var stand = await FiscalStand.StartAsync();
+
+        var opened = Assert.IsType<FiscalShiftOutcome.Opened>(
+            await stand.Services.Shifts.OpenForShiftAsync(Ctx with { ExpectedCash = 10000 }));
+        await stand.Services.Sales.RunAsync(Sale("order-6", "cash"));
+        await stand.Services.Sales.RunAsync(Sale("order-7", "card"));
+        var closed = Assert.IsType<FiscalShiftOutcome.Closed>(await stand.Services.Shifts.CloseAsync(Ctx));
+
+        Assert.Equal((true, (FiscalCashOutcome)new FiscalCashOutcome.Done(10000)), (opened.ByUs, opened.Cash));
+        Assert.True(closed.ByUs);
+        Assert.Equal(new FiscalReportSummary(1, 2, 2, 130000, 0, 0), closed.Report);
+        Assert.False(stand.State["shiftStatus"]!.GetValue<bool>());
+        Assert.Equal(1L, stand.Number("zReports"));
+    }
+
+    [Fact]
+    public async Task Opening_an_open_shift_asks_first_and_restart_closes_it_before_a_new_one()
+    {
+        await using var stand = await FiscalStand.StartAsync();
+        await stand.Services.Shifts.OpenForShiftAsync(Ctx);
+
+        var asked = await stand.Services.Shifts.OpenForShiftAsync(Ctx);
+        var kept = await stand.Services.Shifts.OpenForShiftAsync(Ctx, FiscalIfOpen.Keep);
+        var restarted = await stand.Services.Shifts.OpenForShiftAsync(Ctx, FiscalIfOpen.Restart);
+
+        Assert.IsType<FiscalShiftOutcome.AlreadyOpen>(asked);
+        Assert.Equal(new FiscalShiftOutcome.Opened(false, new FiscalCashOutcome.NotNeeded()), kept);
+        Assert.True(Assert.IsType<FiscalShiftOutcome.Opened>(restarted).ByUs);
+        Assert.Equal((2L, 1L), (stand.Number("shiftNumber"), stand.Number("zReports")));
+    }
+
+    [Fact]
+    public async Task The_x_report_counts_the_shift_so_far()
+    {
+        await using var stand = await FiscalStand.StartAsync();
+        await stand.Services.Sales.RunAsync(Sale("order-8", "mixed", cashPart: 5000));
+
+        var report = Assert.IsType<FiscalReportOutcome<FiscalReportSummary>.Ok>(await stand.Services.Shifts.XReportAsync());
+
+        Assert.Equal(new FiscalReportSummary(1, 1, 1, 65000, 0, 0), report.Data);
+    }
+
+    // ----------------------------------------------------------------- cash
+
+    [Fact]
+    public async Task Cash_in_and_out_change_the_drawer()
+    {
+        await using var stand = await FiscalStand.StartAsync();
+        await stand.Services.Shifts.OpenForShiftAsync(Ctx);
+
+        var added = await stand.Services.Shifts.AddCashAsync(30000, Ctx, "Размен");
+        var removed = await stand.Services.Shifts.RemoveCashAsync(12000, Ctx, "Инкассация");
+        var report = Assert.IsType<FiscalReportOutcome<FiscalCashReport>.Ok>(await stand.Services.Shifts.CashReportAsync(print: false));
+
+        Assert.Equal(new FiscalCashOutcome.Done(30000), added);
+        Assert.Equal(new FiscalCashOutcome.Done(12000), removed);
+        Assert.Equal(18000, report.Data.TotalCash);
+        Assert.Equal(["MANUAL_ADD", "MANUAL_SUB"], report.Data.Operations.Select(o => o.Kind));
+    }
+
+    [Fact]
+    public async Task Removing_more_than_the_drawer_holds_is_refused_and_not_offered_again()
+    {
+        await using var stand = await FiscalStand.StartAsync();
+        await stand.Services.Shifts.OpenForShiftAsync(Ctx);
+
+        var refused = await stand.Services.Shifts.RemoveCashAsync(5000, Ctx, "Инкассация");
+
+        Assert.Equal(new FiscalCashOutcome.Failed(5000, FiscalShiftService.MessageBalance, "BALANCE_IS_NEGATIVE"), refused);
+        Assert.Empty(FiscalShiftService.RemovalsDue(stand.Services.Journal.Attention(), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()));
+    }
+
+    [Fact]
+    public async Task A_cash_deposit_whose_reply_is_lost_is_confirmed_from_the_cash_report_not_sent_twice()
+    {
+        await using var stand = await FiscalStand.StartAsync();
+        await stand.Services.Shifts.OpenForShiftAsync(Ctx);
+        stand.Server.DropNextReply("addCash");
+
+        var added = await stand.Services.Shifts.AddCashAsync(30000, Ctx, "Размен");
+
+        Assert.Equal(new FiscalCashOutcome.Done(30000), added);
+        Assert.Equal((30000L, 1), (stand.Number("exchangeBalance"), stand.State["operations"]!.AsArray().Count));
+    }
+
+    // ------------------------------------------------------------- recovery
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task A_sale_journaled_before_a_crash_is_recovered_after_restart_not_repeated(bool reachedRegister)
+    {
+        await using var stand = await FiscalStand.StartAsync();
+        await stand.Services.Shifts.OpenForShiftAsync(Ctx);
+        var sale = Sale("order-9", "cash");
+        // What the sale step does before the register's reply: the intent on disk, then the body sent.
+        var externalId = Guid.NewGuid().ToString();
+        var body = (JsonObject)sale.Receipt!.Body.DeepClone();
+        body["externalId"] = externalId;
+        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        stand.Services.Journal.Put(new FiscalIntent
+        {
+            ExternalId = externalId, Kind = FiscalIntent.KindReceipt, OrderKey = sale.PayKey,
+            RequestJson = body.ToJsonString(), Fingerprint = sale.Receipt.Fingerprint, State = FiscalIntent.Sending,
+            ReceiptSum = sale.Receipt.ReceiptSum, CreatedAt = now, UpdatedAt = now,
+        });
+        if (reachedRegister)
+            Assert.True((await stand.Services.Registrar.Driver()!.ReceiptAsync(body)).IsSuccess);
+
+        var restarted = stand.Restart();
+        var outcome = Assert.IsType<FiscalSaleOutcome.Fiscalized>(await restarted.Sales.RunAsync(sale));
+
+        Assert.Equal((externalId, reachedRegister), (outcome.ExternalId, outcome.Reused));
+        Assert.Equal(1L, stand.Number("receiptNumber"));
+        Assert.Equal(FiscalIntent.Done, stand.Restart().Journal.Get(externalId)!.State);
+    }
+}
