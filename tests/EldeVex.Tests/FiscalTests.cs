@@ -127,6 +127,20 @@ public sealed class FiscalTests
     }
 
     [Fact]
+    public async Task A_close_whose_reply_is_lost_still_gives_the_z_report_from_the_register()
+    {
+        await using var stand = await FiscalStand.StartAsync();
+        await stand.Services.Shifts.OpenForShiftAsync(Ctx);
+        await stand.Services.Sales.RunAsync(Sale("order-10", "cash"));
+        stand.Server.DropNextReply("closeShift");
+
+        var closed = Assert.IsType<FiscalShiftOutcome.Closed>(await stand.Services.Shifts.CloseAsync(Ctx));
+
+        Assert.Equal(new FiscalReportSummary(1, 1, 1, 65000, 0, 0), closed.Report);
+        Assert.Equal(1L, stand.Number("zReports"));
+    }
+
+    [Fact]
     public async Task Opening_an_open_shift_asks_first_and_restart_closes_it_before_a_new_one()
     {
         await using var stand = await FiscalStand.StartAsync();
