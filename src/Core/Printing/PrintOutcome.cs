@@ -1,10 +1,15 @@
 namespace EldeVex.Core.Printing;
 
 /// <summary>
-/// Чем кончилась печать листа: напечатан, не напечатан (с причиной для кассира) или снят с
-/// очереди без печати.
+/// Чем кончилось задание печати. <see cref="Dropped"/> — кассир снял задание сам:
+/// повторять его не нужно.
 /// </summary>
-public sealed record PrintOutcome(bool Ok, string? Message = null, bool Dropped = false)
+public sealed record PrintOutcome(bool Ok, string Message, bool Dropped = false)
 {
+    public static readonly PrintOutcome Printed = new(true, "Напечатано");
+
     public static PrintOutcome Failed(string message) => new(false, message);
+
+    /// <summary>Задание снято кассиром, не дождавшись принтера.</summary>
+    public static PrintOutcome Abandoned(string message) => new(false, message, Dropped: true);
 }

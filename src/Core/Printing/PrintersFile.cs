@@ -1,7 +1,7 @@
 namespace EldeVex.Core.Printing;
 
-/// <summary>Принтеры кассы на диске.</summary>
+/// <summary>Принтеры кассы на диске (printers.json).</summary>
 public sealed class PrintersFile
 {
-    public List<PrinterProfile> Printers { get; set; } = new();
+    public List<PrinterProfile> Printers { get; set; } = [];
 }
