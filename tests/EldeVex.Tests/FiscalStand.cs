@@ -17,12 +17,12 @@ internal sealed class FiscalStand : IAsyncDisposable
 
     private readonly string _folder = Directory.CreateTempSubdirectory("eldevex-fiscal-").FullName;
 
-    private FiscalStand(RegisterServer server)
+    private FiscalStand(RegisterServer server, FiscalApi? api)
     {
         Server = server;
         var device = new FiscalSettingsStore(Path.Combine(_folder, "fiscal-device.json"));
         device.Save(new FiscalDeviceProfile { Host = "127.0.0.1", Port = server.Port });
-        Services = Restart();
+        Services = Restart(api);
     }
 
     public RegisterServer Server { get; }
@@ -34,8 +34,9 @@ internal sealed class FiscalStand : IAsyncDisposable
 
     public long Number(string name) => State[name]!.GetValue<long>();
 
-    public static async Task<FiscalStand> StartAsync()
-        => new(await RegisterServer.StartAsync(0, busyAfterPrint: 1, TimeSpan.FromHours(24)));
+    /// <summary>With <paramref name="api"/> the services reach the backend (refund tasks, documents).</summary>
+    public static async Task<FiscalStand> StartAsync(FiscalApi? api = null)
+        => new(await RegisterServer.StartAsync(0, busyAfterPrint: 1, TimeSpan.FromHours(24)), api);
 
     public FiscalServices Restart(FiscalApi? api = null)
     {

@@ -1,5 +1,9 @@
 using System.Text.Json.Nodes;
 using EldeVex.Core.Fiscal;
+using EldeVex.Core.Networking.Dto;
+using EldeVex.Core.Networking.Endpoints;
+using EldeVex.Core.Offline;
+using EldeVex.Tests.Backend;
 using Xunit;
 
 namespace EldeVex.Tests;
@@ -9,19 +13,20 @@ public sealed class FiscalTests
 {
     private static readonly FiscalShiftContext Ctx = new("shift-1", "Анна");
 
-    /// <summary>Борщ ×2 (500,00) and tea with lemon (150,00): 650,00 to pay.</summary>
-    private static FiscalSale Sale(string payKey, string method, long cashPart = 0, long? received = null)
+    /// <summary>Борщ ×2 (500,00) and tea with lemon (150,00): 650,00 to pay, unless other lines are given.</summary>
+    private static FiscalSale Sale(string payKey, string method, long cashPart = 0, long? received = null,
+        FiscalReceiptLine[]? lines = null)
     {
         var input = new FiscalReceiptInput
         {
             ExternalId = "pending", LocalDate = "2026-06-01", TaxType = "GENERAL",
             DefaultVatCode = "VAT20", DefaultCommodity = "GOODS",
-            Lines =
+            Lines = lines ??
             [
                 new FiscalReceiptLine { Name = "Борщ", Quantity = 2, Total = 50000 },
                 new FiscalReceiptLine { Name = "Чай", Modifiers = ["лимон"], Quantity = 1, Total = 15000 },
             ],
-            Payable = 65000, Method = method, CashPart = cashPart, Received = received,
+            Payable = lines?.Sum(l => l.Total) ?? 65000, Method = method, CashPart = cashPart, Received = received,
         };
         var receipt = FiscalReceiptBuilder.Build(input, [new FiscalVatRate("VAT20", 2000, "2020-01-01", null)]);
         return new FiscalSale { PayKey = payKey, Receipt = (FiscalReceiptOutcome.Receipt)receipt, Cashier = "Анна" };
@@ -208,6 +213,46 @@ public sealed class FiscalTests
 
         Assert.Equal(new FiscalCashOutcome.Done(30000), added);
         Assert.Equal((30000L, 1), (stand.Number("exchangeBalance"), stand.State["operations"]!.AsArray().Count));
+    }
+
+    // -------------------------------------------------------------- refunds
+
+    [Fact]
+    public async Task A_refund_task_from_the_backend_is_claimed_printed_and_leaves_the_queue()
+    {
+        await using var till = await Till.StartAsync();
+        await using var stand = await FiscalStand.StartAsync(new FiscalApi(till.Api));
+        await till.Shift.OpenAsync("Анна", 0m, null);
+        // A cash sale of one dish, fiscalized here and paid on the server.
+        var order = await till.Tables.UpsertOrderAsync("tbl-1", new UpsertTableOrderRequestDto
+        {
+            Items = [new UpsertTableOrderItemDto { DishId = "dish-syrniki", Quantity = 1 }],
+            OrderType = "hall", ClientRequestId = "local-r", ClientCreatedAt = DateTimeOffset.UtcNow.ToString("o"),
+        }, default, "key-r");
+        var total = FiscalReceiptBuilder.Minor(order.Total);
+        var sale = Assert.IsType<FiscalSaleOutcome.Fiscalized>(await stand.Services.Sales.RunAsync(Sale("pay-r", "cash",
+            lines: [new FiscalReceiptLine { Name = order.Items[0].Name, Quantity = 1, Total = total, VatCode = "VAT20" }])));
+        till.Outbox.Enqueue(new OutboxOperation
+        {
+            Kind = OutboxKind.PayOrder, TableId = "tbl-1", OrderServerId = order.Id,
+            Pay = new PayOrderRequestDto { PaymentMethod = "cash", Amount = order.Total, ClientRequestId = "pay-r", Fiscal = sale.Data },
+        });
+        await till.Outbox.FlushAsync();
+        stand.Services.Sales.MarkPaymentRecorded(sale.ExternalId);
+        // The administrator asks for the refund.
+        using var admin = new HttpClient { BaseAddress = new Uri(till.Address) };
+        (await admin.PostAsync($"/stub/orders/{order.Id}/refund", null)).EnsureSuccessStatusCode();
+
+        await stand.Services.Refunds.RefreshAsync();
+        var task = Assert.Single(stand.Services.Refunds.Tasks);
+        var refund = await stand.Services.Refunds.RefundAsync(task.Id, Ctx);
+
+        Assert.Equal(new FiscalRefundOutcome.Done(stand.Number("fdNumber"), false), refund);
+        Assert.Empty(stand.Services.Refunds.Tasks);
+        Assert.Empty((await new FiscalApi(till.Api).TasksAsync()).Results);
+        Assert.Equal(0L, stand.Number("exchangeBalance"));
+        await till.Shift.RefreshAsync();
+        Assert.Equal(order.Total, till.Shift.Current!.Totals.CashRefunds);
     }
 
     // ------------------------------------------------------------- recovery
