@@ -300,10 +300,12 @@ public sealed partial class BackendState
         return claimed;
     }
 
-    private List<string> Release<T>(List<Claimable<T>> all, Device device, IEnumerable<string> ids, bool done)
+    /// <summary>Back to the queue. A fiscal task released with burn (an attempt spent) stays open too:
+    /// the till may take it again, e.g. after adding cash for a refund.</summary>
+    private List<string> Release<T>(List<Claimable<T>> all, Device device, IEnumerable<string> ids)
     {
         var released = all.Where(c => ids.Contains(c.Id) && !c.Done && c.Owner == device.Id).ToList();
-        foreach (var c in released) (c.Owner, c.Done) = (null, done);
+        foreach (var c in released) c.Owner = null;
         return released.Select(c => c.Id).ToList();
     }
 
@@ -330,7 +332,7 @@ public sealed partial class BackendState
 
     public Reply ReleaseTickets(Device device, KitchenTicketIdsRequestDto body)
     {
-        Release(_tickets, device, body.Ids, done: false);
+        Release(_tickets, device, body.Ids);
         return Tickets(device);
     }
 
@@ -381,7 +383,7 @@ public sealed partial class BackendState
     {
         if (body.Ids.Count is 0 or > 200 || body.Problem is { Length: > 300 })
             return Reply.Fail(422, "VALIDATION", "ids: от 1 до 200, problem — не длиннее 300 символов");
-        var released = Release(_tasks, device, body.Ids, done: body.Burn == true);
+        var released = Release(_tasks, device, body.Ids);
         return Reply.Ok(new FiscalTaskReleaseResponseDto
         {
             ReleasedCount = released.Count, ReleasedIds = released,

@@ -217,8 +217,11 @@ public sealed class FiscalTests
 
     // -------------------------------------------------------------- refunds
 
-    [Fact]
-    public async Task A_refund_task_from_the_backend_is_claimed_printed_and_leaves_the_queue()
+    [Theory]
+    [InlineData(false)]
+    // The drawer can't cover it: the task goes back to the queue, and adding the cash refunds it.
+    [InlineData(true)]
+    public async Task A_refund_task_from_the_backend_is_claimed_printed_and_leaves_the_queue(bool drawerEmptied)
     {
         await using var till = await Till.StartAsync();
         await using var stand = await FiscalStand.StartAsync(new FiscalApi(till.Api));
@@ -245,7 +248,16 @@ public sealed class FiscalTests
 
         await stand.Services.Refunds.RefreshAsync();
         var task = Assert.Single(stand.Services.Refunds.Tasks);
-        var refund = await stand.Services.Refunds.RefundAsync(task.Id, Ctx);
+        if (drawerEmptied)
+        {
+            Assert.IsType<FiscalCashOutcome.Done>(await stand.Services.Shifts.RemoveCashAsync(total, Ctx, "Инкассация"));
+            var shortfall = Assert.IsType<FiscalRefundOutcome.NotEnoughCash>(await stand.Services.Refunds.RefundAsync(task.Id, Ctx));
+            Assert.Equal(total, shortfall.Shortfall);
+            Assert.Single(stand.Services.Refunds.Tasks);
+        }
+        var refund = drawerEmptied
+            ? await stand.Services.Refunds.AddCashAndRefundAsync(task.Id, total, Ctx)
+            : await stand.Services.Refunds.RefundAsync(task.Id, Ctx);
 
         Assert.Equal(new FiscalRefundOutcome.Done(stand.Number("fdNumber"), false), refund);
         Assert.Empty(stand.Services.Refunds.Tasks);
