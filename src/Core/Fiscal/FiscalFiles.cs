@@ -6,18 +6,8 @@ namespace EldeVex.Core.Fiscal;
 public static class FiscalFiles
 {
     public static string JournalPathFor(string establishmentId)
-        => Path.Combine(AppPaths.DataDirectory, "fiscal-journal-" + Sanitize(establishmentId) + ".jsonl");
+        => Path.Combine(AppPaths.DataDirectory, "fiscal-journal-" + AppPaths.SafeName(establishmentId) + ".jsonl");
 
     public static string ConfigPathFor(string establishmentId)
-        => Path.Combine(AppPaths.DataDirectory, "fiscal-config-" + Sanitize(establishmentId) + ".json");
-
-    /// <summary>
-    /// Path separators are invalid file-name characters, so each id yields one file directly in
-    /// DataDirectory; the character set differs per platform.
-    /// </summary>
-    private static string Sanitize(string id)
-    {
-        var invalid = Path.GetInvalidFileNameChars();
-        return new string(id.Select(c => Array.IndexOf(invalid, c) >= 0 ? '_' : c).ToArray());
-    }
+        => Path.Combine(AppPaths.DataDirectory, "fiscal-config-" + AppPaths.SafeName(establishmentId) + ".json");
 }

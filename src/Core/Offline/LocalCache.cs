@@ -45,10 +45,8 @@ public sealed class LocalCache
     /// <summary>Каталог кэша заведения; недопустимые в имени файла символы заменяются на «_».</summary>
     public static string DirectoryFor(string establishmentId)
     {
-        char[]? invalid = Path.GetInvalidFileNameChars();
         // For example, on a system where '/' is invalid in file names, "a/b" becomes "a_b".
-        string safe = new(establishmentId.Select(c => invalid.Contains(c) ? '_' : c).ToArray());
-        return Path.Combine(AppPaths.DataDirectory, "cache", safe);
+        return Path.Combine(AppPaths.DataDirectory, "cache", AppPaths.SafeName(establishmentId));
     }
 
     public string Root => _directory;

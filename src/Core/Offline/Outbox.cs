@@ -41,11 +41,7 @@ public sealed class Outbox : IDisposable
 
     /// <summary>Файл очереди заведения в папке данных (не в кэше: кэш чистится по возрасту).</summary>
     public static string PathFor(string account)
-    {
-        var invalid = Path.GetInvalidFileNameChars();
-        var safe = new string(account.Select(c => invalid.Contains(c) ? '_' : c).ToArray());
-        return Path.Combine(AppPaths.DataDirectory, "outbox-" + safe + ".json");
-    }
+        => Path.Combine(AppPaths.DataDirectory, "outbox-" + AppPaths.SafeName(account) + ".json");
 
     /// <summary>Операция дошла до сервера и убрана из очереди. События очереди приходят на UI-потоке.</summary>
     public event Action<OutboxOperation, OutboxResult>? Applied;

@@ -64,11 +64,7 @@ public sealed class KitchenTicketPrinter : IDisposable
 
     /// <summary>Учёт листов на диске — свой у каждого заведения.</summary>
     public static string LedgerPathFor(string account)
-    {
-        var invalid = Path.GetInvalidFileNameChars();
-        var safe = new string(account.Select(c => invalid.Contains(c) ? '_' : c).ToArray());
-        return Path.Combine(AppPaths.DataDirectory, "kitchen-tickets-" + safe + ".json");
-    }
+        => Path.Combine(AppPaths.DataDirectory, "kitchen-tickets-" + AppPaths.SafeName(account) + ".json");
 
     public void Start()
     {

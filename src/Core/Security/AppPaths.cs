@@ -13,4 +13,14 @@ public static class AppPaths
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
             Environment.SpecialFolderOption.DoNotVerify),
         "EldeVex");
+
+    /// <summary>
+    /// Id заведения как часть имени файла: недопустимые в имени символы (на каждой ОС свои, в том
+    /// числе разделители пути) заменяются на «_», так что файл ложится прямо в нужную папку.
+    /// </summary>
+    public static string SafeName(string id)
+    {
+        var invalid = Path.GetInvalidFileNameChars();
+        return new string(id.Select(c => Array.IndexOf(invalid, c) >= 0 ? '_' : c).ToArray());
+    }
 }
