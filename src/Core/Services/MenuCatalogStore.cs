@@ -64,11 +64,8 @@ public sealed class MenuCatalogStore
         if (!_net.IsOnlineNow) return;
         try
         {
-            var menu = await _api.MenuAsync();
-            Apply(menu);
+            Replace(await _api.MenuAsync());
             _fresh = true;
-            _cache.Write(CacheKey, new CacheFile { Menu = menu });
-            Changed?.Invoke(this, EventArgs.Empty);
         }
         catch (Exception ex)
         {
@@ -80,11 +77,16 @@ public sealed class MenuCatalogStore
     public async Task<MenuSectionDto> CreateSectionAsync(string title)
     {
         var section = await _api.CreateSectionAsync(title);
-        var menu = _menu with { Sections = [.. _menu.Sections, section] };
+        Replace(_menu with { Sections = [.. _menu.Sections, section] });
+        return section;
+    }
+
+    /// <summary>Новое меню: в память, в кэш и подписчикам.</summary>
+    private void Replace(MenuResponseDto menu)
+    {
         Apply(menu);
         _cache.Write(CacheKey, new CacheFile { Menu = menu });
         Changed?.Invoke(this, EventArgs.Empty);
-        return section;
     }
 
     private async Task LoadOnceAsync()
