@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using EldeVex.Core.Models;
 using EldeVex.Core.Printing;
 using EldeVex.Stubs.Printer;
@@ -18,15 +17,6 @@ public sealed class PrintingTests : IDisposable
     {
         _stop.Cancel();
         try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 
     private string StartPrinter(int port)
@@ -68,7 +58,7 @@ public sealed class PrintingTests : IDisposable
     [InlineData(true, 46)]
     public async Task Receipt_and_precheck_reach_the_printer_as_text_in_the_chosen_code_page(bool win1251, int page)
     {
-        var port = FreePort();
+        var port = TestServer.FreePort();
         var jobs = StartPrinter(port);
         var profile = Profile(port);
         profile.CharsetWin1251 = win1251;
@@ -108,7 +98,7 @@ public sealed class PrintingTests : IDisposable
     [Fact]
     public async Task Job_to_a_printer_that_is_down_waits_and_RetryNow_prints_it_once_it_is_back()
     {
-        var port = FreePort();
+        var port = TestServer.FreePort();
         var queue = new PrintQueue();
         var claimed = 0;
         var ticket = queue.Submit(Profile(port), "Лист «Кухня» · стол 5", PrintPolicy.Auto,
@@ -136,7 +126,7 @@ public sealed class PrintingTests : IDisposable
         var path = Path.Combine(_dir, "print-unfinished.json");
         var queue = new PrintQueue();
         queue.RememberUnfinishedIn(path);
-        var ticket = queue.Submit(Profile(FreePort()), "Лист «Кухня» · стол 5", PrintPolicy.Auto,
+        var ticket = queue.Submit(Profile(TestServer.FreePort()), "Лист «Кухня» · стол 5", PrintPolicy.Auto,
             render: _ => [0x0A], own: true);
         await UntilAsync(() => queue.State.Waiting == 1);
         queue.FlushUnfinished();
@@ -160,7 +150,7 @@ public sealed class PrintingTests : IDisposable
     {
         var print = new PrintService(new PrinterProfileStore(path: null), () => ReceiptContext.Empty);
         var noHost = await print.PrintTestAsync(new PrinterProfile { Name = "Бар" });
-        var refused = await print.PrintSelfTestAsync(Profile(FreePort()));
+        var refused = await print.PrintSelfTestAsync(Profile(TestServer.FreePort()));
         var noPrinter = await print.PrintManualCheckAsync(Order);
 
         Assert.Equal("У принтера «Бар» не задан адрес", noHost.Message);

@@ -33,6 +33,16 @@ internal sealed class TestServer : HttpMessageHandler, IDisposable
     public static HttpResponseMessage Json(int status, string body)
         => new((HttpStatusCode)status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
 
+    /// <summary>A loopback port nothing listens on right now.</summary>
+    public static int FreePort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
     public static HttpResponseMessage Unreachable(HttpRequestMessage _) => throw new HttpRequestException("connection refused");
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)

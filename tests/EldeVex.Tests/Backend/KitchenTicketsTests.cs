@@ -19,7 +19,7 @@ public class KitchenTicketsTests
         await using var till = await Till.StartAsync();
         // The printer stand-in stops with the test, or after 30 s if the test ends early.
         using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        var port = new Uri(Till.DeadAddress()).Port;
+        var port = TestServer.FreePort();
         var jobs = Directory.CreateDirectory(Path.Combine(till.Folder, "jobs")).FullName;
         _ = new RawPrinter(new PrinterOptions(IPAddress.Loopback, port, jobs)).RunAsync(stop.Token);
         // As App.axaml.cs builds them, with a kitchen printer for the section «Кухня» in CP1251.

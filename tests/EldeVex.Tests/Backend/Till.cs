@@ -1,6 +1,4 @@
 extern alias backend;
-using System.Net;
-using System.Net.Sockets;
 using backend::EldeVex.Stubs.Backend;
 using EldeVex.Core.Networking;
 using EldeVex.Core.Networking.Endpoints;
@@ -70,14 +68,7 @@ internal sealed class Till : IAsyncDisposable
     }
 
     /// <summary>A loopback address where nothing listens: the server as a till without a connection sees it.</summary>
-    public static string DeadAddress()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return "http://127.0.0.1:" + port;
-    }
+    public static string DeadAddress() => "http://127.0.0.1:" + TestServer.FreePort();
 
     public async ValueTask DisposeAsync()
     {
