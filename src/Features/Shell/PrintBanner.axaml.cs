@@ -3,7 +3,7 @@ using Avalonia.Controls;
 namespace EldeVex.Features.Shell;
 
 /// <summary>
-/// Баннер печати над всем приложением (<see cref="PrintBannerViewModel"/>). Обычный показывает
+/// Баннер печати над всем приложением (<see cref="PrintStatusViewModel"/>). Обычный показывает
 /// текст ожидания печати. Срочный выводит «Повторить / Не печатать». После «Не печатать»
 /// появляется полоса подтверждения «Не печатать / Отмена».
 /// </summary>
@@ -11,7 +11,7 @@ public partial class PrintBanner : UserControl
 {
    public PrintBanner()
    {
-      // Loads the markup, whose compiled bindings expect a PrintBannerViewModel as DataContext.
+      // Loads the markup, whose compiled bindings expect a PrintStatusViewModel as DataContext.
       InitializeComponent();
    }
 }

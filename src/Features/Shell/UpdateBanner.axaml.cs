@@ -14,7 +14,7 @@ namespace EldeVex.Features.Shell;
 
 /// <summary>
 /// Banner that appears when a newer build is ready.
-/// Self-contained — wires to the existing ShellUpdate* properties.
+/// Self-contained — wires to <see cref="UpdateStatusViewModel"/>'s banner properties.
 /// Info notice band with title and detail, a restart action
 /// and an icon button that hides the banner until the next version.
 /// </summary>
@@ -23,17 +23,5 @@ public partial class UpdateBanner : UserControl
     public UpdateBanner()
     {
         InitializeComponent();
-    }
-
-#nullable disable
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.2.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            CompiledAvaloniaXaml.XamlLoader.Load(this);
-        }
     }
 }

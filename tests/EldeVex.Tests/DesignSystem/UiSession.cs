@@ -16,6 +16,20 @@ internal static class UiSession
 
     public static void Run(Action action) => Session.Value.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
 
+    /// <summary>An async test body on the UI thread; the dispatcher runs until it ends.</summary>
+    public static void Run(Func<Task> action) =>
+        Session.Value.Dispatch(async () => { await action(); return true; }, CancellationToken.None).GetAwaiter().GetResult();
+
+    /// <summary>Waits on the UI thread (its posts and timers keep running) until the condition holds.</summary>
+    public static async Task Until(Func<bool> condition, int seconds = 10)
+    {
+        for (var waited = 0; !condition(); waited += 20)
+        {
+            if (waited > seconds * 1000) throw new TimeoutException("the condition did not come true");
+            await Task.Delay(20);
+        }
+    }
+
     /// <summary>The theme file as the program loads it, by its avares address.</summary>
     public static Styles LoadTheme()
     {
