@@ -148,7 +148,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
             var source = new Settings.Printing.PrinterSectionSource(
                 () => catalog.SectionNames,
                 () => catalog.SectionDirectory,
-                async name => (await catalog.CreateSectionAsync(name)).Name);
+                async name => (await catalog.CreateSectionAsync(name)).Title);
             var installedPrinters = new Settings.Printing.PrintersViewModel(print, source);
             Printers = installedPrinters;
             _teardown.Add(installedPrinters.Release);
@@ -438,11 +438,11 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
         // Меню стола обновляется адресно: если открыт другой столик, перезагружать его незачем.
         var menu = Cover as Features.Menu.MenuViewModel;
         var plan = live.Take(new LiveScreen(
-            OpenTableId: menu?.TableServerId,
-            TableOpen: Cover != null,
+            MenuTableId: menu?.TableServerId,
+            HasCover: Cover != null,
             HallBusy: Hall.IsBusy,
-            OrdersOpen: SelectedTab == CashierTab.Orders,
-            ShiftOpen: SelectedTab == CashierTab.Shift));
+            OrdersVisible: SelectedTab == CashierTab.Orders,
+            ShiftVisible: SelectedTab == CashierTab.Shift));
         if (plan.Ring) _alerter.Notify();
         if (plan.Hall) _ = RefreshHallAsync(live, timer);
         if (plan.OpenTable && menu != null) menu.RefreshOrderAsync();
