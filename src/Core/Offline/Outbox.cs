@@ -51,6 +51,8 @@ public sealed class Outbox : IDisposable
     public event Action<int>? FlushCompleted;
     /// <summary>Текст для кассира.</summary>
     public event Action<string>? Warning;
+    /// <summary>Очередь или список отвергнутых поменялись (на UI-потоке).</summary>
+    public event Action? QueueChanged;
 
     public bool HasPending
     {
@@ -67,6 +69,14 @@ public sealed class Outbox : IDisposable
     public IReadOnlyList<OutboxOperation> Failed
     {
         get { lock (_gate) return _rejected.ToList(); }
+    }
+
+    /// <summary>Убирает отвергнутую операцию: кассир её разобрал.</summary>
+    public void Forget(string id)
+    {
+        int removed;
+        lock (_gate) removed = _rejected.RemoveAll(op => op.Id == id);
+        if (removed > 0) Changed(null, "отвергнутая операция убрана: " + id);
     }
 
     public bool HasPendingFor(string tableKey)
@@ -336,6 +346,7 @@ public sealed class Outbox : IDisposable
                 AppJsonContext.Default.OutboxFile);
             _diskWrite = _diskWrite.ContinueWith(_ => Write(text), TaskScheduler.Default);
         }
+        UiThread.Post(() => QueueChanged?.Invoke());
     }
 
     private void SendIfOnline()

@@ -79,7 +79,7 @@ public sealed partial class UpdateStatusViewModel : ObservableObject, IDisposabl
     public bool CanCheck => IsSupported && !IsBusy;
 
     [RelayCommand(CanExecute = nameof(CanCheck))]
-    private Task CheckAsync() => _updates.CheckAsync(force: true);
+    private Task CheckAsync() => _updates.CheckAsync(manual: true);
 
     [RelayCommand(CanExecute = nameof(IsReady))]
     private void RestartAndApply() => _updates.RestartAndApply();
