@@ -19,5 +19,5 @@ public abstract record FiscalShiftOutcome
 
     public sealed record NoDevice() : FiscalShiftOutcome;
 
-    public sealed record Failed(string Message, string Rc, bool Paper = false, bool Unsettled = false) : FiscalShiftOutcome;
+    public sealed record Failed(string Message, string? Rc, bool Paper = false, bool Unsettled = false) : FiscalShiftOutcome;
 }

@@ -130,6 +130,12 @@ public sealed partial class ShiftViewModel : ObservableObject
     /// <summary>Фактическая сумма, посчитанная при закрытии.</summary>
     public string LastShiftClosingCashFormatted => Money.Rub(Current?.ClosingCash ?? 0m);
 
+    /// <summary>Сверка последней смены видна, если при закрытии ввели сумму; скрыта вместе с выручкой.</summary>
+    public bool HasLastShiftClosingCash => ShowLastShiftRevenue && Current?.ClosingCash is not null;
+
+    /// <summary>Расхождение известно только вместе с пересчитанной суммой.</summary>
+    public bool HasLastShiftCashDiff => HasLastShiftClosingCash;
+
     private decimal LastShiftCashDiff => Current?.Totals.CashDiff ?? 0m;
     public bool IsLastShiftCashDiffZero => LastShiftCashDiff == 0m;
     /// <summary>
@@ -179,6 +185,10 @@ public sealed partial class ShiftViewModel : ObservableObject
     // --- Наличные по категориям ---
 
     private ShiftTotalsDto? Totals => Current?.Totals;
+
+    /// <summary>Сервер прислал разбивку наличных: возвраты, выплаты или расходы.</summary>
+    public bool HasCashBreakdown =>
+        Totals?.CashRefunds is not null || Totals?.CashPayouts is not null || Totals?.CashExpenses is not null;
 
     /// <summary>Блок «Наличными / Возвраты / Выплаты / Расходы»; скрыт вместе с выручкой.</summary>
     public bool ShowCashBreakdown => ShowRevenue && HasCashBreakdown;

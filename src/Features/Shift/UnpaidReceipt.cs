@@ -7,8 +7,8 @@ namespace EldeVex.Features.Shift;
 /// </summary>
 public sealed record UnpaidReceipt(
     string ExternalId,
-    string TableId,
-    string TableNumber,
+    string? TableId,
+    string? TableNumber,
     long? ReceiptNumber,
     long? Sum,
     long PrintedAtMs);
