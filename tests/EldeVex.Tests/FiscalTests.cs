@@ -14,7 +14,7 @@ public sealed class FiscalTests
     private static readonly FiscalShiftContext Ctx = new("shift-1", "Анна");
 
     /// <summary>Борщ ×2 (500,00) and tea with lemon (150,00): 650,00 to pay, unless other lines are given.</summary>
-    private static FiscalSale Sale(string payKey, string method, long cashPart = 0, long? received = null,
+    internal static FiscalSale Sale(string payKey, string method, long cashPart = 0, long? received = null,
         FiscalReceiptLine[]? lines = null)
     {
         var input = new FiscalReceiptInput

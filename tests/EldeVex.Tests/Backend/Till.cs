@@ -59,10 +59,10 @@ internal sealed class Till : IAsyncDisposable
     public OrdersStore OrderList { get; }
     public DeviceConfigStore Config { get; }
 
-    /// <summary>A stand-in with its seed; the till paired with <see cref="Code"/> unless told otherwise.</summary>
-    public static async Task<Till> StartAsync(bool paired = true)
+    /// <summary>A stand-in with its seed (or <paramref name="seed"/>); the till paired with <see cref="Code"/> unless told otherwise.</summary>
+    public static async Task<Till> StartAsync(bool paired = true, string? seed = null)
     {
-        var till = new Till(await BackendHost.StartAsync("http://127.0.0.1:0"));
+        var till = new Till(await BackendHost.StartAsync("http://127.0.0.1:0", seed));
         if (paired) await till.Pairing.PairAsync(Code);
         return till;
     }
