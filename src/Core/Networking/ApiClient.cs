@@ -143,7 +143,7 @@ public sealed class ApiClient
         }
         catch (JsonException) { }
         var message = FirstText(error?.Message, error?.Detail) ?? fallback;
-        return new ApiException(kind, message, status, FirstText(error?.Code));
+        return new ApiException(kind, message, status, FirstText(error?.Code), details: error?.Details);
     }
 
     private static string? FirstText(params string?[] values)

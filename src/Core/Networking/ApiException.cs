@@ -1,3 +1,5 @@
+using System.Text.Json.Nodes;
+
 namespace EldeVex.Core.Networking;
 
 /// <summary>
@@ -7,12 +9,13 @@ namespace EldeVex.Core.Networking;
 public sealed class ApiException : Exception
 {
     public ApiException(ApiFailure kind, string message, int? status = null, string? code = null,
-        Exception? inner = null)
+        Exception? inner = null, JsonObject? details = null)
         : base(message, inner)
     {
         Kind = kind;
         Status = status;
         Code = code;
+        Details = details;
     }
 
     public ApiFailure Kind { get; }
@@ -22,6 +25,9 @@ public sealed class ApiException : Exception
 
     /// <summary>Машинный код ошибки из тела ответа (например, ORDER_COMPLETED), если сервер его дал.</summary>
     public string? Code { get; }
+
+    /// <summary>Данные к коду из тела ответа (например, остаток и недостача наличных в кассе).</summary>
+    public JsonObject? Details { get; }
 
     /// <summary>
     /// The server could not be reached or could not serve the request now: a retry later may

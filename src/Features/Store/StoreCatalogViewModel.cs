@@ -130,7 +130,7 @@ public sealed partial class StoreCatalogViewModel : ObservableObject, IDisposabl
 
     public bool HasDescription => Description is not null;
 
-    public List<CatalogMetric> Metrics => BuildMetrics(Supplier);
+    public List<FactItem> Metrics => BuildMetrics(Supplier);
 
     /// <summary>
     /// This builds the metrics list again just to count it.
@@ -156,10 +156,11 @@ public sealed partial class StoreCatalogViewModel : ObservableObject, IDisposabl
         try
         {
             var detail = await _store.CatalogAsync(SupplierId, ct);
-            Apply(detail);
             // A failed reload leaves Error set but keeps the previous Supplier. HasError shows
-            // while ShowErrorState stays false because content is still present.
+            // while ShowErrorState stays false because content is still present. Cleared before
+            // Apply, which sets "Поставщик недоступен" itself when the answer has no supplier.
             Error = null;
+            Apply(detail);
         }
         catch (OperationCanceledException)
         {
@@ -338,24 +339,24 @@ public sealed partial class StoreCatalogViewModel : ObservableObject, IDisposabl
         return rows;
     }
 
-    private static List<CatalogMetric> BuildMetrics(StoreSupplierProfileDto? supplier)
+    private static List<FactItem> BuildMetrics(StoreSupplierProfileDto? supplier)
     {
-        var metrics = new List<CatalogMetric>(3);
+        var metrics = new List<FactItem>(3);
         if (supplier is null)
         {
             return metrics;
         }
         if (supplier.MinOrderAmount is > 0)
         {
-            metrics.Add(new CatalogMetric("Мин. заказ", Money.RubFromKopecks(supplier.MinOrderAmount.Value)));
+            metrics.Add(new FactItem("Мин. заказ", Money.RubFromKopecks(supplier.MinOrderAmount.Value)));
         }
         if (supplier.FreeDeliveryFrom is > 0)
         {
-            metrics.Add(new CatalogMetric("Бесплатно от", Money.RubFromKopecks(supplier.FreeDeliveryFrom.Value)));
+            metrics.Add(new FactItem("Бесплатно от", Money.RubFromKopecks(supplier.FreeDeliveryFrom.Value)));
         }
         if (!string.IsNullOrWhiteSpace(supplier.DeliverySchedule))
         {
-            metrics.Add(new CatalogMetric("Доставка", supplier.DeliverySchedule.Trim()));
+            metrics.Add(new FactItem("Доставка", supplier.DeliverySchedule.Trim()));
         }
         return metrics;
     }

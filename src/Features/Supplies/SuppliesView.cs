@@ -66,7 +66,7 @@ public partial class SuppliesView : UserControl
 
         var cartButton = new Button();
         cartButton.Classes.Add("ghost");
-        cartButton.Bind(Visual.IsVisibleProperty, new Binding("Store.IsCartVisible"));
+        cartButton.Bind(Visual.IsVisibleProperty, new Binding("Store.IsCartShortcutVisible"));
         cartButton.Bind(Button.CommandProperty, new Binding("Store.OpenCartCommand"));
         var cartBadge = new CountBadge();
         cartBadge.Bind(CountBadge.CountProperty, new Binding("Store.CartCount"));

@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace EldeVex.Features.Store;
+
+public partial class StoreCatalogView : UserControl
+{
+    public StoreCatalogView() => InitializeComponent();
+}
