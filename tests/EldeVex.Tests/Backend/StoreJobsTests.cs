@@ -152,4 +152,16 @@ public sealed class StoreJobsTests
         Assert.Null(store.CartSupplier);
         Assert.True(cart.IsEmpty);
     }
+
+    [Fact]
+    public async Task A_catalog_answer_without_its_supplier_shows_that_the_supplier_is_unavailable()
+    {
+        using var server = new TestServer { Answer = _ => TestServer.Json(200, """{"supplier":null,"categories":[]}""") };
+        using var catalog = new StoreCatalogViewModel(Farm, "Ферма", new StoreStore(new StoreApi(server.Client)),
+            server.Settings.ApiBaseUrl, _ => { }, () => { });
+
+        await catalog.LoadAsync();
+
+        Assert.Equal(("Поставщик недоступен", true), (catalog.Error, catalog.ShowErrorState));
+    }
 }
