@@ -149,6 +149,7 @@ public static class BackendHost
 
         // Other parties' parts, for trying the jobs that wait on them (no device key).
         app.MapPost("/stub/tables/{id}/waiter-ticket", (HttpContext c, string id, WaiterTicketRequest b) => Run(c, _ => s.WaiterTicket(id, b)));
+        app.MapPost("/stub/tables/{id}/app-payment", (HttpContext c, string id) => Run(c, _ => s.AppPayment(id)));
         app.MapPost("/stub/orders/{id}/refund", (HttpContext c, string id) => Run(c, _ => s.RequestRefund(id)));
         app.MapPost("/stub/store/orders/{id}/ship", (HttpContext c, string id) => Run(c, _ => s.ShipPurchase(id)));
     }

@@ -364,6 +364,22 @@ public sealed partial class BackendState
         return Reply.Ok(ticket);
     }
 
+    /// <summary>
+    /// The guest's part: the table's open order paid in the app. The order stays on its table,
+    /// paid, until the till closes it.
+    /// </summary>
+    public Reply AppPayment(string tableId)
+    {
+        if (CurrentOrder(tableId) is not { } row) return Reply.NotFound("Заказ стола");
+        row.Order = row.Order with
+        {
+            IsPaid = true, PaidFromApp = true, UpdatedAt = Now(),
+            Payments = [new OrderPaymentDto { Method = "card", Status = "paid", Amount = row.Order.Total }],
+        };
+        Note("order.paid", tableId, "app");
+        return Reply.Ok(row.Order);
+    }
+
     // ── fiscal ──────────────────────────────────────────────────────────────
 
     public Reply FiscalTasks(Device device)
