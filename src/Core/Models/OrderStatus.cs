@@ -22,7 +22,10 @@ public enum OrderStatus
     Completed,
 
     /// <summary>Заказ отменён.</summary>
-    Cancelled
+    Cancelled,
+
+    /// <summary>Заказ оплачен.</summary>
+    Paid
 }
 
 /// <summary>Перевод строк бэкенда в <see cref="OrderStatus"/> и обратно для запросов.</summary>
@@ -47,6 +50,7 @@ public static class OrderStatuses
             "READY" => OrderStatus.Ready,
             "COMPLETED" => OrderStatus.Completed,
             "CANCELLED" => OrderStatus.Cancelled,
+            "PAID" => OrderStatus.Paid,
             _ => OrderStatus.Unknown
         };
 

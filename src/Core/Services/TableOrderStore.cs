@@ -538,7 +538,7 @@ public sealed partial class TableOrderStore
                         Sync(table, draft);
                         Persist();
                         _print?.AfterOrderUpsert(order, draft.LocalId);
-                        return new TableFlushResult(true, null);
+                        return new TableFlushResult(true, null, null);
                     }
                     catch (Exception ex) when (CanQueue(ex))
                     {
@@ -674,7 +674,7 @@ public sealed partial class TableOrderStore
                     Persist();
                     OrderChanged?.Invoke(this, fromKey);
                     OrderChanged?.Invoke(this, toKey);
-                    return new TableFlushResult(true, null);
+                    return new TableFlushResult(true, null, null);
                 }
                 catch (OperationCanceledException) when (!ct.IsCancellationRequested && _outbox is not null)
                 {
@@ -843,6 +843,66 @@ public sealed partial class TableOrderStore
             OrderChanged?.Invoke(this, key);
         }
         return new TableFlushResult(false, null, error);
+    }
+
+    /// <summary>
+    /// Отмена заказа стола под замком черновика. Заказ, которого сервер не получал и не получает,
+    /// просто снимается со стола; иначе отмена уходит на сервер, а без связи — в очередь выгрузки.
+    /// </summary>
+    async Task<TableFlushResult> CancelInternalAsync(TableViewModel table, string key, Draft draft, CancellationToken ct)
+    {
+        if (CancelRefusal(draft, key) is { } refusal) return CancelRefused(key, draft, refusal);
+        var orderId = draft.ServerOrderId;
+        // A snapshot already being sent will create the order, so its cancel has to follow it.
+        var sending = _outbox?.Pending.Any(op => op.InFlight && string.Equals(op.OrderClientRequestId, draft.LocalId, StringComparison.Ordinal)) ?? false;
+        var changes = _changeLog.Pending(draft.LocalId);
+        if (orderId is null && !sending)
+        {
+            // Queued snapshots are dropped with the draft; the kitchen hears of it only if it printed them.
+            _changeLog.Drop(draft.LocalId);
+            DropCancelled(table, key, draft, tellKitchen: draft.IsQueued);
+            return new TableFlushResult(false, draft.LocalId, null);
+        }
+        var op = new OutboxOperation
+        {
+            Kind = OutboxKind.CancelOrder,
+            Title = $"{table.TableTitle} · отмена заказа на {Money.Rub(draft.Total)}",
+            Amount = draft.Total,
+            TableId = table.ServerId,
+            TableKey = key,
+            OrderClientRequestId = draft.LocalId,
+            OrderServerId = orderId,
+            Changes = changes.ToList(),
+        };
+        if (orderId is not null && !ShouldQueue(key, draft))
+        {
+            try
+            {
+                await CancelOnlineAsync(orderId, changes, op.Id, ct);
+                _changeLog.Drop(draft.LocalId);
+                DropCancelled(table, key, draft, tellKitchen: true);
+                return new TableFlushResult(true, orderId, null);
+            }
+            catch (Exception ex) when (CanQueue(ex))
+            {
+                // Сбой связи — отмена уходит в очередь.
+            }
+            catch (ApiException ex)
+            {
+                return new TableFlushResult(false, null, "Заказ не отменён: " + ex.Message);
+            }
+        }
+        else if (_outbox is null)
+            return new TableFlushResult(false, null, "Заказ не сохранён на сервере");
+
+        // Until the cancel lands, the server still shows the order; the free mark keeps prefetch
+        // from reading it back. The cancel is queued after DropCancelled, which clears the order's
+        // queued operations.
+        _freed.Add(key);
+        _changeLog.Drop(draft.LocalId);
+        DropCancelled(table, key, draft, tellKitchen: true);
+        _outbox!.Enqueue(op);
+        return new TableFlushResult(true, orderId, null, true);
     }
 
     /// <summary>
@@ -1022,7 +1082,7 @@ public sealed partial class TableOrderStore
         }
 
         // The server version replaces the draft; the LocalId survives if it is the same order.
-        // Stale asks the cashier to review and pay again.
+        // OrderChanged asks the cashier to review and pay again.
         var adopted = Draft.FromServer(fresh, draft);
         _print?.NoteWaiterItems(fresh);
         _drafts[key] = adopted;
@@ -1032,7 +1092,7 @@ public sealed partial class TableOrderStore
         return new TablePaymentResult(
             null,
             $"Заказ изменился, пока вы принимали оплату: к оплате {Money.Rub(adopted.Total)}. Проверьте состав и нажмите «Пробить» ещё раз.",
-            Stale: true);
+            OrderChanged: true);
     }
 
     /// <summary>Заказ закрыт, дописывать в него уже нельзя.</summary>
