@@ -99,6 +99,7 @@ public static class BackendHost
         k.MapPatch("/tables/{id}/", (HttpContext c, string id, UpdateTableRequestDto b) => Run(c, _ => s.UpdateTable(id, b)));
         k.MapGet("/tables/{id}/order/", (HttpContext c, string id) => Run(c, _ => s.TableOrder(id)));
         k.MapPost("/tables/{id}/order/", (HttpContext c, string id, UpsertTableOrderRequestDto b) => Run(c, _ => s.UpsertOrder(id, b), once: true));
+        k.MapPost("/tables/{id}/pay/", (HttpContext c, string id, PayOrderRequestDto b) => Run(c, _ => s.PayTable(id, b), once: true));
 
         k.MapGet("/orders/", (HttpContext c, string? status, string? q, int? limit, int? offset)
             => Run(c, _ => s.Orders(status, q, limit ?? 50, offset ?? 0)));

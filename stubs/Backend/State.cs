@@ -414,10 +414,6 @@ public sealed partial class BackendState
     private static SyncResponseDto.SyncResult Rejected(string id, string code, string message)
         => new() { Id = id, Status = "rejected", Error = new BackendErrorDto { Code = code, Message = message } };
 
-    /// <summary>
-    /// A payment lands in the shift that was open when it was taken. The amount must match the
-    /// order after the discount; the parts of a mixed payment must add up to it.
-    /// </summary>
     private SyncResponseDto.SyncResult Pay(SyncRequestDto.SyncOperation op)
     {
         var pay = op.Body?.Deserialize<PayOrderRequestDto>(_json);
@@ -427,16 +423,41 @@ public sealed partial class BackendState
         var row = _orders.Find(o => orderId is not null && o.Order.Id == orderId)
                   ?? _orders.Find(o => localId is not null && o.Order.ClientRequestId == localId);
         if (row is null) return Rejected(op.Id, "ORDER_NOT_FOUND", "Заказ не найден на сервере");
-        SyncResponseDto.SyncResult Applied() => new() { Id = op.Id, Status = "applied", Order = row.Order };
+        return Charge(row, pay, op.CreatedAt) is { } error
+            ? Rejected(op.Id, error.Code!, error.Message!)
+            : new() { Id = op.Id, Status = "applied", Order = row.Order };
+    }
+
+    /// <summary>
+    /// A table's order paid online, by the same rules as a payment from the queue. A repeat of a
+    /// payment already taken (the same client_request_id) gets it again.
+    /// </summary>
+    public Reply PayTable(string tableId, PayOrderRequestDto pay)
+    {
+        var row = CurrentOrder(tableId)
+                  ?? _orders.Find(o => o.TableId == tableId && pay.ClientRequestId is not null && o.PayKey == pay.ClientRequestId);
+        if (row is null) return Reply.Fail(409, "ORDER_COMPLETED", "На столе нет открытого заказа");
+        if (Charge(row, pay, Now()) is { } error)
+            return Reply.Fail(error.Code is "VALIDATION" or "DISCOUNT_TOO_BIG" ? 400 : 409, error.Code!, error.Message!);
+        return Reply.Ok(new TablePayResponseDto { OrderId = row.Order.Id, PaymentMethod = pay.PaymentMethod, ItemsTotal = pay.Amount, Order = row.Order });
+    }
+
+    /// <summary>
+    /// A payment lands in the shift that was open when it was taken. The amount must match the
+    /// order after the discount; the parts of a mixed payment must add up to it. Null: taken.
+    /// </summary>
+    private BackendErrorDto? Charge(OrderRow row, PayOrderRequestDto pay, DateTimeOffset at)
+    {
+        BackendErrorDto Error(string code, string message) => new() { Code = code, Message = message };
         if (row.Order.IsPaid)
-            return row.PayKey == pay.ClientRequestId && pay.ClientRequestId is not null ? Applied()
-                : Rejected(op.Id, "ORDER_COMPLETED", $"Заказ №{row.Order.Number} уже оплачен");
-        if (row.Order.Status == "CANCELLED") return Rejected(op.Id, "ORDER_CANCELLED", $"Заказ №{row.Order.Number} отменён");
+            return row.PayKey == pay.ClientRequestId && pay.ClientRequestId is not null ? null
+                : Error("ORDER_COMPLETED", $"Заказ №{row.Order.Number} уже оплачен");
+        if (row.Order.Status == "CANCELLED") return Error("ORDER_CANCELLED", $"Заказ №{row.Order.Number} отменён");
         if (pay.DiscountPercent < 0 || pay.DiscountPercent > _seed.Establishment.MaxDiscountPercent)
-            return Rejected(op.Id, "DISCOUNT_TOO_BIG", $"Скидка больше {_seed.Establishment.MaxDiscountPercent}% не разрешена");
+            return Error("DISCOUNT_TOO_BIG", $"Скидка больше {_seed.Establishment.MaxDiscountPercent}% не разрешена");
         var priced = Priced(row.Order, pay.DiscountPercent);
         if (Math.Abs(priced.Total - pay.Amount) > 0.01m)
-            return Rejected(op.Id, "ORDER_CHANGED", $"Заказ изменился: к оплате {priced.Total:0.00} ₽");
+            return Error("ORDER_CHANGED", $"Заказ изменился: к оплате {priced.Total:0.00} ₽");
         (decimal Cash, decimal Card, decimal Transfer, decimal Qrcode)? parts = pay.PaymentMethod switch
         {
             "mixed" => (pay.Cash ?? 0, pay.Card ?? 0, pay.Transfer ?? 0, pay.Qrcode ?? 0),
@@ -444,10 +465,10 @@ public sealed partial class BackendState
             "transfer" => (0m, 0m, pay.Amount, 0m), "qrcode" => (0m, 0m, 0m, pay.Amount),
             _ => null,
         };
-        if (parts is not { } p) return Rejected(op.Id, "VALIDATION", "Неизвестный способ оплаты: " + pay.PaymentMethod);
+        if (parts is not { } p) return Error("VALIDATION", "Неизвестный способ оплаты: " + pay.PaymentMethod);
         if (Math.Abs(p.Cash + p.Card + p.Transfer + p.Qrcode - pay.Amount) > 0.01m)
-            return Rejected(op.Id, "VALIDATION", "Части смешанной оплаты не сходятся с суммой");
-        if (ShiftAt(op.CreatedAt) is not { } shift) return Rejected(op.Id, "SHIFT_NOT_OPEN", "Смена не открыта — оплата не проведена");
+            return Error("VALIDATION", "Части смешанной оплаты не сходятся с суммой");
+        if (ShiftAt(at) is not { } shift) return Error("SHIFT_NOT_OPEN", "Смена не открыта — оплата не проведена");
         _payments.Add(new PaymentRow(row.Order.Id, shift.Id, pay.PaymentMethod, pay.Amount, p.Cash, p.Card, p.Transfer, p.Qrcode));
         var rows = new[] { ("cash", p.Cash), ("card", p.Card), ("transfer", p.Transfer), ("qrcode", p.Qrcode) }
             .Where(x => x.Item2 > 0).Select(x => new OrderPaymentDto { Method = x.Item1, Status = "paid", Amount = x.Item2 }).ToList();
@@ -455,10 +476,10 @@ public sealed partial class BackendState
         row.Fiscal = pay.Fiscal;
         row.Order = priced with
         {
-            Status = "COMPLETED", IsPaid = true, ClosedOnServer = true, CompletedAt = op.CreatedAt, UpdatedAt = Now(), Payments = rows,
+            Status = "COMPLETED", IsPaid = true, ClosedOnServer = true, CompletedAt = at, UpdatedAt = Now(), Payments = rows,
         };
         Note("order.paid", row.TableId);
-        return Applied();
+        return null;
     }
 
     // ── rows ────────────────────────────────────────────────────────────────

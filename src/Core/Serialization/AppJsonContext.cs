@@ -34,6 +34,7 @@ namespace EldeVex.Core.Serialization;
 [JsonSerializable(typeof(OrdersListResponseDto))]
 [JsonSerializable(typeof(OrderDto))]
 [JsonSerializable(typeof(PayOrderRequestDto))]
+[JsonSerializable(typeof(TablePayResponseDto))]
 [JsonSerializable(typeof(CancelOrderRequestDto))]
 [JsonSerializable(typeof(MoveOrderRequestDto))]
 [JsonSerializable(typeof(KitchenTicketsResponseDto))]

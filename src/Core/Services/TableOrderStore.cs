@@ -794,6 +794,119 @@ public sealed partial class TableOrderStore
     internal static decimal LocalTotal(decimal subtotal, int? discountPercent) =>
         subtotal - MenuDiscounts.CashierDiscount(subtotal, discountPercent.GetValueOrDefault());
 
+    /// <summary>
+    /// Оплата стола: набранное сначала сохраняется, затем оплата уходит на сервер за сумму,
+    /// которую видел кассир (<paramref name="subtotal"/> до скидки). Без связи оплата встаёт в
+    /// очередь, стол освобождается сразу, а смена узнаёт о ней через <see cref="PaymentQueued"/>.
+    /// </summary>
+    public async Task<TablePaymentResult> PayAsync(TableViewModel table, PaymentMethod method, decimal subtotal,
+        int discountPercent, MixedPaymentSplit? split, decimal cashReceived, FiscalPayDto? fiscal = null,
+        FiscalPrint? print = null, CancellationToken ct = default)
+    {
+        var key = KeyOf(table);
+        CommitDraft(table);
+        if (IsDirty(table) && (await FlushAsync(table, ct)).Error is { } flushError)
+            return TablePaymentResult.Failed(flushError);
+        if (!_drafts.TryGetValue(key, out var draft) || draft.Lines.Count == 0)
+            return TablePaymentResult.Failed("В заказе нет позиций");
+
+        var amount = LocalTotal(subtotal, discountPercent);
+        var mixed = method == PaymentMethod.Mixed ? split : null;
+        var request = new PayOrderRequestDto
+        {
+            PaymentMethod = PaymentMethods.ApiValue(method) ?? string.Empty,
+            Amount = amount,
+            DiscountPercent = discountPercent,
+            Cash = mixed?.Cash,
+            Card = mixed?.Card,
+            Transfer = mixed?.Transfer,
+            Qrcode = mixed?.QrCode,
+            Received = method == PaymentMethod.Cash && cashReceived > 0 ? cashReceived : null,
+            ClientRequestId = PayClientRequestId(table),
+            Fiscal = fiscal,
+        };
+        var orderId = draft.ServerOrderId;
+        var op = new OutboxOperation
+        {
+            Kind = OutboxKind.PayOrder,
+            Title = $"{table.TableTitle} · {PaymentMethods.Title(method)} · {Money.Rub(amount)}",
+            Amount = amount,
+            TableId = table.ServerId,
+            TableKey = key,
+            OrderClientRequestId = draft.LocalId,
+            OrderServerId = orderId,
+            Pay = request,
+        };
+
+        // Online only when the order is on the server and nothing for the table waits in the queue.
+        if (table.ServerId is { Length: > 0 } tableServerId && orderId is { Length: > 0 } && !ShouldQueue(key, draft))
+        {
+            using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            cts.CancelAfter(CheckoutDeadline);
+            try
+            {
+                var paid = await _tables.PayAsync(tableServerId, request, cts.Token, op.Id);
+                var receipt = paid.Order is { } order ? ReceiptOrders.FromServer(order) : draft.ToReceiptOrder(table, discountPercent);
+                DropPaid(table, key, draft, receipt, method, print);
+                return new TablePaymentResult(new PaymentResult(paid.OrderId, method, amount, mixed, DateTimeOffset.Now), null);
+            }
+            catch (ApiException ex) when (ex.Code == OrderChangedCode)
+            {
+                return await AdoptChangedOrderAsync(table, key, draft, ex.Message, ct);
+            }
+            catch (ApiException ex) when (ex.Code == OrderCompletedCode)
+            {
+                if (await PaidOrderAsync(orderId, ct) is not null)
+                {
+                    DropCancelled(table, key, draft, tellKitchen: false);
+                    return new TablePaymentResult(null, "Заказ уже оплачен на другом устройстве — оплата не проведена.",
+                        PaidElsewhere: true);
+                }
+                return await StillOnTableAsync(table, orderId, ct)
+                    ? TablePaymentResult.Failed(ex.Message)
+                    : await AdoptChangedOrderAsync(table, key, draft, ex.Message, ct);
+            }
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested && _outbox is not null)
+            {
+                _net?.ReportFailure("сервер не ответил вовремя");
+            }
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+            {
+                return TablePaymentResult.Failed("Сервер не ответил вовремя. Повторите оплату.");
+            }
+            catch (Exception ex) when (CanQueue(ex))
+            {
+                // Сбой связи — оплата уходит в очередь.
+            }
+            catch (ApiException ex)
+            {
+                return TablePaymentResult.Failed("Оплата не записана: " + ex.Message);
+            }
+        }
+        else if (_outbox is null)
+            return TablePaymentResult.Failed("Оплата не записана: заказ не сохранён на сервере");
+
+        _outbox!.Enqueue(op);
+        // The server still shows the order on the table until the payment lands; the free mark
+        // keeps prefetch from reading it back.
+        _freed.Add(key);
+        DropPaid(table, key, draft, draft.ToReceiptOrder(table, discountPercent), method, print);
+        var queued = new PaymentResult(orderId ?? draft.LocalId, method, amount, mixed, DateTimeOffset.Now, Queued: true);
+        PaymentQueued?.Invoke(this, queued);
+        return new TablePaymentResult(queued, null);
+    }
+
+    /// <summary>Оплаченный заказ уходит со стола; чек — принтерам оплаты.</summary>
+    void DropPaid(TableViewModel table, string key, Draft draft, ReceiptOrder receipt, PaymentMethod method, FiscalPrint? print)
+    {
+        _changeLog.Drop(draft.LocalId);
+        _drafts.Remove(key);
+        Sync(table, null);
+        Persist();
+        OrderChanged?.Invoke(this, key);
+        _print?.AfterPayment(receipt, method, print);
+    }
+
     /// <summary>Заказ всё ещё лежит на столе на сервере. Проверить не удалось — считается, что да.</summary>
     async Task<bool> StillOnTableAsync(TableViewModel table, string orderId, CancellationToken ct)
     {

@@ -3,7 +3,7 @@ using Avalonia.Controls;
 namespace EldeVex.Features.Payment;
 
 /// <summary>
-/// Pembayaran — pilih metode, tunai + uang pas, finalize.
+/// Оплата: способ, наличные и сдача, чек.
 /// </summary>
 public partial class PaymentView : UserControl
 {
@@ -11,5 +11,14 @@ public partial class PaymentView : UserControl
     {
         // Loads the XAML layout; without it the view stays empty.
         InitializeComponent();
+        // The rows, chips and bill lines are the code templates beside this class.
+        MethodList.ItemTemplate = MethodRowTemplate;
+        MethodList.ItemsPanel = LedgerPanelTemplate;
+        CashChipList.ItemTemplate = ChipTemplate;
+        CashChipList.ItemsPanel = ChipPanelTemplate;
+        DiscountChipList.ItemTemplate = ChipTemplate;
+        DiscountChipList.ItemsPanel = ChipPanelTemplate;
+        BillList.ItemTemplate = BillLineTemplate;
+        BillList.ItemsPanel = LedgerPanelTemplate;
     }
 }

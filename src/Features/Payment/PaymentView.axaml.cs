@@ -14,7 +14,7 @@ public partial class PaymentView : UserControl
     internal static readonly FuncDataTemplate<object> BillLineTemplate = new((_, _) =>
     {
         var line = new BillLine();
-        line.Bind(BillLine.LabelProperty, new Binding("Label"));
+        line.Bind(BillLine.LabelProperty, new Binding("Name"));
         // With no path, the converter receives the whole item rather than a single property.
         line.Bind(BillLine.DetailProperty, new Binding { Converter = PaymentBill.LineDetail });
         line.Bind(BillLine.ValueProperty, new Binding { Converter = PaymentBill.LineAmount });
@@ -34,10 +34,10 @@ public partial class PaymentView : UserControl
     {
         var button = new Button();
         button.Classes.Add("methodRow");
-        button.BindClass("selected", new Binding("Selected"), null);
+        button.BindClass("selected", new Binding("IsSelected"), null);
         // The button's content is a grid, so the label is given to accessibility tools explicitly.
-        button.Bind(AutomationProperties.NameProperty, new Binding("Label"));
-        button.Bind(Button.CommandProperty, AncestorCommand("SelectMethod"));
+        button.Bind(AutomationProperties.NameProperty, new Binding("Title"));
+        button.Bind(Button.CommandProperty, AncestorCommand("SelectMethodCommand"));
         // A binding with no path passes the row's own item as the command parameter.
         button.Bind(Button.CommandParameterProperty, new Binding());
 
@@ -53,7 +53,7 @@ public partial class PaymentView : UserControl
         grid.Children.Add(glyph);
         Grid.SetColumn(glyph, 0);
         glyph.Classes.Add("glyph");
-        glyph.Bind(Icon.SymbolProperty, new Binding("Symbol"));
+        glyph.Bind(Icon.SymbolProperty, new Binding("IconKey"));
         glyph.Size = 20d;
         glyph.HorizontalAlignment = HorizontalAlignment.Center;
         glyph.VerticalAlignment = VerticalAlignment.Center;
@@ -64,7 +64,7 @@ public partial class PaymentView : UserControl
         label.Classes.Add("body");
         label.Classes.Add("ink");
         label.VerticalAlignment = VerticalAlignment.Center;
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("Title"));
 
         var check = new Icon();
         grid.Children.Add(check);
@@ -75,7 +75,7 @@ public partial class PaymentView : UserControl
         check.Size = 15d;
         check.Bind(Icon.ForegroundProperty, check.GetResourceObservable("Orange"));
         check.VerticalAlignment = VerticalAlignment.Center;
-        check.Bind(Visual.IsVisibleProperty, new Binding("Selected"));
+        check.Bind(Visual.IsVisibleProperty, new Binding("IsSelected"));
 
         return button;
     });
@@ -91,14 +91,14 @@ public partial class PaymentView : UserControl
     {
         var button = new Button();
         button.Classes.Add("chip");
-        button.BindClass("selected", new Binding("Selected"), null);
-        button.Bind(Button.CommandProperty, AncestorCommand("SelectReggChip"));
+        button.BindClass("selected", new Binding("IsSelected"), null);
+        button.Bind(Button.CommandProperty, AncestorCommand("SelectChipCommand"));
         button.Bind(Button.CommandParameterProperty, new Binding());
 
         var text = new TextBlock();
         button.Content = text;
         text.Classes.Add("tnum");
-        text.Bind(TextBlock.TextProperty, new Binding("Label"));
+        text.Bind(TextBlock.TextProperty, new Binding("Title"));
 
         return button;
     });

@@ -41,5 +41,12 @@ public sealed class TablesApi
                headers: Idempotency.Header(idempotencyKey), cancellationToken: ct))?.Order
            ?? throw ApiException.Decoding("в ответе нет заказа");
 
+    /// <summary>Оплата заказа стола; повтор с тем же ключом сервер не проведёт дважды.</summary>
+    public async Task<TablePayResponseDto> PayAsync(string tableId, PayOrderRequestDto body, CancellationToken ct,
+        string idempotencyKey)
+        => await _client.PostAsync<TablePayResponseDto>(Root + Uri.EscapeDataString(tableId) + "/pay/", body,
+               headers: Idempotency.Header(idempotencyKey), cancellationToken: ct)
+           ?? throw ApiException.Decoding("в ответе нет оплаты");
+
     private static string OrderPath(string tableId) => Root + Uri.EscapeDataString(tableId) + "/order/";
 }
