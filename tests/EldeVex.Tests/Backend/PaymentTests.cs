@@ -176,6 +176,28 @@ public sealed class PaymentTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_receipt_printed_but_not_recorded_is_offered_again_with_its_pay_and_not_printed_twice()
+    {
+        var payment = await StartAsync();
+        await _till.Shift.CloseAsync(3000m, null);
+        payment.SelectChipCommand.Execute(payment.DiscountChips.Single(c => c.Percent == 10));
+        payment.CashReceivedText = "1000";
+
+        await payment.PayCommand.ExecuteAsync(null);
+
+        Assert.StartsWith("Чек на ФР уже пробит", payment.Error);
+        await _till.Shift.OpenAsync("Ирина", 3000m, null);
+        var again = await OpenAsync(new FiscalCheckout(_till.Config, _till.Menu, _till.Shift, _fiscal!.Services));
+        Assert.True(again.Pending!.SameSum);
+        // The discount comes back; with an interactive card terminal the method and cash are chosen anew.
+        Assert.Equal((10, 0m), (again.DiscountPercent, again.CashReceived));
+        again.CashReceivedText = "1000";
+        await again.PayCommand.ExecuteAsync(null);
+        Assert.Equal(837m, (await PaidOrderAsync(again.Receipt!)).Payments![0].Amount);
+        Assert.Equal(1L, Receipt("receiptNumber"));
+    }
+
+    [Fact]
     public async Task Discount_and_split_arithmetic_decide_what_can_be_paid()
     {
         var payment = await StartAsync(fiscal: false);
