@@ -34,9 +34,12 @@ internal sealed class FiscalStand : IAsyncDisposable
 
     public long Number(string name) => State[name]!.GetValue<long>();
 
-    /// <summary>With <paramref name="api"/> the services reach the backend (refund tasks, documents).</summary>
-    public static async Task<FiscalStand> StartAsync(FiscalApi? api = null)
-        => new(await RegisterServer.StartAsync(0, busyAfterPrint: 1, TimeSpan.FromHours(24)), api);
+    /// <summary>
+    /// With <paramref name="api"/> the services reach the backend (refund tasks, documents);
+    /// <paramref name="log"/> hears each request as "…: method -> rc" before it is answered.
+    /// </summary>
+    public static async Task<FiscalStand> StartAsync(FiscalApi? api = null, Action<string>? log = null)
+        => new(await RegisterServer.StartAsync(0, busyAfterPrint: 1, TimeSpan.FromHours(24), log), api);
 
     public FiscalServices Restart(FiscalApi? api = null)
     {

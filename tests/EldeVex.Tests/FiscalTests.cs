@@ -225,26 +225,7 @@ public sealed class FiscalTests
     {
         await using var till = await Till.StartAsync();
         await using var stand = await FiscalStand.StartAsync(new FiscalApi(till.Api));
-        await till.Shift.OpenAsync("Анна", 0m, null);
-        // A cash sale of one dish, fiscalized here and paid on the server.
-        var order = await till.Tables.UpsertOrderAsync("tbl-1", new UpsertTableOrderRequestDto
-        {
-            Items = [new UpsertTableOrderItemDto { DishId = "dish-syrniki", Quantity = 1 }],
-            OrderType = "hall", ClientRequestId = "local-r", ClientCreatedAt = DateTimeOffset.UtcNow.ToString("o"),
-        }, default, "key-r");
-        var total = FiscalReceiptBuilder.Minor(order.Total);
-        var sale = Assert.IsType<FiscalSaleOutcome.Fiscalized>(await stand.Services.Sales.RunAsync(Sale("pay-r", "cash",
-            lines: [new FiscalReceiptLine { Name = order.Items[0].Name, Quantity = 1, Total = total, VatCode = "VAT20" }])));
-        till.Outbox.Enqueue(new OutboxOperation
-        {
-            Kind = OutboxKind.PayOrder, TableId = "tbl-1", OrderServerId = order.Id,
-            Pay = new PayOrderRequestDto { PaymentMethod = "cash", Amount = order.Total, ClientRequestId = "pay-r", Fiscal = sale.Data },
-        });
-        await till.Outbox.FlushAsync();
-        stand.Services.Sales.MarkPaymentRecorded(sale.ExternalId);
-        // The administrator asks for the refund.
-        using var admin = new HttpClient { BaseAddress = new Uri(till.Address) };
-        (await admin.PostAsync($"/stub/orders/{order.Id}/refund", null)).EnsureSuccessStatusCode();
+        var (order, total) = await RefundOfACashSaleAsync(till, stand);
 
         await stand.Services.Refunds.RefreshAsync();
         var task = Assert.Single(stand.Services.Refunds.Tasks);
@@ -265,6 +246,33 @@ public sealed class FiscalTests
         Assert.Equal(0L, stand.Number("exchangeBalance"));
         await till.Shift.RefreshAsync();
         Assert.Equal(order.Total, till.Shift.Current!.Totals.CashRefunds);
+    }
+
+    /// <summary>
+    /// A cash sale of one dish in an open shift, fiscalized at the register and paid on the server,
+    /// and the administrator's refund of it at the backend: the order and its total in kopecks.
+    /// </summary>
+    internal static async Task<(OrderDto Order, long Total)> RefundOfACashSaleAsync(Till till, FiscalStand stand)
+    {
+        await till.Shift.OpenAsync("Анна", 0m, null);
+        var order = await till.Tables.UpsertOrderAsync("tbl-1", new UpsertTableOrderRequestDto
+        {
+            Items = [new UpsertTableOrderItemDto { DishId = "dish-syrniki", Quantity = 1 }],
+            OrderType = "hall", ClientRequestId = "local-r", ClientCreatedAt = DateTimeOffset.UtcNow.ToString("o"),
+        }, default, "key-r");
+        var total = FiscalReceiptBuilder.Minor(order.Total);
+        var sale = Assert.IsType<FiscalSaleOutcome.Fiscalized>(await stand.Services.Sales.RunAsync(Sale("pay-r", "cash",
+            lines: [new FiscalReceiptLine { Name = order.Items[0].Name, Quantity = 1, Total = total, VatCode = "VAT20" }])));
+        till.Outbox.Enqueue(new OutboxOperation
+        {
+            Kind = OutboxKind.PayOrder, TableId = "tbl-1", OrderServerId = order.Id,
+            Pay = new PayOrderRequestDto { PaymentMethod = "cash", Amount = order.Total, ClientRequestId = "pay-r", Fiscal = sale.Data },
+        });
+        await till.Outbox.FlushAsync();
+        stand.Services.Sales.MarkPaymentRecorded(sale.ExternalId);
+        using var admin = new HttpClient { BaseAddress = new Uri(till.Address) };
+        (await admin.PostAsync($"/stub/orders/{order.Id}/refund", null)).EnsureSuccessStatusCode();
+        return (order, total);
     }
 
     // ------------------------------------------------------------- recovery

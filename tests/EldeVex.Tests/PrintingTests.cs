@@ -37,15 +37,6 @@ public sealed class PrintingTests : IDisposable
         throw new TimeoutException("the printer stand-in got no job");
     }
 
-    private static async Task UntilAsync(Func<bool> condition)
-    {
-        for (var waited = 0; !condition(); waited += 20)
-        {
-            if (waited > 10_000) throw new TimeoutException();
-            await Task.Delay(20);
-        }
-    }
-
     private static PrinterProfile Profile(int port) =>
         new() { Name = "Касса", Host = "127.0.0.1", Port = port, PrintOnPayment = true, OpenCashDrawer = true };
 
@@ -104,7 +95,7 @@ public sealed class PrintingTests : IDisposable
         var ticket = queue.Submit(Profile(port), "Лист «Кухня» · стол 5", PrintPolicy.Auto,
             render: _ => [0x1B, 0x40, (byte)'A', 0x0A], key: "o-1", claimed: () => claimed++);
 
-        await UntilAsync(() => queue.State.Waiting == 1);
+        await TestServer.UntilAsync(() => queue.State.Waiting == 1);
         Assert.False(ticket.Completion.IsCompleted);
         Assert.Equal(1, queue.State.Pending);
         Assert.Contains("не ответил", PrintNotice.Of(queue.State)!.Text);
@@ -116,7 +107,7 @@ public sealed class PrintingTests : IDisposable
         Assert.True(outcome.Ok);
         Assert.Equal(1, claimed);
         Assert.Equal(new byte[] { 0x1B, 0x40, (byte)'A', 0x0A }, (await JobsAsync(jobs, 1))[0]);
-        await UntilAsync(() => queue.State.Pending == 0);
+        await TestServer.UntilAsync(() => queue.State.Pending == 0);
         Assert.Null(PrintNotice.Of(queue.State));
     }
 
@@ -128,7 +119,7 @@ public sealed class PrintingTests : IDisposable
         queue.RememberUnfinishedIn(path);
         var ticket = queue.Submit(Profile(TestServer.FreePort()), "Лист «Кухня» · стол 5", PrintPolicy.Auto,
             render: _ => [0x0A], own: true);
-        await UntilAsync(() => queue.State.Waiting == 1);
+        await TestServer.UntilAsync(() => queue.State.Waiting == 1);
         queue.FlushUnfinished();
 
         // The next start reads the list once, before its queue writes the file again.

@@ -43,6 +43,16 @@ internal sealed class TestServer : HttpMessageHandler, IDisposable
         return port;
     }
 
+    /// <summary>Waits until <paramref name="condition"/> holds, for at most 10 s.</summary>
+    public static async Task UntilAsync(Func<bool> condition)
+    {
+        for (var waited = 0; !condition(); waited += 20)
+        {
+            if (waited > 10_000) throw new TimeoutException();
+            await Task.Delay(20);
+        }
+    }
+
     public static HttpResponseMessage Unreachable(HttpRequestMessage _) => throw new HttpRequestException("connection refused");
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)

@@ -445,7 +445,7 @@ public sealed partial class FiscalRefundViewModel : ObservableObject, IDisposabl
         return "Оплачен: " + string.Join(", ", paid.Select(p =>
         {
             var parsed = PaymentMethods.Parse(p.Method);
-            var label = parsed == PaymentMethod.Other || parsed == PaymentMethod.Mixed
+            var label = parsed == PaymentMethod.Unknown || parsed == PaymentMethod.Mixed
                 ? p.Method : PaymentMethods.Title(parsed);
             return $"{label} {ShiftFiscal.Money(p.Amount)}";
         }));

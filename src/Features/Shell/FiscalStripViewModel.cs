@@ -51,14 +51,14 @@ public sealed partial class FiscalNoticeViewModel : ObservableObject, IDisposabl
         ShiftStore shifts,
         FiscalServices fiscal,
         Func<System.Collections.Generic.IReadOnlyDictionary<string, string>> tableNumbers,
-        Func<System.Collections.Generic.IReadOnlyList<FiscalTaskDto>> refunds = null,
+        Func<System.Collections.Generic.IReadOnlyList<FiscalTaskDto>> source = null,
         Func<long> nowMs = null)
     {
         _deviceConfig = deviceConfig;
         _shifts = shifts;
         _fiscal = fiscal;
         _tableNumbers = tableNumbers;
-        _refunds = refunds;
+        _refunds = source;
         // Clock in Unix milliseconds, replaceable so the countdown can be driven by hand.
         _nowMs = nowMs ?? (() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
 

@@ -8,6 +8,22 @@ public enum FiscalStripKind
     AgentOffline,
     RecoveryInterrupted,
     RelinkRequired,
+    UnpaidReceipt,
+    RefundUnknown,
+    RefundDue,
+    ShiftExpired,
+    ShiftExpiresSoon,
+    ShiftNotClosed,
+    CashNotAdded,
+    CashUnconfirmed,
+    RemovalUnconfirmed,
+    ShiftNotOpened,
+
+    // The shell routes strips by these names: a refund strip opens the refund screen, a table's
+    // unpaid receipt its payment (or the shift tab).
+    Check = RefundUnknown,
+    CheckResolved = RefundDue,
+    Shift = UnpaidReceipt,
 }
 
 /// <summary>

@@ -11,10 +11,7 @@ using EldeVex.Core.Networking.Dto;
 using System.Threading.Tasks;
 using System.Net.Http;
 using EldeVex.Core.Networking;
-using EldeVex.Core.Billing;
-using EldeVex.Core.Updating;
 using Avalonia.Animation;
-using EldeVex.Core.Diagnostics;
 
 namespace EldeVex.Features.Shell;
 

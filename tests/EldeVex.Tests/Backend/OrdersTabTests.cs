@@ -51,7 +51,7 @@ public sealed class OrdersTabTests
 
         tab.OpenOrderCommand.Execute(tab.Rows[1]);
         var card = tab.Selected!;
-        await Until(() => !card.IsLoading);
+        await TestServer.UntilAsync(() => !card.IsLoading);
         Assert.Null(card.LoadError);
         Assert.Equal("Стол 2", card.Meta[0].Value);
         Assert.Equal("2 × " + Money.Rub(syrniki.Items[0].Price), Assert.Single(card.Items).QuantityFormatted);
@@ -82,7 +82,7 @@ public sealed class OrdersTabTests
         tab.OpenOrderCommand.Execute(tab.Rows[1]);
         Assert.Equal(first.Id, tab.ShownId);
         Assert.Null(tab.Selected);
-        await Until(() => !tab.Shown!.IsLoading);
+        await TestServer.UntilAsync(() => !tab.Shown!.IsLoading);
 
         await Upsert(till, "tbl-3", "dish-latte", 2);
         await tab.RefreshCommand.ExecuteAsync(null);
@@ -92,7 +92,7 @@ public sealed class OrdersTabTests
         Assert.False(tab.HasShown);
         till.Settings.ApiBaseUrl = Till.DeadAddress();
         tab.OpenOrderCommand.Execute(tab.Rows[0]);
-        await Until(() => !tab.Selected!.IsLoading);
+        await TestServer.UntilAsync(() => !tab.Selected!.IsLoading);
         Assert.Equal("Не удалось обновить — показаны данные из списка", tab.Selected!.LoadError);
     }
 
@@ -160,10 +160,4 @@ public sealed class OrdersTabTests
             Items = [new UpsertTableOrderItemDto { DishId = dishId, Quantity = quantity }], CustomerPhone = phone,
             OrderType = "hall", ClientRequestId = "local-" + tableId, ClientCreatedAt = DateTimeOffset.UtcNow.ToString("o"),
         }, default, "key-" + tableId);
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(25);
-        Assert.True(done());
-    }
 }
