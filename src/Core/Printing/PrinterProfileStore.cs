@@ -56,6 +56,17 @@ public sealed class PrinterProfileStore
         ScheduleSave();
     }
 
+    /// <summary>Убирает принтер из справочника; неизвестный Id ничего не меняет.</summary>
+    public void Remove(string id)
+    {
+        lock (_gate)
+        {
+            if (Find(id) is null) return;
+            _profiles = _profiles.Where(p => !string.Equals(p.Id, id, StringComparison.Ordinal)).ToList();
+        }
+        ScheduleSave();
+    }
+
     /// <summary>
     /// Разделы меню переименованы: старое имя (без регистра и пробелов по краям) у
     /// принтеров заменяется новым, повторы схлопываются.

@@ -115,7 +115,7 @@ public sealed class FiscalCheckout
         }
 
         // Any outcome other than Receipt leaves Receipt null in the sale.
-        var receipt = (outcome as FiscalReceiptOutcome.Receipt)?.Value;
+        var receipt = outcome as FiscalReceiptOutcome.Receipt;
 
         // Открытая смена даёт кассира, номер смены и ожидаемую наличность.
         var shift = _shifts.IsOpen ? _shifts.Current : null;

@@ -3,8 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 
 using EldeVex.Core.Models;
 using EldeVex.Core.Services;
-using EldeVex.Features.Cash;
-using EldeVex.Features.Fiscalization;
 using EldeVex.Features.Shell;
 
 namespace EldeVex.Features.Settings;

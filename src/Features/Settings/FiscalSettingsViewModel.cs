@@ -105,6 +105,8 @@ public sealed partial class FiscalSettingsViewModel : ObservableObject, IDisposa
 
     public bool CanEdit => !IsChecking;
 
+    /// <summary>The shift buttons show once the register's shift state is known.</summary>
+    public bool HasShiftControls => ShiftOpen is not null;
     public bool IsFrShiftOpen => ShiftOpen == true;
     public bool IsFrShiftClosed => ShiftOpen == false;
     public bool HasShiftBusy => ShiftBusy is not null;

@@ -4,11 +4,8 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 
 using EldeVex.Core.Fiscal;
-using EldeVex.Core.Fiscal.Atol;
-using EldeVex.Core.Fiscal.Shtrih;
 using EldeVex.Core.Models;
 using EldeVex.Core.Services;
-using EldeVex.Features.Grid;
 using EldeVex.Features.Shell;
 using EldeVex.Features.Shift;
 

@@ -186,6 +186,42 @@ public sealed partial class MenuBoardSettingsViewModel : ObservableObject
 
     private bool CanRevert => IsDirty && !IsSaving;
 
+    /// <summary>
+    /// Сохраняет черновик на сервере. Ответ сервера становится новой точкой отсчёта
+    /// и настройкой устройства, так что повторное открытие вкладки его не откатит.
+    /// </summary>
+    [RelayCommand(CanExecute = nameof(CanSave))]
+    private async Task SaveAsync()
+    {
+        IsSaving = true;
+        Error = null;
+        try
+        {
+            var saved = await _api!.SaveAsync(new UpdateMenuBoardRequestDto
+            {
+                Enabled = Enabled,
+                Title = Title.Trim(),
+                ShowPhotos = ShowPhotos,
+                ShowPrices = ShowPrices,
+                RotateSec = RotateSecValue,
+                CategoryIds = OrderedSelection(),
+            });
+            Load(saved);
+            _deviceConfig.MenuBoard = saved;
+            _ = FlashFeedbackAsync("Сохранено");
+        }
+        catch (Exception ex)
+        {
+            // The draft stays dirty, so the owner can retry or revert.
+            Error = ex is ApiException { Status: 403 } ? OwnerOnlyMessage : ex.Message;
+            AppLog.Warn("menuboard", "меню на ТВ не сохранено: " + ex.Message);
+        }
+        finally
+        {
+            IsSaving = false;
+        }
+    }
+
     [RelayCommand(CanExecute = nameof(CanRevert))]
     private void Revert()
     {

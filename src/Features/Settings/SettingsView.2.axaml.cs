@@ -9,7 +9,6 @@ using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using EldeVex.DesignSystem;
-using EldeVex.Features.MenuManager;
 using EldeVex.Features.Store.Kit;
 using EldeVex.Services;
 
@@ -17,40 +16,6 @@ namespace EldeVex.Features.Settings;
 
 public partial class SettingsView : UserControl
 {
-    public SettingsView()
-    {
-        // Set before the markup loads, so anything in it bound to PortPool starts from the stored
-        // port instead of null.
-        PortPool = AppServices.Settings.Port.ToString();
-        AvaloniaXamlLoader.Load(this);
-        // Runs after Load, since the named controls exist only once the markup is built.
-        _portBox = this.FindControl<TextBox>("PortBox");
-        _lanConnectButton = this.FindControl<Button>("LanConnectButton");
-        SetPortState(use_default: true);
-    }
-
-    public static readonly StyledProperty<string> PortPoolProperty =
-        AvaloniaProperty.Register<SettingsView, string>(nameof(PortPool));
-
-    public string PortPool
-    {
-        get => GetValue(PortPoolProperty);
-        set => SetValue(PortPoolProperty, value);
-    }
-
-    /// <summary>
-    /// Blank input counts as valid. Otherwise the trimmed text must parse to 0–65535 inclusive, so
-    /// " 8080 " passes and "70000" or "80a" fails.
-    /// </summary>
-    private static bool IsValidPortPattern(string? s)
-    {
-        if (string.IsNullOrWhiteSpace(s))
-            return true;
-        if (!int.TryParse(s.Trim(), out var p))
-            return false;
-        return p is >= 0 and <= 65535;
-    }
-
     // Command on the view model of the hosting ItemsControl.
     private static Binding ItemsHostCommand(string commandName) => new($"DataContext.{commandName}")
     {

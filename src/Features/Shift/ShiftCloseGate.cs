@@ -9,7 +9,7 @@ public abstract record ShiftCloseGate
     /// </summary>
     private ShiftCloseGate() { }
 
-    public sealed record Ready(bool FrClosed, FiscalReportSummary Report) : ShiftCloseGate;
+    public sealed record Ready(bool FrClosed, FiscalReportSummary? Report = null) : ShiftCloseGate;
     public sealed record Unpaid(IReadOnlyList<UnpaidReceipt> Receipts) : ShiftCloseGate;
     public sealed record Problem(string Message) : ShiftCloseGate;
 }

@@ -1,11 +1,6 @@
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.Json;
-using EldeVex.Core.Auth;
-using EldeVex.Core.Shared;
-using EldeVex.Data;
-using EldeVex.Features.Fiscal.Contracts;
-using EldeVex.Features.Fiscal.CustomerDisplay;
 
 namespace EldeVex.Features.Shift;
 

@@ -36,7 +36,7 @@ public partial class PrinterEditorView : UserControl
         };
         doneButton.Classes.Add("ghost");
         Grid.SetColumn(doneButton, 2);
-        doneButton.Bind(Button.CommandProperty, new Binding("DoneCommand"));
+        doneButton.Bind(Button.CommandProperty, new Binding("CloseCommand"));
 
         var header = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,*") };
         header.Classes.Add("sheetHeader");
@@ -47,10 +47,13 @@ public partial class PrinterEditorView : UserControl
         var hairline = new Hairline();
         Grid.SetRow(hairline, 1);
 
-        var columns = new TwoColumns
+        // Two columns side by side from 1000 px of width, one under the other below that.
+        var columns = new AdaptiveGrid
         {
             Margin = new Thickness(24, 16, 24, 32),
-            Threshold = 1000,
+            MaxColumns = 2,
+            ColumnSpacing = 32,
+            MinItemWidth = 484,
         };
         columns.Children.Add(CreateLeftColumn());
         columns.Children.Add(CreateRightColumn());
@@ -112,9 +115,9 @@ public partial class PrinterEditorView : UserControl
         var nameField = CreateWideField("Название", nameBox);
 
         var transportTrack = CreateSegmentTrack(
-            CreateSegment("printerTransport", "Wi-Fi / LAN", "IsLan", "SetTransportCommand", "LAN"),
-            CreateSegment("printerTransport", "USB", "IsUsb", "SetTransportCommand", "USB"),
-            CreateSegment("printerTransport", "COM", "IsCom", "SetTransportCommand", "COM"));
+            CreateSegment("printerTransport", "Wi-Fi / LAN", "IsLan", "SelectTransportCommand", "LAN"),
+            CreateSegment("printerTransport", "USB", "IsUsb", "SelectTransportCommand", "USB"),
+            CreateSegment("printerTransport", "COM", "IsSerial", "SelectTransportCommand", "COM"));
         transportTrack.HorizontalAlignment = HorizontalAlignment.Stretch;
         var transportField = CreateWideField("Тип подключения", transportTrack);
 
@@ -123,9 +126,9 @@ public partial class PrinterEditorView : UserControl
         // Placeholder and label come from the view model, which lets them follow the selected
         // transport.
         addressBox.Bind(TextBox.PlaceholderTextProperty, new Binding("AddressPlaceholder"));
-        addressBox.Bind(TextBox.TextProperty, new Binding("Address") { Mode = BindingMode.TwoWay });
+        addressBox.Bind(TextBox.TextProperty, new Binding("Host") { Mode = BindingMode.TwoWay });
         var addressField = new FormField { Width = 280, Content = addressBox };
-        addressField.Bind(FormField.LabelProperty, new Binding("AddressLabel"));
+        addressField.Bind(FormField.LabelProperty, new Binding("AddressTitle"));
 
         var portBox = CreateTextBox();
         portBox.FontFeatures = CreateTabularFigures();
@@ -150,15 +153,15 @@ public partial class PrinterEditorView : UserControl
         var kitchen = CreateToggle(
             "Кухонный лист",
             "Крупно и без цен: стол, время, позиции и комментарии.",
-            "PrintKitchen");
+            "KitchenFormat");
 
         var manualReceipt = CreateToggle(
             "Ручная печать чека",
             "Сам не печатает — только по кнопке «Пречек» в открытом столе.",
-            "PrintReceiptManually");
+            "ManualPrint");
         // Hidden rows keep their TwoWay binding, so a value set earlier stays in the view model
         // while the row is hidden.
-        manualReceipt.Bind(Visual.IsVisibleProperty, new Binding("ShowManualReceipt"));
+        manualReceipt.Bind(Visual.IsVisibleProperty, new Binding("CanManualPrint"));
 
         var onAdd = CreateToggle(
             "При добавлении на стол",
@@ -166,13 +169,13 @@ public partial class PrinterEditorView : UserControl
             "PrintOnAdd");
         // Shares ShowAutoPrint with the payment toggle below, so both automatic triggers show and
         // hide together.
-        onAdd.Bind(Visual.IsVisibleProperty, new Binding("ShowAutoPrint"));
+        onAdd.Bind(Visual.IsVisibleProperty, new Binding("ShowAutoTriggers"));
 
         var onPayment = CreateToggle(
             "При оплате",
             "И при отмене заказа — вместо чека уйдёт «ЗАКАЗ ОТМЕНЁН».",
             "PrintOnPayment");
-        onPayment.Bind(Visual.IsVisibleProperty, new Binding("ShowAutoPrint"));
+        onPayment.Bind(Visual.IsVisibleProperty, new Binding("ShowAutoTriggers"));
 
         var ledger = new LedgerPanel();
         ledger.Children.Add(kitchen);
@@ -181,7 +184,7 @@ public partial class PrinterEditorView : UserControl
         ledger.Children.Add(onPayment);
 
         var hint = CreateFootnote();
-        hint.Bind(TextBlock.TextProperty, new Binding("ScheduleHint"));
+        hint.Bind(TextBlock.TextProperty, new Binding("TriggerHint"));
 
         return CreateBlock("Когда печатать", CreateStack("SpacingS", ledger, hint));
     }
@@ -191,8 +194,8 @@ public partial class PrinterEditorView : UserControl
         // The parameters "32" and "48" go to SetPaperCommand, and only the "58 мм" and "80 мм"
         // labels are shown to the user.
         var paperTrack = CreateSegmentTrack(
-            CreateSegment("printerPaper", "58 мм", "IsPaper58", "SetPaperCommand", "32"),
-            CreateSegment("printerPaper", "80 мм", "IsPaper80", "SetPaperCommand", "48"));
+            CreateSegment("printerPaper", "58 мм", "IsNarrow", "SelectPaperCommand", "32"),
+            CreateSegment("printerPaper", "80 мм", "IsWide", "SelectPaperCommand", "48"));
         paperTrack.SetValue(Layoutable.WidthProperty, Resource("FieldMaxWidth"));
 
         var hint = CreateFootnote();
@@ -204,8 +207,8 @@ public partial class PrinterEditorView : UserControl
     private Control CreateCharsetBlock()
     {
         var charsetTrack = CreateSegmentTrack(
-            CreateSegment("printerCharset", "PC866", "IsCharsetPc866", "SetCharsetCommand", "866"),
-            CreateSegment("printerCharset", "Windows-1251", "IsCharsetWin1251", "SetCharsetCommand", "1251"));
+            CreateSegment("printerCharset", "PC866", "IsCp866", "SelectCharsetCommand", "866"),
+            CreateSegment("printerCharset", "Windows-1251", "IsWin1251", "SelectCharsetCommand", "1251"));
         charsetTrack.HorizontalAlignment = HorizontalAlignment.Stretch;
         var charsetField = CreateWideField("Набор символов", charsetTrack);
 
@@ -214,23 +217,22 @@ public partial class PrinterEditorView : UserControl
         codePageBox.HorizontalAlignment = HorizontalAlignment.Left;
         codePageBox.FontFeatures = CreateTabularFigures();
         codePageBox.PlaceholderText = "17";
-        codePageBox.Bind(TextBox.TextProperty, new Binding("CodePage") { Mode = BindingMode.TwoWay });
+        codePageBox.Bind(TextBox.TextProperty, new Binding("CodePageText") { Mode = BindingMode.TwoWay });
 
-        // Items must be CodePageChipViewModel for this template to build a chip; items of any
-        // other type get no content from it.
+        // CodePageChipViewModel chips: Title, IsSelected, SelectPageCommand.
         var codePageChips = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(CreateCodePageChipsPanel),
-            ItemTemplate = new FuncDataTemplate<CodePageChipViewModel>((chip, _) => CreateCodePageChip(chip)),
+            ItemsPanel = CategoryItemsPanel,
+            ItemTemplate = CategoryItemTemplate,
         };
-        codePageChips.Bind(ItemsControl.ItemsSourceProperty, new Binding("CodePageChips"));
+        codePageChips.Bind(ItemsControl.ItemsSourceProperty, new Binding("PageChips"));
 
         var codePageField = new FormField
         {
             Label = "Кодовая страница",
             Content = CreateStack("SpacingS", codePageBox, codePageChips),
         };
-        codePageField.Bind(FormField.HelperProperty, new Binding("CodePageHelper"));
+        codePageField.Bind(FormField.HelperProperty, new Binding("EncodingLabel"));
 
         var probeButton = new Button
         {
@@ -238,15 +240,15 @@ public partial class PrinterEditorView : UserControl
             Content = "Подобрать номер печатью",
         };
         probeButton.Classes.Add("neutral");
-        probeButton.Bind(Button.CommandProperty, new Binding("PrintCodePageProbeCommand"));
+        probeButton.Bind(Button.CommandProperty, new Binding("ProbeCodePagesCommand"));
 
         var selfTestButton = new Button { Content = "Сервисный чек принтера" };
         selfTestButton.Classes.Add("ghost");
-        selfTestButton.Bind(Button.CommandProperty, new Binding("PrintSelfTestCommand"));
+        selfTestButton.Bind(Button.CommandProperty, new Binding("SelfTestCommand"));
 
         var fullProbeButton = new Button { Content = "Полный перебор 0…63" };
         fullProbeButton.Classes.Add("ghost");
-        fullProbeButton.Bind(Button.CommandProperty, new Binding("PrintFullProbeCommand"));
+        fullProbeButton.Bind(Button.CommandProperty, new Binding("ProbeAllCodePagesCommand"));
 
         var extraButtons = new StackPanel
         {
@@ -266,19 +268,19 @@ public partial class PrinterEditorView : UserControl
 
         var block = CreateBlock("Кириллица", CreateStack("SpacingL", charsetField, codePageField, probePanel, hint));
         // The whole Cyrillic block, test prints included, depends on ShowCharset.
-        block.Bind(Visual.IsVisibleProperty, new Binding("ShowCharset"));
+        block.Bind(Visual.IsVisibleProperty, new Binding("IsTextMode"));
         return block;
     }
 
     private Control CreateSectionsBlock()
     {
-        // Same pattern as the code-page chips: only SectionChipViewModel items are templated.
+        // SectionChipViewModel chips: Name, IsSelected, IsLocalOnly, ToggleSectionCommand.
         var sectionChips = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(CreateSectionChipsPanel),
-            ItemTemplate = new FuncDataTemplate<SectionChipViewModel>((chip, _) => CreateSectionChip(chip)),
+            ItemsPanel = HallItemsPanel,
+            ItemTemplate = HallItemTemplate,
         };
-        sectionChips.Bind(ItemsControl.ItemsSourceProperty, new Binding("SectionChips"));
+        sectionChips.Bind(ItemsControl.ItemsSourceProperty, new Binding("Sections"));
         sectionChips.Bind(Visual.IsVisibleProperty, new Binding("HasSections"));
 
         var emptyHint = CreateFootnote();
@@ -288,7 +290,7 @@ public partial class PrinterEditorView : UserControl
         emptyHint.Text = "Разделы меню ещё не загружены. Создайте свой ниже или откройте меню — список подтянется.";
 
         var note = new CalloutNote();
-        note.Bind(CalloutNote.TextProperty, new Binding("SectionNote"));
+        note.Bind(CalloutNote.TextProperty, new Binding("LocalOnlyText"));
 
         var noteButton = new Button
         {
@@ -296,25 +298,25 @@ public partial class PrinterEditorView : UserControl
             Margin = new Thickness(-12, 0, 0, 0),
         };
         noteButton.Classes.Add("ghost");
-        noteButton.Bind(ContentControl.ContentProperty, new Binding("SectionNoteActionText"));
-        noteButton.Bind(Button.CommandProperty, new Binding("SectionNoteCommand"));
+        noteButton.Bind(ContentControl.ContentProperty, new Binding("CreateLocalOnlyTitle"));
+        noteButton.Bind(Button.CommandProperty, new Binding("CreateLocalOnlyCommand"));
 
         var notePanel = new StackPanel { Spacing = 4 };
         // The note and its action button show and hide together.
-        notePanel.Bind(Visual.IsVisibleProperty, new Binding("HasSectionNote"));
+        notePanel.Bind(Visual.IsVisibleProperty, new Binding("HasLocalOnly"));
         notePanel.Children.Add(note);
         notePanel.Children.Add(noteButton);
 
         var newSectionBox = CreateTextBox();
         newSectionBox.SetValue(Layoutable.WidthProperty, Resource("FieldMaxWidth"));
         newSectionBox.PlaceholderText = "Например: Кальянная";
-        newSectionBox.Bind(TextBox.TextProperty, new Binding("NewSectionName") { Mode = BindingMode.TwoWay });
+        newSectionBox.Bind(TextBox.TextProperty, new Binding("CustomSection") { Mode = BindingMode.TwoWay });
 
         var addSectionButton = new Button();
         addSectionButton.Classes.Add("neutral");
         addSectionButton.Classes.Add("large");
-        addSectionButton.Bind(ContentControl.ContentProperty, new Binding("AddSectionText"));
-        addSectionButton.Bind(Button.CommandProperty, new Binding("AddSectionCommand"));
+        addSectionButton.Bind(ContentControl.ContentProperty, new Binding("CreateSectionTitle"));
+        addSectionButton.Bind(Button.CommandProperty, new Binding("AddCustomSectionCommand"));
 
         var newSectionRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         newSectionRow.Children.Add(newSectionBox);
@@ -323,7 +325,7 @@ public partial class PrinterEditorView : UserControl
         var newSectionField = new FormField { Label = "Новый раздел", Content = newSectionRow };
         // The error is bound separately from the text, so the view model decides when the new name
         // is rejected.
-        newSectionField.Bind(FormField.ErrorProperty, new Binding("NewSectionError"));
+        newSectionField.Bind(FormField.ErrorProperty, new Binding("SectionError"));
 
         var sectionsHint = CreateFootnote();
         sectionsHint.Bind(TextBlock.TextProperty, new Binding("SectionsHint"));
@@ -356,7 +358,7 @@ public partial class PrinterEditorView : UserControl
         Grid.SetColumn(chevron, 1);
         // Adds the "open" class to the chevron while IsAdvancedOpen is true and removes it
         // otherwise.
-        chevron.BindClass("open", new Binding("IsAdvancedOpen"), null!);
+        chevron.BindClass("open", new Binding("IsAdvancedExpanded"), null!);
         chevron.SetValue(Icon.DataProperty, Resource("IconChevronDown"));
         // Unlike Resource(), this observable keeps following the "InkSoft" resource, so the
         // chevron colour updates when the resource changes.
@@ -373,7 +375,7 @@ public partial class PrinterEditorView : UserControl
 
         var ledger = new LedgerPanel();
         // Collapsing only hides these rows, and their TwoWay bindings stay live.
-        ledger.Bind(Visual.IsVisibleProperty, new Binding("IsAdvancedOpen"));
+        ledger.Bind(Visual.IsVisibleProperty, new Binding("IsAdvancedExpanded"));
         ledger.Children.Add(CreateToggle(
             "Крупный шрифт",
             "Двойная высота позиций и итога.",
@@ -403,7 +405,7 @@ public partial class PrinterEditorView : UserControl
         };
         testButton.Classes.Add("neutral");
         testButton.Classes.Add("large");
-        testButton.Bind(Button.CommandProperty, new Binding("PrintTestCommand"));
+        testButton.Bind(Button.CommandProperty, new Binding("TestCommand"));
 
         var deleteButton = new Button
         {
@@ -413,11 +415,23 @@ public partial class PrinterEditorView : UserControl
         deleteButton.Classes.Add("tinted");
         deleteButton.Classes.Add("danger");
         deleteButton.Classes.Add("large");
-        deleteButton.Bind(Button.CommandProperty, new Binding("DeleteCommand"));
+        deleteButton.Bind(Button.CommandProperty, new Binding("RequestDeleteCommand"));
+
+        var confirmText = CreateFootnote();
+        confirmText.Text = "Удалить принтер? Печать на него прекратится.";
+        var confirmButton = new Button { Content = "Удалить" };
+        confirmButton.Classes.Add("danger");
+        confirmButton.Bind(Button.CommandProperty, new Binding("ConfirmDeleteCommand"));
+        var dismissButton = new Button { Content = "Отмена" };
+        dismissButton.Classes.Add("ghost");
+        dismissButton.Bind(Button.CommandProperty, new Binding("DismissDeleteCommand"));
+        var confirmRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { confirmButton, dismissButton } };
+        var confirm = CreateStack("SpacingS", confirmText, confirmRow);
+        confirm.Bind(Visual.IsVisibleProperty, new Binding("IsDeleteConfirmVisible"));
 
         // The width is a resource, with left alignment, so the two buttons keep one width instead
         // of filling the column.
-        var panel = CreateStack("SpacingS", testButton, deleteButton);
+        var panel = CreateStack("SpacingS", testButton, deleteButton, confirm);
         panel.SetValue(Layoutable.WidthProperty, Resource("ButtonMaxWidth"));
         panel.HorizontalAlignment = HorizontalAlignment.Left;
         return panel;

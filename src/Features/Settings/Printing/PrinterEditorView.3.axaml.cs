@@ -5,8 +5,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
-using EldeVex.Features.TableManagement;
-using EldeVex.Synchronization;
 
 public partial class PrinterEditorView : UserControl
 {
@@ -20,8 +18,8 @@ public partial class PrinterEditorView : UserControl
     private static readonly IDataTemplate CategoryItemTemplate =
         new FuncDataTemplate<object>((item, _) =>
         {
-            var button = CreateChip("ToggleCategoryCommand");
-            button.Bind(ContentControl.ContentProperty, new Binding("Name"));
+            var button = CreateChip("SelectPageCommand");
+            button.Bind(ContentControl.ContentProperty, new Binding("Title"));
             return button;
         });
 
@@ -31,7 +29,7 @@ public partial class PrinterEditorView : UserControl
     private static readonly IDataTemplate HallItemTemplate =
         new FuncDataTemplate<object>((item, _) =>
         {
-            var button = CreateChip("ToggleHallCommand");
+            var button = CreateChip("ToggleSectionCommand");
 
             var name = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
             name.Bind(TextBlock.TextProperty, new Binding("Name"));
@@ -43,8 +41,8 @@ public partial class PrinterEditorView : UserControl
                 Text = "· нет в админке"
             };
             missing.Classes.Add("footnote");
-            // The footnote is shown only for items whose IsMissingInAdmin is true.
-            missing.Bind(Visual.IsVisibleProperty, new Binding("IsMissingInAdmin"));
+            // The footnote is shown only for sections missing from the admin directory.
+            missing.Bind(Visual.IsVisibleProperty, new Binding("IsLocalOnly"));
 
             button.Content = new StackPanel
             {
@@ -54,11 +52,6 @@ public partial class PrinterEditorView : UserControl
             };
             return button;
         });
-
-    public PrinterEditorView()
-    {
-        InitializeComponent();
-    }
 
     private static Button CreateChip(string commandName)
     {

@@ -18,7 +18,7 @@ public partial class PrinterEditorView : UserControl
         if (DataContext is PrinterEditorViewModel)
         {
             // Defer focus to a later dispatcher pass so Focus() succeeds.
-            Dispatcher.UIThread.Post(() => DoneButton.Focus());
+            Dispatcher.UIThread.Post(() => this.FindControl<Button>("DoneButton")?.Focus());
         }
     }
 }
