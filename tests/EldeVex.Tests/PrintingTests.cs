@@ -1,6 +1,7 @@
 using System.Net;
 using EldeVex.Core.Models;
 using EldeVex.Core.Printing;
+using EldeVex.Features.Settings.Printing;
 using EldeVex.Stubs.Printer;
 using Makaretu.Dns;
 using Xunit;
@@ -143,6 +144,42 @@ public sealed class PrintingTests : IDisposable
         Assert.True(outcome.Dropped);
         Assert.False(outcome.Ok);
         Assert.Null(PrintNotice.BeforeExit(queue.State));
+    }
+
+    [Fact]
+    public async Task Printer_set_up_in_settings_is_saved_and_the_print_service_prints_to_it_until_deleted()
+    {
+        var port = TestServer.FreePort();
+        var jobs = StartPrinter(port);
+        var path = Path.Combine(_dir, "printers.json");
+        var print = new PrintService(new PrinterProfileStore(path), () => new ReceiptContext("Кафе «Лето»", "Анна", "₽"));
+        var printers = new PrintersViewModel(print, new PrinterSectionSource(() => ["Бар", "Кухня"], () => [], null));
+
+        printers.AddCommand.Execute(null);
+        var editor = printers.Editor!;
+        editor.Name = "Касса";
+        editor.Host = "127.0.0.1";
+        editor.Port = port;
+        editor.PrintOnPayment = true;
+        editor.SelectCharsetCommand.Execute("1251");
+        editor.ToggleSectionCommand.Execute(editor.Sections.Single(s => s.Name == "Кухня"));
+        editor.CloseCommand.Execute(null);
+
+        Assert.False(printers.HasOverlay);
+        var saved = Assert.Single(printers.Printers);
+        print.Printers.Flush();
+        var reread = Assert.Single(new PrinterProfileStore(path).Profiles);
+        Assert.Equal((port, true), (reread.Port, reread.CharsetWin1251));
+        Assert.Equal(["Кухня"], reread.SectionNames);
+
+        print.AfterPayment(Order, PaymentMethod.Cash);
+        Assert.Contains("Борщ украинский", CyrillicEncoding.Cp1251.GetString((await JobsAsync(jobs, 1))[0]));
+
+        printers.EditCommand.Execute(saved);
+        printers.Editor!.RequestDeleteCommand.Execute(null);
+        printers.Editor!.ConfirmDeleteCommand.Execute(null);
+        Assert.Empty(print.Printers.Profiles);
+        Assert.False(printers.HasPrinters);
     }
 
     [Fact]

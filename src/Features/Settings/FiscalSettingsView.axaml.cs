@@ -8,5 +8,6 @@ public partial class SettingsView : UserControl
     {
         // Loads the markup, whose bindings are typed against SettingsViewModel.
         InitializeComponent();
+        UseCodeTemplates();
     }
 }

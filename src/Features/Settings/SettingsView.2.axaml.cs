@@ -31,7 +31,7 @@ public partial class SettingsView : UserControl
         row.Bind(ChoiceRow.CaptionProperty, new Binding("Caption"));
         row.Bind(ChoiceRow.IsSelectedProperty, new Binding("IsSelected"));
         row.Bind(AutomationProperties.NameProperty, new Binding("Title"));
-        row.Bind(Button.CommandProperty, ItemsHostCommand("SelectChoiceCommand"));
+        row.Bind(Button.CommandProperty, ItemsHostCommand("SelectCustomerDisplayModeCommand"));
         // An empty-path binding passes the row's own item, so the command receives the chosen
         // entry.
         row.Bind(Button.CommandParameterProperty, new Binding());
@@ -47,8 +47,8 @@ public partial class SettingsView : UserControl
         var chip = new Button();
         chip.Classes.Add("chip");
         chip.BindClass("selected", new Binding("IsSelected"), null!);
-        chip.Bind(ContentControl.ContentProperty, new Binding("Label"));
-        chip.Bind(Button.CommandProperty, ItemsHostCommand("SelectOptionCommand"));
+        chip.Bind(ContentControl.ContentProperty, new Binding("Name"));
+        chip.Bind(Button.CommandProperty, ItemsHostCommand("ToggleCategoryCommand"));
         chip.Bind(Button.CommandParameterProperty, new Binding());
         return chip;
     });
@@ -66,7 +66,7 @@ public partial class SettingsView : UserControl
         segment.Classes.Add("segment");
         // The shared group name keeps only one segment checked at a time.
         segment.GroupName = "settingsAppearance";
-        segment.Bind(ContentControl.ContentProperty, new Binding("Label"));
+        segment.Bind(ContentControl.ContentProperty, new Binding("Title"));
         // One-way, so a click never writes IsSelected back. The selection changes only through the
         // command, and the view model's state then sets the checked segment.
         segment.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected") { Mode = BindingMode.OneWay });

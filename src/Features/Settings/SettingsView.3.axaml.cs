@@ -13,7 +13,7 @@ public partial class SettingsView : UserControl
     {
         /// <summary>
         /// Builds the row for one queued entry, which is the row's data context, so Title, Kind,
-        /// LastError and Details bind against it. The remove button looks up the enclosing
+        /// Error and When bind against it. The remove button looks up the enclosing
         /// ItemsControl to reach its view model's RemoveFromQueueCommand, and its empty Binding
         /// passes the entry itself as the command parameter.
         /// </summary>
@@ -70,12 +70,12 @@ public partial class SettingsView : UserControl
                             {
                                 Classes = { "footnote", "danger" },
                                 TextWrapping = TextWrapping.Wrap,
-                                [!TextBlock.TextProperty] = new Binding("LastError")
+                                [!TextBlock.TextProperty] = new Binding("Error")
                             },
                             new TextBlock
                             {
                                 Classes = { "footnote", "tnum", "inkSoft" },
-                                [!TextBlock.TextProperty] = new Binding("Details")
+                                [!TextBlock.TextProperty] = new Binding("When")
                             }
                         }
                     },

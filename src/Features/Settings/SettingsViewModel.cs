@@ -462,6 +462,13 @@ public sealed partial class SettingsViewModel : ObservableObject
         set => _settings.CashierName = value;
     }
 
+    /// <summary>Имя этой кассы для экрана гостя и для привязки.</summary>
+    public string DeviceLabel
+    {
+        get => _settings.DeviceLabel;
+        set => _settings.DeviceLabel = value;
+    }
+
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasConnectionStatus))]
     private string? _connectionStatus;
     public bool HasConnectionStatus => ConnectionStatus is not null;
@@ -720,6 +727,9 @@ public sealed partial class SettingsViewModel : ObservableObject
                 OnPropertyChanged(nameof(CanResetServerAddress));
                 break;
             case nameof(AppSettings.DeviceLabel):
+                OnPropertyChanged(nameof(DeviceLabel));
+                NotifyCustomerDisplayChanged();
+                break;
             case nameof(AppSettings.CustomerDisplayMode):
             case nameof(AppSettings.CustomerDisplaySourceName):
                 NotifyCustomerDisplayChanged();

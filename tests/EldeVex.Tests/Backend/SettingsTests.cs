@@ -1,0 +1,159 @@
+using Avalonia.Controls;
+using Avalonia.VisualTree;
+using EldeVex.Core.Models;
+using EldeVex.Core.Networking.Endpoints;
+using EldeVex.Core.Printing;
+using EldeVex.Core.Services;
+using EldeVex.Features.Settings.Printing;
+using EldeVex.Features.Shell;
+using EldeVex.Tests.DesignSystem;
+using EldeVex.Features.Payment;
+using EldeVex.Features.Settings;
+using EldeVex.Features.Shift;
+using Xunit;
+
+namespace EldeVex.Tests.Backend;
+
+/// <summary>The settings page's jobs against the backend and register stand-ins.</summary>
+public sealed class SettingsTests
+{
+    [Fact]
+    public async Task Server_address_must_be_http_and_an_applied_one_is_checked_against_the_server()
+    {
+        await using var till = await Till.StartAsync();
+        var page = new SettingsViewModel(till.Settings, till.Auth, till.Config,
+            new NewOrderAlerter(till.Settings, till.OrderList), instances: till.Instances);
+        var before = till.Settings.ApiBaseUrl;
+
+        page.ServerAddress = "api.example.ru";
+        page.ApplyServerAddressCommand.Execute(null);
+        Assert.Equal("Нужен адрес вида https://api.example.ru", page.ServerAddressError);
+        Assert.Equal(before, till.Settings.ApiBaseUrl);
+
+        var dead = Till.DeadAddress();
+        page.ServerAddress = dead + "/";
+        page.ApplyServerAddressCommand.Execute(null);
+        await page.CheckConnectionCommand.ExecuteAsync(null);
+        Assert.Null(page.ServerAddressError);
+        Assert.Equal(dead, till.Settings.ApiBaseUrl);
+        Assert.False(page.IsServerAddressDirty);
+        Assert.False(page.ConnectionOk);
+
+        page.ServerAddress = $" {till.Address}/ ";
+        page.ApplyServerAddressCommand.Execute(null);
+        await page.CheckConnectionCommand.ExecuteAsync(null);
+        Assert.Equal(till.Address, till.Settings.ApiBaseUrl);
+        Assert.True(page.ConnectionOk, page.ConnectionStatus);
+        Assert.Matches(@"^Сервер отвечает · \d+ мс$", page.ConnectionStatus);
+    }
+
+    [Fact]
+    public async Task Settings_page_shows_its_sections_and_a_tapped_appearance_is_saved()
+    {
+        await using var till = await Till.StartAsync();
+        var print = new PrintService(new PrinterProfileStore(path: null), () => ReceiptContext.Empty);
+        var page = new SettingsViewModel(till.Settings, till.Auth, till.Config,
+            new NewOrderAlerter(till.Settings, till.OrderList),
+            sync: new SyncStatusViewModel(till.Net, till.Outbox), cache: till.Cache,
+            printers: new PrintersViewModel(print, new PrinterSectionSource(() => [], () => [], null)),
+            menuBoard: new MenuBoardSettingsViewModel(till.Config, till.Menu, new MenuBoardApi(till.Api)),
+            instances: till.Instances);
+
+        UiSession.Run(() =>
+        {
+            var window = new Window { Width = 900, Height = 700, Content = new SettingsView { DataContext = page } };
+            window.Show();
+            window.UpdateLayout();
+            var texts = window.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToHashSet();
+            Assert.Superset(new HashSet<string?> { "Оформление", "Экран гостя", "Меню на ТВ", "Принтеры", "Журнал", "Офлайн-данные" }, texts);
+
+            var dark = window.GetVisualDescendants().OfType<RadioButton>().Single(r => Equals(r.Content, "Тёмное"));
+            dark.Command!.Execute(dark.CommandParameter);
+            Assert.Equal(AppAppearance.Dark, till.Settings.Appearance);
+            Assert.True(dark.IsChecked);
+            window.Close();
+        });
+    }
+
+    [Fact]
+    public async Task Menu_board_edits_stay_dirty_until_saved_and_the_server_keeps_what_was_saved()
+    {
+        await using var till = await Till.StartAsync();
+        await till.Config.RefreshAsync();
+        await till.Menu.EnsureLoadedAsync();
+        var api = new MenuBoardApi(till.Api);
+        var board = new MenuBoardSettingsViewModel(till.Config, till.Menu, api);
+        board.Activate();
+        Assert.True(board.CanEdit);
+        Assert.False(board.SaveCommand.CanExecute(null));
+
+        var title = board.Title;
+        board.Title = "Завтраки";
+        Assert.True(board.IsDirty);
+        board.RevertCommand.Execute(null);
+        Assert.Equal(title, board.Title);
+        Assert.False(board.IsDirty);
+
+        board.Title = " Завтраки ";
+        board.RotateSec = 29.6;
+        var category = board.Categories[0];
+        board.ToggleCategoryCommand.Execute(category);
+        Assert.Equal($"Выбрано 1 из {board.Categories.Count}", board.CategoriesSummary);
+        await board.SaveCommand.ExecuteAsync(null);
+
+        Assert.Null(board.Error);
+        Assert.False(board.IsDirty);
+        var stored = await api.GetAsync();
+        Assert.Equal("Завтраки", stored.Title);
+        Assert.Equal(30, stored.RotateSec);
+        Assert.Equal([category.Id], stored.CategoryIds);
+        // The device's config follows, so coming back to the page does not undo the save.
+        board.Deactivate();
+        board.Activate();
+        Assert.Equal("Завтраки", board.Title);
+        Assert.False(board.IsDirty);
+    }
+
+    [Fact]
+    public async Task Fiscal_card_checks_the_register_opens_and_closes_its_shift_and_forgets_it()
+    {
+        await using var till = await Till.StartAsync();
+        await using var stand = await FiscalStand.StartAsync();
+        await till.Config.RefreshAsync();
+        var fiscal = stand.Services;
+        var shift = new ShiftFiscal(new FiscalCheckout(till.Config, till.Menu, till.Shift, fiscal), till.Shift, fiscal,
+            () => new Dictionary<string, string>());
+        using var card = new FiscalSettingsViewModel(fiscal.Registrar, fiscal.Device, till.Config, shift);
+        Assert.True(card.IsVisible);
+
+        await card.CheckCommand.ExecuteAsync(null);
+        Assert.False(card.HasFailure, card.FailureText);
+        Assert.NotEmpty(card.Facts);
+        Assert.True(card.HasShiftControls);
+        Assert.True(card.IsFrShiftClosed);
+
+        await card.OpenShiftCommand.ExecuteAsync(null);
+        Assert.True(card.IsFrShiftOpen, card.ShiftMessage);
+        Assert.True(stand.State["shiftStatus"]!.GetValue<bool>());
+
+        card.CloseShiftCommand.Execute(null);
+        Assert.True(card.IsConfirmOpen);
+        card.AcceptConfirmCommand.Execute(null);
+        await Until(() => card.IsFrShiftClosed && !card.HasShiftBusy);
+        Assert.False(stand.State["shiftStatus"]!.GetValue<bool>());
+
+        card.ForgetCommand.Execute(null);
+        card.AcceptConfirmCommand.Execute(null);
+        Assert.False(card.HasSavedAddress);
+        Assert.Null(fiscal.Device.Profile);
+    }
+
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var waited = 0; !condition(); waited += 20)
+        {
+            if (waited > 10_000) throw new TimeoutException();
+            await Task.Delay(20);
+        }
+    }
+}
