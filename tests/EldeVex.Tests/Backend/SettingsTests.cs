@@ -71,6 +71,12 @@ public sealed class SettingsTests
             dark.Command!.Execute(dark.CommandParameter);
             Assert.Equal(AppAppearance.Dark, till.Settings.Appearance);
             Assert.True(dark.IsChecked);
+
+            // The printer editor opens over the page, built in code against its model.
+            page.Printers!.AddCommand.Execute(null);
+            window.UpdateLayout();
+            var editor = window.GetVisualDescendants().OfType<PrinterEditorView>().Single();
+            Assert.Contains(editor.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Кириллица");
             window.Close();
         });
     }
