@@ -1,8 +1,11 @@
 using Avalonia.Controls;
 using Avalonia.VisualTree;
 using EldeVex.Core.Models;
+using System.Text.Json;
 using EldeVex.Core.Networking.Endpoints;
+using EldeVex.Core.Offline;
 using EldeVex.Core.Printing;
+using EldeVex.Core.Serialization;
 using EldeVex.Core.Services;
 using EldeVex.Features.Settings.Printing;
 using EldeVex.Features.Shell;
@@ -48,9 +51,14 @@ public sealed class SettingsTests
     }
 
     [Fact]
-    public async Task Settings_page_shows_its_sections_and_a_tapped_appearance_is_saved()
+    public async Task Settings_page_shows_its_sections_saves_a_tapped_appearance_and_removes_a_refused_operation()
     {
         await using var till = await Till.StartAsync();
+        // An operation the server refused for good, left from an earlier run.
+        File.WriteAllText(Path.Combine(till.Folder, "outbox.json"), JsonSerializer.Serialize(
+            new Outbox.OutboxFile { Rejected = [new OutboxOperation { Kind = OutboxKind.PayOrder, Title = "Стол 5", LastError = "Смена закрыта" }] },
+            AppJsonContext.Default.OutboxFile));
+        till.Outbox.Load();
         var print = new PrintService(new PrinterProfileStore(path: null), () => ReceiptContext.Empty);
         var page = new SettingsViewModel(till.Settings, till.Auth, till.Config,
             new NewOrderAlerter(till.Settings, till.OrderList),
@@ -71,6 +79,12 @@ public sealed class SettingsTests
             dark.Command!.Execute(dark.CommandParameter);
             Assert.Equal(AppAppearance.Dark, till.Settings.Appearance);
             Assert.True(dark.IsChecked);
+
+            // The refused operation is a row of the offline-data section until it is removed.
+            Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Смена закрыта");
+            var remove = window.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, "Убрать"));
+            remove.Command!.Execute(remove.CommandParameter);
+            Assert.Empty(till.Outbox.Failed);
 
             // The printer editor opens over the page, built in code against its model.
             page.Printers!.AddCommand.Execute(null);
