@@ -31,6 +31,9 @@ public sealed class MenuCatalogStore
 
     public IReadOnlyList<Category> Categories { get; private set; } = [];
 
+    /// <summary>Блюда в порядке меню.</summary>
+    public IReadOnlyList<Dish> Dishes { get; private set; } = [];
+
     public IReadOnlyDictionary<string, DishFiscalCodes> FiscalByDish { get; private set; }
         = new Dictionary<string, DishFiscalCodes>();
 
@@ -111,6 +114,7 @@ public sealed class MenuCatalogStore
         _dishes = menu.Dishes
             .GroupBy(d => d.Id, StringComparer.Ordinal)
             .ToDictionary(g => g.Key, g => ToDish(g.First()), StringComparer.Ordinal);
+        Dishes = _dishes.Values.ToList();
         FiscalByDish = menu.Dishes
             .Where(d => d.VatCode is not null || d.Commodity is not null)
             .GroupBy(d => d.Id, StringComparer.Ordinal)

@@ -1,4 +1,5 @@
 using System;
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Data;
@@ -20,12 +21,10 @@ public partial class MenuView : UserControl
         tile.BindClass("selected", new Binding("IsSelected"), null!);
         tile.Bind(AutomationProperties.NameProperty, new Binding("AutomationName"));
         // The tile's DataContext is the table item, so the command is reached through the named
-        // MovePickCard element in the given scope. The weak reference keeps this binding from
-        // holding the scope alive.
+        // MovePickCard element in the given scope (Avalonia 12 bindings take no name scope).
         tile.Bind(Button.CommandProperty, new Binding("DataContext.SelectTableCommand")
         {
-            ElementName = "MovePickCard",
-            NameScope = new WeakReference<INameScope?>(scope)
+            Source = scope.Find("MovePickCard")
         });
         // A path-less binding passes the tile's own DataContext, the table, as the command
         // parameter.

@@ -9,10 +9,6 @@ namespace EldeVex.Features.Menu;
 public partial class MenuView : UserControl {
     private MenuViewModel? _model;
 
-    public MenuView() {
-        InitializeComponent();
-    }
-
     private MenuViewModel? Model => DataContext as MenuViewModel;
 
     protected override void OnDataContextChanged(EventArgs e) {

@@ -13,21 +13,13 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
 using EldeVex.Features.Payment;
-using Loc = EldeVex.Services.Strings.Loc;
-using EldeVex.Features.Galvitec;
 using EldeVex.DesignSystem;
 using EldeVex.Services;
-using EldeVex.Services.Strings;
 
 namespace EldeVex.Features.Menu;
 
 public partial class MenuView : UserControl
 {
-    public MenuView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static Control BuildLedgerPanel() => new LedgerPanel();
 
     private static Control BuildModifierOptionRow()
@@ -35,12 +27,12 @@ public partial class MenuView : UserControl
         var row = new Button();
         row.Classes.Add("optionRow");
         // The button's content is a grid rather than text, so the accessible name comes from the
-        // item's Label.
-        row.Bind(AutomationProperties.NameProperty, new Binding("Label"));
+        // item's Name.
+        row.Bind(AutomationProperties.NameProperty, new Binding("Name"));
         // The row's DataContext is the option item, so the toggle command is looked up on the
         // DataContext of the enclosing ItemsControl, and the option itself is passed as the
         // parameter.
-        row.Bind(Button.CommandProperty, new Binding("DataContext.ToggleOptionCommand")
+        row.Bind(Button.CommandProperty, new Binding("DataContext.ToggleCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
         });
@@ -64,7 +56,7 @@ public partial class MenuView : UserControl
         Grid.SetColumn(label, 0);
         label.Classes.Add("body");
         label.Classes.Add("ink");
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("Name"));
         grid.Children.Add(label);
 
         var price = new TextBlock
@@ -76,7 +68,7 @@ public partial class MenuView : UserControl
         price.Classes.Add("tnum");
         price.Classes.Add("inkSoft");
         price.Bind(Visual.IsVisibleProperty, new Binding("HasPrice"));
-        price.Bind(TextBlock.TextProperty, new Binding("PriceText"));
+        price.Bind(TextBlock.TextProperty, new Binding("PriceLabel"));
         grid.Children.Add(price);
 
         var check = new Icon
@@ -99,7 +91,7 @@ public partial class MenuView : UserControl
 
     private static Control BuildSectionsPanel() => new StackPanel { Spacing = 16 };
 
-    private static Control BuildMoveTableSection()
+    private Control BuildMoveTableSection()
     {
         var section = new StackPanel { Spacing = 8 };
 
@@ -127,7 +119,7 @@ public partial class MenuView : UserControl
         var options = new ItemsControl
         {
             ItemsPanel = new FuncTemplate<Panel?>(BuildOptionGrid),
-            ItemTemplate = new FuncDataTemplate<MoveTableOptionViewModel>((_, _) => BuildMoveTableOptionTile())
+            ItemTemplate = new FuncDataTemplate<MoveTableOptionViewModel>((option, _) => BuildMoveTableTile(option, NameScope.GetNameScope(this)!))
         };
         options.Bind(ItemsControl.ItemsSourceProperty, new Binding("Options"));
         section.Children.Add(options);
