@@ -32,6 +32,9 @@ public sealed partial class HallViewModel : ObservableObject
     /// <summary>Загружен список столов; второй аргумент — список отдал сервер, а не кэш.</summary>
     public event Action<IReadOnlyList<TableViewModel>, bool>? TablesLoaded;
 
+    /// <summary>Связь и очередь отправки, общие с оболочкой (null, если её собрали без них).</summary>
+    public Features.Shell.SyncStatusViewModel? Sync { get; init; }
+
     /// <summary>Все столы всех зон.</summary>
     public IReadOnlyList<TableViewModel> AllTables => _all;
 
