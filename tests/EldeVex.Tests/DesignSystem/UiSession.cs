@@ -16,6 +16,9 @@ internal static class UiSession
 
     public static void Run(Action action) => Session.Value.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
 
+    /// <summary>An async flow on the UI thread, where the program's view models and services run.</summary>
+    public static Task RunAsync(Func<Task> action) => Session.Value.Dispatch(async () => { await action(); return true; }, CancellationToken.None);
+
     /// <summary>The theme file as the program loads it, by its avares address.</summary>
     public static Styles LoadTheme()
     {
