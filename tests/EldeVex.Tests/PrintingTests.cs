@@ -1,5 +1,6 @@
 using System.Net;
 using EldeVex.Core.Models;
+using EldeVex.Core.Networking.Dto;
 using EldeVex.Core.Printing;
 using EldeVex.Features.Settings.Printing;
 using EldeVex.Stubs.Printer;
@@ -201,6 +202,29 @@ public sealed class PrintingTests : IDisposable
 /// <summary>The pieces of printing that send nothing.</summary>
 public sealed class PrintingRulesTests
 {
+    [Fact]
+    public async Task Section_missing_from_the_admin_directory_is_flagged_until_created_there_under_its_new_name()
+    {
+        var directory = new List<MenuSectionDto> { new() { Id = "s1", Title = "Кухня" } };
+        var source = new PrinterSectionSource(() => ["Кухня"], () => directory, name =>
+        {
+            directory.Add(new MenuSectionDto { Id = "s2", Title = name + " 2" });
+            return Task.FromResult(name + " 2");
+        });
+        var print = new PrintService(new PrinterProfileStore(path: null), () => ReceiptContext.Empty);
+        var profile = new PrinterProfile { Name = "Бар", SectionNames = ["кухня", "Кальянная"] };
+        var editor = new PrinterEditorViewModel(profile, print, source, () => { }, (_, _) => { }, () => { }, _ => { });
+
+        Assert.Equal(["Кухня", "Кальянная"], editor.Sections.Select(c => c.Name));
+        Assert.Equal([false, true], editor.Sections.Select(c => c.IsLocalOnly));
+        Assert.True(editor.HasLocalOnly);
+
+        await editor.CreateLocalOnlyCommand.ExecuteAsync(null);
+
+        Assert.False(editor.HasLocalOnly);
+        Assert.Equal(["кухня", "Кальянная 2"], print.Printers.Profiles.Single().SectionNames);
+    }
+
     [Fact]
     public void Wrap_keeps_the_indent_and_cuts_words_longer_than_the_line()
     {

@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using EldeVex.Core.Fiscal;
 using EldeVex.Core.Formatting;
 using EldeVex.Core.Networking.Dto;
@@ -121,12 +120,7 @@ public sealed class ShiftTests
     [Fact]
     public async Task Opening_without_the_right_is_refused_and_the_button_goes_with_the_right()
     {
-        var seed = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")))!;
-        var rights = seed["device_config"]!["permissions"]!.AsArray();
-        rights.Remove(rights.First(p => p!.GetValue<string>() == "shift.open"));
-        var seedPath = Path.Combine(Directory.CreateTempSubdirectory("eldevex-seed-").FullName, "seed.json");
-        File.WriteAllText(seedPath, seed.ToJsonString());
-        await using var tab = await Tab.StartAsync(seedPath);
+        await using var tab = await Tab.StartAsync(Till.SeedWithout("shift.open"));
         // The right was taken away after the tab read the rights.
         tab.Till.Settings.ShiftOpenDenied = false;
 

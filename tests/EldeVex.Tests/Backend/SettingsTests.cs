@@ -135,6 +135,23 @@ public sealed class SettingsTests
     }
 
     [Fact]
+    public async Task Menu_board_without_the_owners_right_is_read_only()
+    {
+        await using var till = await Till.StartAsync(seed: Till.SeedWithout("settings.edit"));
+        await till.Config.RefreshAsync();
+        await till.Menu.EnsureLoadedAsync();
+        var board = new MenuBoardSettingsViewModel(till.Config, till.Menu, new MenuBoardApi(till.Api));
+        board.Activate();
+
+        Assert.True(board.IsReadOnly);
+        Assert.True(board.HasUrl);
+        board.ToggleCategoryCommand.Execute(board.Categories[0]);
+        board.Title = "Завтраки";
+        Assert.False(board.Categories[0].IsSelected);
+        Assert.False(board.SaveCommand.CanExecute(null));
+    }
+
+    [Fact]
     public async Task Fiscal_card_checks_the_register_opens_and_closes_its_shift_and_forgets_it()
     {
         await using var till = await Till.StartAsync();

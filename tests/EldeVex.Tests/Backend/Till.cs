@@ -1,4 +1,5 @@
 extern alias backend;
+using System.Text.Json.Nodes;
 using backend::EldeVex.Stubs.Backend;
 using EldeVex.Core.Networking;
 using EldeVex.Core.Networking.Endpoints;
@@ -65,6 +66,17 @@ internal sealed class Till : IAsyncDisposable
         var till = new Till(await BackendHost.StartAsync("http://127.0.0.1:0", seed));
         if (paired) await till.Pairing.PairAsync(Code);
         return till;
+    }
+
+    /// <summary>A copy of stubs/Backend/seed.json whose device lacks <paramref name="permission"/>; its path.</summary>
+    public static string SeedWithout(string permission)
+    {
+        var seed = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")))!;
+        var rights = seed["device_config"]!["permissions"]!.AsArray();
+        rights.Remove(rights.First(p => p!.GetValue<string>() == permission));
+        var path = Path.Combine(Directory.CreateTempSubdirectory("eldevex-seed-").FullName, "seed.json");
+        File.WriteAllText(path, seed.ToJsonString());
+        return path;
     }
 
     /// <summary>A loopback address where nothing listens: the server as a till without a connection sees it.</summary>
