@@ -156,6 +156,31 @@ public sealed class TableOrderTests
     }
 
     [Fact]
+    public async Task Leaving_with_typing_not_added_asks_first_and_then_keeps_only_what_was_added()
+    {
+        await using var till = await Till.StartAsync();
+        var orders = Store(till);
+        var table = Table(8);
+        var menu = new MenuViewModel(till.Menu, orders, table, () => [table], canTransfer: false);
+        var closed = false;
+        menu.Closed += (_, error) => closed = error is null;
+        await menu.ActivateAsync();
+        menu.SearchText = "медовик";
+        menu.ActivateCommand.Execute(Assert.Single(menu.Items));
+        await menu.CommitCommand.ExecuteAsync(null);
+        menu.ActivateCommand.Execute(Assert.Single(menu.Items));
+
+        await menu.RequestBackCommand.ExecuteAsync(null);
+        Assert.True(menu.IsLeaveConfirmVisible);
+        Assert.False(closed);
+        await menu.LeaveCommand.ExecuteAsync(null);
+
+        Assert.True(closed);
+        Assert.Equal(1, Assert.Single(orders.Lines(table)).Quantity);
+        Assert.Equal(1, Assert.Single((await till.Tables.CurrentOrderAsync("tbl-8"))!.Items).Quantity);
+    }
+
+    [Fact]
     public async Task A_draft_not_yet_sent_survives_a_restart_and_is_sent_from_the_restarted_till()
     {
         await using var till = await Till.StartAsync();
