@@ -26,7 +26,6 @@ public sealed partial class PaymentViewModel : ObservableObject
     private static readonly decimal[] CashSteps = [100m, 500m, 1000m, 5000m];
 
     private readonly TableOrderStore _orders;
-    private readonly PaymentSettingsStore _paymentSettings;
     private readonly int _maxDiscount;
     private readonly AcquiringSettingsDto? _acquiring;
     private readonly FiscalCheckout? _fiscal;
@@ -89,7 +88,6 @@ public sealed partial class PaymentViewModel : ObservableObject
         int maxDiscount, AcquiringSettingsDto? acquiring, FiscalCheckout? fiscal)
     {
         _orders = orders;
-        _paymentSettings = paymentSettings;
         Table = table;
         _maxDiscount = Math.Max(maxDiscount, 0);
         _acquiring = acquiring;
