@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using EldeVex.Core.Models;
 using EldeVex.Core.Services;
+using EldeVex.Features.Shell;
 using EldeVex.Services;
 
 namespace EldeVex.Features.Hall;
@@ -22,6 +23,9 @@ public sealed partial class HallViewModel : ObservableObject
     {
         _service = service;
     }
+
+    /// <summary>Отправка накопленного без связи; оболочка передаёт свою.</summary>
+    public SyncStatusViewModel? Sync { get; init; }
 
     /// <summary>Столы, открытые со схемы зала.</summary>
     public event EventHandler<TableViewModel>? TableOpened;
