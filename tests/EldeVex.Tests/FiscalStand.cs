@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using EldeVex.Core.Fiscal;
 using EldeVex.Core.Networking.Endpoints;
+using EldeVex.Features.Shift;
 using EldeVex.Stubs.FiscalRegister;
 
 namespace EldeVex.Tests;
@@ -37,6 +38,14 @@ internal sealed class FiscalStand : IAsyncDisposable
     /// <summary>With <paramref name="api"/> the services reach the backend (refund tasks, documents).</summary>
     public static async Task<FiscalStand> StartAsync(FiscalApi? api = null)
         => new(await RegisterServer.StartAsync(0, busyAfterPrint: 1, TimeSpan.FromHours(24)), api);
+
+    /// <summary>The register's shift opened for the till's shift, with <paramref name="kopecks"/> in the drawer.</summary>
+    public async Task CashInAsync(ShiftFiscal fiscal, long kopecks)
+    {
+        var ctx = fiscal.Context();
+        await Services.Shifts.OpenForShiftAsync(ctx);
+        await Services.Shifts.AddCashAsync(kopecks, ctx, "Размен");
+    }
 
     public FiscalServices Restart(FiscalApi? api = null)
     {

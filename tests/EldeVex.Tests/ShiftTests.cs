@@ -4,7 +4,6 @@ using EldeVex.Core.Formatting;
 using EldeVex.Core.Networking.Dto;
 using EldeVex.Core.Networking.Endpoints;
 using EldeVex.Core.Offline;
-using EldeVex.Features.Payment;
 using EldeVex.Features.Shift;
 using EldeVex.Tests.Backend;
 using Xunit;
@@ -29,7 +28,7 @@ public sealed class ShiftTests
             var till = await Till.StartAsync(seed: seed);
             var stand = await FiscalStand.StartAsync(new FiscalApi(till.Api));
             await till.Config.RefreshAsync();
-            var fiscal = new ShiftFiscal(new FiscalCheckout(till.Config, till.Menu, till.Shift, stand.Services), till.Shift, stand.Services);
+            var fiscal = till.FiscalOn(stand);
             var tab = new Tab { Till = till, Stand = stand, Shift = new ShiftViewModel(till.Shift, till.Settings, () => till.Config.RefreshAsync(), fiscal) };
             await tab.Shift.RefreshCommand.ExecuteAsync(null);
             return tab;

@@ -54,11 +54,11 @@ public sealed class SupplyRowViewModel
     public string Subtitle { get; }
 
     /// <summary>
-    /// Unspecified gives null, which makes HasPayment false.
+    /// None gives null, which makes HasPayment false.
     /// </summary>
     public string? PaymentTitle => Source switch
     {
-        SupplyPaymentSource.Unspecified => null,
+        SupplyPaymentSource.None => null,
         _ => SupplyPaymentSources.ShortTitle(Source)
     };
 

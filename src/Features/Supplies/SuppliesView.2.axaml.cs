@@ -14,11 +14,6 @@ namespace EldeVex.Features.Supplies;
 
 public partial class SuppliesView : UserControl
 {
-    public SuppliesView()
-    {
-        InitializeComponent();
-    }
-
     public static ITemplate<Panel?> LedgerItemsPanel { get; } =
         new FuncTemplate<Panel?>(() => new LedgerPanel());
 
@@ -46,8 +41,8 @@ public partial class SuppliesView : UserControl
         });
         // An empty Binding passes the row's own item as the command parameter.
         button.Bind(Button.CommandParameterProperty, new Binding());
-        // The content is a grid with no text of its own, so Title supplies the accessible name.
-        button.Bind(AutomationProperties.NameProperty, new Binding("Title"));
+        // The content is a grid with no text of its own, so SupplierTitle supplies the accessible name.
+        button.Bind(AutomationProperties.NameProperty, new Binding("SupplierTitle"));
 
         var grid = new Grid
         {
@@ -62,7 +57,7 @@ public partial class SuppliesView : UserControl
         var title = new TextBlock { TextWrapping = TextWrapping.Wrap };
         title.Classes.Add("body");
         title.Classes.Add("ink");
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("SupplierTitle"));
         details.Children.Add(title);
 
         var meta = new StackPanel
@@ -73,15 +68,15 @@ public partial class SuppliesView : UserControl
         details.Children.Add(meta);
 
         var badge = new SupplyPaymentBadge { IsShort = true };
-        badge.Bind(SupplyPaymentBadge.SourceProperty, new Binding("PaymentSource"));
-        badge.Bind(Visual.IsVisibleProperty, new Binding("HasPaymentSource"));
+        badge.Bind(SupplyPaymentBadge.SourceProperty, new Binding("Source"));
+        badge.Bind(Visual.IsVisibleProperty, new Binding("HasPayment"));
         meta.Children.Add(badge);
 
         var date = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         date.Classes.Add("footnote");
         date.Classes.Add("tnum");
         date.Classes.Add("inkSoft");
-        date.Bind(TextBlock.TextProperty, new Binding("DateText"));
+        date.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
         meta.Children.Add(date);
 
         // Notes are capped at two lines and end in an ellipsis.
@@ -93,8 +88,8 @@ public partial class SuppliesView : UserControl
         };
         note.Classes.Add("footnote");
         note.Classes.Add("inkSoft");
-        note.Bind(Visual.IsVisibleProperty, new Binding("HasNote"));
-        note.Bind(TextBlock.TextProperty, new Binding("Note"));
+        note.Bind(Visual.IsVisibleProperty, new Binding("HasComment"));
+        note.Bind(TextBlock.TextProperty, new Binding("Comment"));
         details.Children.Add(note);
 
         var amount = new TextBlock
@@ -105,7 +100,7 @@ public partial class SuppliesView : UserControl
         Grid.SetColumn(amount, 1);
         amount.Classes.Add("amount");
         amount.Classes.Add("ink");
-        amount.Bind(TextBlock.TextProperty, new Binding("AmountText"));
+        amount.Bind(TextBlock.TextProperty, new Binding("TotalFormatted"));
         grid.Children.Add(amount);
 
         return button;

@@ -8,17 +8,17 @@ namespace EldeVex.Features.Supplies;
 public partial class SuppliesView : UserControl
 {
     /// <summary>
-    /// Title, Caption and Amount come from whatever DataContext the row receives. The tone is set,
+    /// Title, Caption and the amount at amountPath come from whatever DataContext the row receives. The tone is set,
     /// not bound, so every row built here shows as an expense whatever the item holds.
     /// </summary>
-    private static Control CreateMoneyRow()
+    private static Control CreateMoneyRow(string amountPath)
     {
         var moneyRow = new MoneyRow();
         // Binding paths are plain strings, so renaming a source property breaks this only at
         // runtime, with no compile error.
         moneyRow.Bind(MoneyRow.TitleProperty, new Binding("Title"));
         moneyRow.Bind(MoneyRow.CaptionProperty, new Binding("Caption"));
-        moneyRow.Bind(MoneyRow.AmountProperty, new Binding("Amount"));
+        moneyRow.Bind(MoneyRow.AmountProperty, new Binding(amountPath));
         moneyRow.AmountTone = AmountTone.Negative;
         return moneyRow;
     }
@@ -26,9 +26,9 @@ public partial class SuppliesView : UserControl
     private static Control CreateBillLine()
     {
         var billLine = new BillLine();
-        billLine.Bind(BillLine.LabelProperty, new Binding("Label"));
+        billLine.Bind(BillLine.LabelProperty, new Binding("Name"));
         billLine.Bind(BillLine.DetailProperty, new Binding("Detail"));
-        billLine.Bind(BillLine.ValueProperty, new Binding("Value"));
+        billLine.Bind(BillLine.ValueProperty, new Binding("TotalFormatted"));
         return billLine;
     }
 
@@ -40,7 +40,7 @@ public partial class SuppliesView : UserControl
     private static Control CreateFactRow()
     {
         var factRow = new FactRow();
-        factRow.Bind(FactRow.LabelProperty, new Binding("Label"));
+        factRow.Bind(FactRow.LabelProperty, new Binding("Title"));
         factRow.Bind(FactRow.ValueProperty, new Binding("Value"));
         return factRow;
     }

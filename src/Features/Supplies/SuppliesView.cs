@@ -18,14 +18,20 @@ namespace EldeVex.Features.Supplies;
 
 public partial class SuppliesView : UserControl
 {
+    /// <summary>The screen is built in code by <see cref="PopulateLayout"/>; it has no markup.</summary>
+    private void InitializeComponent() => PopulateLayout(this);
+
+    private Button DetailDone => this.Get<Button>(nameof(DetailDone));
+
+    private Button ProductDone => this.Get<Button>(nameof(ProductDone));
+
     /// <summary>
     /// Builds the whole screen in code on the given root. The header, the switch and both halves go
     /// in first, and the overlays after them, so every overlay is drawn above the page content.
     /// </summary>
-    private static void PopulateLayout(IServiceProvider serviceProvider, SuppliesView root)
+    private static void PopulateLayout(SuppliesView root)
     {
         var nameScope = new NameScope();
-        root.Styles.Add((IStyle)CompiledAvaloniaXaml.aej.tay(serviceProvider));
 
         var layout = new Grid();
         root.Content = layout;
@@ -66,20 +72,20 @@ public partial class SuppliesView : UserControl
 
         var cartButton = new Button();
         cartButton.Classes.Add("ghost");
-        cartButton.Bind(Visual.IsVisibleProperty, new Binding("Store.IsCartShortcutVisible"));
-        cartButton.Bind(Button.CommandProperty, new Binding("Store.OpenCartCommand"));
+        cartButton.Bind(Visual.IsVisibleProperty, new Binding("Shop.IsCartShortcutVisible"));
+        cartButton.Bind(Button.CommandProperty, new Binding("Shop.OpenCartCommand"));
         var cartBadge = new CountBadge();
-        cartBadge.Bind(CountBadge.CountProperty, new Binding("Store.CartCount"));
+        cartBadge.Bind(CountBadge.CountProperty, new Binding("Shop.CartItemsCount"));
         cartButton.Content = CreateIconLabel("IconCart", 18, "Корзина", cartBadge);
         storeTools.Children.Add(cartButton);
 
         var ordersButton = new Button();
         ordersButton.Classes.Add("ghost");
-        ordersButton.Bind(Button.CommandProperty, new Binding("Store.OpenOrdersCommand"));
+        ordersButton.Bind(Button.CommandProperty, new Binding("Shop.OpenOrdersCommand"));
         ordersButton.Content = CreateIconLabel("IconClipboard", 18, "Мои заказы");
         storeTools.Children.Add(ordersButton);
 
-        storeTools.Children.Add(CreateRefreshButton("Store.RefreshCommand"));
+        storeTools.Children.Add(CreateRefreshButton("Shop.RefreshSuppliersCommand"));
 
         var suppliesRefresh = CreateRefreshButton("RefreshCommand");
         suppliesRefresh.Bind(Visual.IsVisibleProperty, new Binding("IsSuppliesSelected"));
@@ -103,8 +109,8 @@ public partial class SuppliesView : UserControl
         Grid.SetRow(storeView, 2);
         // The store half takes Store as its DataContext. Its visibility flag lives on this view's
         // own view model, so it is read through the nearest UserControl ancestor rather than
-        // through the Store path.
-        storeView.Bind(StyledElement.DataContextProperty, new Binding("Store"));
+        // through the Shop path.
+        storeView.Bind(StyledElement.DataContextProperty, new Binding("Shop"));
         storeView.Bind(Visual.IsVisibleProperty, new Binding("DataContext.IsStoreSelected")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
@@ -150,7 +156,7 @@ public partial class SuppliesView : UserControl
         // Loading, empty and content each have their own flag. The view does not keep them
         // exclusive; the view model must.
         loadingPanel.Bind(Visual.IsVisibleProperty, new Binding("IsLoading"));
-        loadingPanel.Children.Add(new Spinner());
+        loadingPanel.Children.Add(new DesignSystem.Spinner());
 
         var emptyPanel = new Panel { HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 24, 0, 0) };
         suppliesBody.Children.Add(emptyPanel);
@@ -169,14 +175,14 @@ public partial class SuppliesView : UserControl
 
         var postedBlock = new Block { Title = "Проведено" };
         columns.Children.Add(postedBlock);
-        postedBlock.Bind(Block.NoteProperty, new Binding("PostedNote"));
-        postedBlock.Bind(Visual.IsVisibleProperty, new Binding("HasPosted"));
+        postedBlock.Bind(Block.NoteProperty, new Binding("SuppliesNote"));
+        postedBlock.Bind(Visual.IsVisibleProperty, new Binding("HasList"));
 
         var postedList = new ItemsControl();
         postedBlock.Content = postedList;
-        postedList.Bind(ItemsControl.ItemsSourceProperty, new Binding("PostedSupplies"));
-        postedList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_36.Build_1(serviceProvider));
-        postedList.ItemTemplate = new FuncDataTemplate<SupplyRowViewModel>((_, _) => (Control)XamlClosure_36.Build_2(serviceProvider));
+        postedList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
+        postedList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)CreateLedgerPanel());
+        postedList.ItemTemplate = new FuncDataTemplate<SupplyRowViewModel>((_, _) => BuildSupplyRow());
 
         var shiftPanel = new StackPanel();
         columns.Children.Add(shiftPanel);
@@ -194,9 +200,9 @@ public partial class SuppliesView : UserControl
 
         var expensesList = new ItemsControl();
         expensesBody.Children.Add(expensesList);
-        expensesList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Expenses"));
-        expensesList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_36.Build_3(serviceProvider));
-        expensesList.ItemTemplate = new FuncDataTemplate<ExpenseRowViewModel>((_, _) => (Control)XamlClosure_36.Build_4(serviceProvider));
+        expensesList.Bind(ItemsControl.ItemsSourceProperty, new Binding("ExpenseRows"));
+        expensesList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)CreateLedgerPanel());
+        expensesList.ItemTemplate = new FuncDataTemplate<ExpenseRowViewModel>((_, _) => CreateMoneyRow("AmountFormatted"));
 
         expensesBody.Children.Add(CreateFootnote("ExpensesFootnote"));
 
@@ -211,14 +217,14 @@ public partial class SuppliesView : UserControl
 
         var writeOffsList = new ItemsControl();
         writeOffsBody.Children.Add(writeOffsList);
-        writeOffsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("WriteOffs"));
-        writeOffsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_36.Build_5(serviceProvider));
-        writeOffsList.ItemTemplate = new FuncDataTemplate<WriteOffRowViewModel>((_, _) => (Control)XamlClosure_36.Build_6(serviceProvider));
+        writeOffsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("WriteOffRows"));
+        writeOffsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)CreateLedgerPanel());
+        writeOffsList.ItemTemplate = new FuncDataTemplate<WriteOffRowViewModel>((_, _) => CreateMoneyRow("TotalFormatted"));
 
         writeOffsBody.Children.Add(CreateFootnote("WriteOffsFootnote"));
 
         // Supply detail overlay
-        var detailScrim = AddScrim(layout, "IsDetailOpen");
+        var detailScrim = AddScrim(layout, "HasSelection");
         // Registered for both the tunnel and bubble phases, so an event not marked handled reaches
         // the handler twice. Events already handled before it are not delivered, because
         // handledEventsToo is false.
@@ -232,7 +238,7 @@ public partial class SuppliesView : UserControl
         detailCard.Child = detailGrid;
         // The Done button is registered in nameScope under "DetailDone". The name must stay unique
         // in that scope.
-        detailGrid.Children.Add(CreateSheetHeader("Поставка", "DetailDone", "CloseDetailCommand", nameScope));
+        detailGrid.Children.Add(CreateSheetHeader("Поставка", "DetailDone", "CloseSupplyCommand", nameScope));
 
         var detailRule = new Hairline();
         detailGrid.Children.Add(detailRule);
@@ -254,45 +260,45 @@ public partial class SuppliesView : UserControl
         detailTitle.Classes.Add("ink");
         // FallbackValue null clears the text while Detail is null, instead of leaving a failed
         // binding's default in place.
-        detailTitle.Bind(TextBlock.TextProperty, new Binding("Detail.Title") { FallbackValue = null });
+        detailTitle.Bind(TextBlock.TextProperty, new Binding("Selected.SupplierTitle") { FallbackValue = null });
         detailHeading.Children.Add(detailTitle);
 
         var detailSubtitle = new TextBlock();
         detailSubtitle.Classes.Add("secondary");
         detailSubtitle.Classes.Add("tnum");
         detailSubtitle.Classes.Add("inkSoft");
-        detailSubtitle.Bind(TextBlock.TextProperty, new Binding("Detail.Subtitle") { FallbackValue = null });
+        detailSubtitle.Bind(TextBlock.TextProperty, new Binding("Selected.DateText") { FallbackValue = null });
         detailHeading.Children.Add(detailSubtitle);
 
         var itemsBlock = new Block { Title = "Состав" };
         detailBody.Children.Add(itemsBlock);
-        itemsBlock.Bind(Block.NoteProperty, new Binding("Detail.ItemsNote") { FallbackValue = null });
+        itemsBlock.Bind(Block.NoteProperty, new Binding("Selected.ItemsNote") { FallbackValue = null });
 
         var itemsBody = new StackPanel();
         itemsBlock.Content = itemsBody;
 
         var itemsList = new ItemsControl();
         itemsBody.Children.Add(itemsList);
-        itemsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Detail.Items") { FallbackValue = null });
-        itemsList.ItemTemplate = new FuncDataTemplate<SupplyItemRow>((_, _) => (Control)XamlClosure_36.Build_7(serviceProvider));
+        itemsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Selected.Items") { FallbackValue = null });
+        itemsList.ItemTemplate = new FuncDataTemplate<SupplyItemRow>((_, _) => CreateBillLine());
 
         itemsBody.Children.Add(new BillRule());
 
         var totalLine = new BillLine { Label = "Итого", IsTotal = true };
         itemsBody.Children.Add(totalLine);
-        totalLine.Bind(BillLine.ValueProperty, new Binding("Detail.Total") { FallbackValue = null });
+        totalLine.Bind(BillLine.ValueProperty, new Binding("Selected.TotalFormatted") { FallbackValue = null });
 
         var metaBlock = new Block { Title = "Сведения" };
         detailBody.Children.Add(metaBlock);
 
         var metaList = new ItemsControl();
         metaBlock.Content = metaList;
-        metaList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Detail.Meta") { FallbackValue = null });
-        metaList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_36.Build_8(serviceProvider));
-        metaList.ItemTemplate = new FuncDataTemplate<SupplyMetaRow>((_, _) => (Control)XamlClosure_36.Build_9(serviceProvider));
+        metaList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Selected.Facts") { FallbackValue = null });
+        metaList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)CreateLedgerPanel());
+        metaList.ItemTemplate = new FuncDataTemplate<SupplyMetaRow>((_, _) => CreateFactRow());
 
         // Store product overlay
-        var productScrim = AddScrim(layout, "Store.IsProductOpen");
+        var productScrim = AddScrim(layout, "Shop.HasProductDetail");
         productScrim.AddHandler(InputElement.PointerPressedEvent, root.OnProductScrimPressed, RoutingStrategies.Tunnel | RoutingStrategies.Bubble, false);
         productScrim.AddHandler(InputElement.KeyDownEvent, root.OnProductKeyDown, RoutingStrategies.Tunnel | RoutingStrategies.Bubble, false);
 
@@ -301,44 +307,44 @@ public partial class SuppliesView : UserControl
 
         var productGrid = new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,*") };
         productCard.Child = productGrid;
-        productGrid.Children.Add(CreateSheetHeader("Товар", "ProductDone", "Store.CloseProductCommand", nameScope));
+        productGrid.Children.Add(CreateSheetHeader("Товар", "ProductDone", "Shop.CloseProductCommand", nameScope));
 
         var productRule = new Hairline();
         productGrid.Children.Add(productRule);
         Grid.SetRow(productRule, 1);
 
-        // The product body appears only while Store.SelectedProduct is a StoreProductViewModel.
+        // The product body appears only while Shop.ProductDetail is a StoreProductViewModel.
         // Null content leaves the area empty.
-        var productHost = CreateHost<StoreProductViewModel>("Store.SelectedProduct", () => XamlClosure_36.Build_10(serviceProvider));
+        var productHost = CreateHost<StoreProductViewModel>("Shop.ProductDetail", CreateStoreProductDetailView);
         productGrid.Children.Add(productHost);
         Grid.SetRow(productHost, 2);
 
         // Store order overlay
-        var orderScrim = AddScrim(layout, "Store.IsOrderOpen");
+        var orderScrim = AddScrim(layout, "Shop.HasOrderDetail");
         var orderCard = CreateCard(640);
         orderScrim.Child = orderCard;
         // The order overlay has no sheet header. Its hosted content supplies its own layout.
-        orderCard.Child = CreateHost<PurchaseOrderDetailViewModel>("Store.SelectedOrder", () => XamlClosure_36.Build_11(serviceProvider));
+        orderCard.Child = CreateHost<PurchaseOrderDetailViewModel>("Shop.OrderDetail", CreatePurchaseOrderDetailView);
 
         // New supply overlay
-        var newSupplyScrim = AddScrim(layout, "IsNewSupplyOpen");
+        var newSupplyScrim = AddScrim(layout, "HasDraft");
         // Sheets differ from cards only in the extra "sheet" class and in their width: 1240 for a
         // new supply, 780 for a write-off, 448 for an expense.
         var newSupplySheet = CreateSheet(1240);
         newSupplyScrim.Child = newSupplySheet;
-        newSupplySheet.Child = CreateHost<NewSupplyViewModel>("NewSupply", () => XamlClosure_36.Build_12(serviceProvider));
+        newSupplySheet.Child = CreateHost<NewSupplyViewModel>("Draft", CreateNewSupplyView);
 
         // Write-off overlay
-        var writeOffScrim = AddScrim(layout, "IsWriteOffOpen");
+        var writeOffScrim = AddScrim(layout, "HasWriteOffDraft");
         var writeOffSheet = CreateSheet(780);
         writeOffScrim.Child = writeOffSheet;
-        writeOffSheet.Child = CreateHost<WriteOffViewModel>("WriteOff", () => XamlClosure_36.Build_13(serviceProvider));
+        writeOffSheet.Child = CreateHost<WriteOffViewModel>("WriteOffDraft", CreateWriteOffView);
 
         // Expense overlay
-        var expenseScrim = AddScrim(layout, "IsExpenseOpen");
+        var expenseScrim = AddScrim(layout, "HasExpenseDraft");
         var expenseSheet = CreateSheet(448);
         expenseScrim.Child = expenseSheet;
-        expenseSheet.Child = CreateHost<ExpenseViewModel>("Expense", () => XamlClosure_36.Build_14(serviceProvider));
+        expenseSheet.Child = CreateHost<ExpenseViewModel>("ExpenseDraft", CreateExpenseView);
 
         // The scope is attached and completed only after both Done buttons are registered.
         // Avalonia rejects registrations into a completed scope, so any new named control must be
@@ -475,14 +481,14 @@ public partial class SuppliesView : UserControl
         return header;
     }
 
-    private static ContentControl CreateHost<T>(string contentPath, Func<object> build)
+    private static ContentControl CreateHost<T>(string contentPath, Func<Control> build)
     {
         var host = new ContentControl();
         host.Bind(ContentControl.ContentProperty, new Binding(contentPath));
         // The template matches only T, so content of another type falls through to other templates
         // in scope. Every time the template builds, build() is called again and returns a fresh
         // control.
-        host.DataTemplates.Add(new FuncDataTemplate<T>((_, _) => (Control)build()));
+        host.DataTemplates.Add(new FuncDataTemplate<T>((_, _) => build()));
         return host;
     }
 }

@@ -18,6 +18,8 @@ public sealed partial class SupplyDraftRowViewModel : ObservableObject
     /// </summary>
     private readonly Action _changed;
     private bool _isSwitchingUnit;
+    /// <summary>The stock item whose cost the row last took.</summary>
+    private string? _pickedId;
 
     public SupplyDraftRowViewModel(Action changed)
     {
@@ -253,8 +255,11 @@ public sealed partial class SupplyDraftRowViewModel : ObservableObject
     /// <summary>A stock item brings its last cost, shown per pack when it has one.</summary>
     partial void OnSelectedChanged(StockOption? value)
     {
-        if (value?.Item is { } item)
+        // Only a pick of another item does so: the page hands a row a fresh option for the same
+        // item whenever another row's pick changes its list, and the typed entry stays then.
+        if (value?.Item is { } item && item.Id != _pickedId)
         {
+            _pickedId = item.Id;
             // A newly picked item starts in packs. Its cost comes in kopecks per base unit and is
             // shown per pack: 1250 kopecks and a pack of 6 make 75 ₽. With no cost on record, the
             // price field keeps what was typed.

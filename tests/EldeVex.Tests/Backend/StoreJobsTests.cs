@@ -2,7 +2,6 @@ using EldeVex.Core.Formatting;
 using EldeVex.Core.Models;
 using EldeVex.Core.Networking.Endpoints;
 using EldeVex.Core.Services;
-using EldeVex.Features.Payment;
 using EldeVex.Features.Shift;
 using EldeVex.Features.Store;
 using Xunit;
@@ -18,11 +17,9 @@ public sealed class StoreJobsTests
     [Fact]
     public async Task An_order_placed_from_the_cart_is_received_paid_from_the_till_and_cashed_out_on_the_register()
     {
-        await using var till = await Till.StartAsync();
+        await using var till = await Till.StartShiftAsync(0m);
         await using var stand = await FiscalStand.StartAsync();
-        await till.Config.RefreshAsync();
-        await till.Shift.OpenAsync("Анна", 0m, null);
-        var fiscal = new ShiftFiscal(new FiscalCheckout(till.Config, till.Menu, till.Shift, stand.Services), till.Shift, stand.Services);
+        var fiscal = till.FiscalOn(stand);
         var store = new StoreStore(new StoreApi(till.Api));
         using var shop = new StoreViewModel(store, till.Shift, till.Settings, fiscal);
 
@@ -64,9 +61,7 @@ public sealed class StoreJobsTests
 
         // The register holds the cash; the backend's drawer of the shift is empty, so paying from
         // the till asks first.
-        var ctx = fiscal.Context();
-        await stand.Services.Shifts.OpenForShiftAsync(ctx);
-        await stand.Services.Shifts.AddCashAsync(312000, ctx, "Размен");
+        await stand.CashInAsync(fiscal, 312000);
         card.SelectPaymentCommand.Execute(card.PaymentOptions.Single(o => o.Source == SupplyPaymentSource.KassaCash));
         await card.ReceiveCommand.ExecuteAsync(null);
         var shortage = card.CashShortage!;

@@ -5,6 +5,8 @@ using EldeVex.Core.Networking.Endpoints;
 using EldeVex.Core.Offline;
 using EldeVex.Core.Security;
 using EldeVex.Core.Services;
+using EldeVex.Features.Payment;
+using EldeVex.Features.Shift;
 using Microsoft.AspNetCore.Builder;
 
 namespace EldeVex.Tests.Backend;
@@ -66,6 +68,19 @@ internal sealed class Till : IAsyncDisposable
         if (paired) await till.Pairing.PairAsync(Code);
         return till;
     }
+
+    /// <summary>A paired till with the device's settings read and Анна's shift open with <paramref name="openingCash"/>.</summary>
+    public static async Task<Till> StartShiftAsync(decimal openingCash)
+    {
+        var till = await StartAsync();
+        await till.Config.RefreshAsync();
+        await till.Shift.OpenAsync("Анна", openingCash, null);
+        return till;
+    }
+
+    /// <summary>ShiftFiscal over this till's stores and the register stand-in, as ShellViewModel.2.cs joins it.</summary>
+    public ShiftFiscal FiscalOn(FiscalStand stand)
+        => new(new FiscalCheckout(Config, Menu, Shift, stand.Services), Shift, stand.Services);
 
     /// <summary>A loopback address where nothing listens: the server as a till without a connection sees it.</summary>
     public static string DeadAddress() => "http://127.0.0.1:" + TestServer.FreePort();

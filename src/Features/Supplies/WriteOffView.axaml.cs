@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace EldeVex.Features.Supplies;
+
+public partial class WriteOffView : UserControl
+{
+    public WriteOffView() => InitializeComponent();
+}
