@@ -1,6 +1,8 @@
 using System.Net;
 using EldeVex.Core.Models;
+using EldeVex.Core.Networking.Dto;
 using EldeVex.Core.Printing;
+using EldeVex.Features.Settings.Printing;
 using EldeVex.Stubs.Printer;
 using Makaretu.Dns;
 using Xunit;
@@ -35,15 +37,6 @@ public sealed class PrintingTests : IDisposable
             await Task.Delay(50);
         }
         throw new TimeoutException("the printer stand-in got no job");
-    }
-
-    private static async Task UntilAsync(Func<bool> condition)
-    {
-        for (var waited = 0; !condition(); waited += 20)
-        {
-            if (waited > 10_000) throw new TimeoutException();
-            await Task.Delay(20);
-        }
     }
 
     private static PrinterProfile Profile(int port) =>
@@ -104,7 +97,7 @@ public sealed class PrintingTests : IDisposable
         var ticket = queue.Submit(Profile(port), "Лист «Кухня» · стол 5", PrintPolicy.Auto,
             render: _ => [0x1B, 0x40, (byte)'A', 0x0A], key: "o-1", claimed: () => claimed++);
 
-        await UntilAsync(() => queue.State.Waiting == 1);
+        await TestServer.UntilAsync(() => queue.State.Waiting == 1);
         Assert.False(ticket.Completion.IsCompleted);
         Assert.Equal(1, queue.State.Pending);
         Assert.Contains("не ответил", PrintNotice.Of(queue.State)!.Text);
@@ -116,7 +109,7 @@ public sealed class PrintingTests : IDisposable
         Assert.True(outcome.Ok);
         Assert.Equal(1, claimed);
         Assert.Equal(new byte[] { 0x1B, 0x40, (byte)'A', 0x0A }, (await JobsAsync(jobs, 1))[0]);
-        await UntilAsync(() => queue.State.Pending == 0);
+        await TestServer.UntilAsync(() => queue.State.Pending == 0);
         Assert.Null(PrintNotice.Of(queue.State));
     }
 
@@ -128,7 +121,7 @@ public sealed class PrintingTests : IDisposable
         queue.RememberUnfinishedIn(path);
         var ticket = queue.Submit(Profile(TestServer.FreePort()), "Лист «Кухня» · стол 5", PrintPolicy.Auto,
             render: _ => [0x0A], own: true);
-        await UntilAsync(() => queue.State.Waiting == 1);
+        await TestServer.UntilAsync(() => queue.State.Waiting == 1);
         queue.FlushUnfinished();
 
         // The next start reads the list once, before its queue writes the file again.
@@ -143,6 +136,42 @@ public sealed class PrintingTests : IDisposable
         Assert.True(outcome.Dropped);
         Assert.False(outcome.Ok);
         Assert.Null(PrintNotice.BeforeExit(queue.State));
+    }
+
+    [Fact]
+    public async Task Printer_set_up_in_settings_is_saved_and_the_print_service_prints_to_it_until_deleted()
+    {
+        var port = TestServer.FreePort();
+        var jobs = StartPrinter(port);
+        var path = Path.Combine(_dir, "printers.json");
+        var print = new PrintService(new PrinterProfileStore(path), () => new ReceiptContext("Кафе «Лето»", "Анна", "₽"));
+        var printers = new PrintersViewModel(print, new PrinterSectionSource(() => ["Бар", "Кухня"], () => [], null));
+
+        printers.AddCommand.Execute(null);
+        var editor = printers.Editor!;
+        editor.Name = "Касса";
+        editor.Host = "127.0.0.1";
+        editor.Port = port;
+        editor.PrintOnPayment = true;
+        editor.SelectCharsetCommand.Execute("1251");
+        editor.ToggleSectionCommand.Execute(editor.Sections.Single(s => s.Name == "Кухня"));
+        editor.CloseCommand.Execute(null);
+
+        Assert.False(printers.HasOverlay);
+        var saved = Assert.Single(printers.Printers);
+        print.Printers.Flush();
+        var reread = Assert.Single(new PrinterProfileStore(path).Profiles);
+        Assert.Equal((port, true), (reread.Port, reread.CharsetWin1251));
+        Assert.Equal(["Кухня"], reread.SectionNames);
+
+        print.AfterPayment(Order, PaymentMethod.Cash);
+        Assert.Contains("Борщ украинский", CyrillicEncoding.Cp1251.GetString((await JobsAsync(jobs, 1))[0]));
+
+        printers.EditCommand.Execute(saved);
+        printers.Editor!.RequestDeleteCommand.Execute(null);
+        printers.Editor!.ConfirmDeleteCommand.Execute(null);
+        Assert.Empty(print.Printers.Profiles);
+        Assert.False(printers.HasPrinters);
     }
 
     [Fact]
@@ -164,6 +193,29 @@ public sealed class PrintingTests : IDisposable
 /// <summary>The pieces of printing that send nothing.</summary>
 public sealed class PrintingRulesTests
 {
+    [Fact]
+    public async Task Section_missing_from_the_admin_directory_is_flagged_until_created_there_under_its_new_name()
+    {
+        var directory = new List<MenuSectionDto> { new() { Id = "s1", Title = "Кухня" } };
+        var source = new PrinterSectionSource(() => ["Кухня"], () => directory, name =>
+        {
+            directory.Add(new MenuSectionDto { Id = "s2", Title = name + " 2" });
+            return Task.FromResult(name + " 2");
+        });
+        var print = new PrintService(new PrinterProfileStore(path: null), () => ReceiptContext.Empty);
+        var profile = new PrinterProfile { Name = "Бар", SectionNames = ["кухня", "Кальянная"] };
+        var editor = new PrinterEditorViewModel(profile, print, source, () => { }, (_, _) => { }, () => { }, _ => { });
+
+        Assert.Equal(["Кухня", "Кальянная"], editor.Sections.Select(c => c.Name));
+        Assert.Equal([false, true], editor.Sections.Select(c => c.IsLocalOnly));
+        Assert.True(editor.HasLocalOnly);
+
+        await editor.CreateLocalOnlyCommand.ExecuteAsync(null);
+
+        Assert.False(editor.HasLocalOnly);
+        Assert.Equal(["кухня", "Кальянная 2"], print.Printers.Profiles.Single().SectionNames);
+    }
+
     [Fact]
     public void Wrap_keeps_the_indent_and_cuts_words_longer_than_the_line()
     {

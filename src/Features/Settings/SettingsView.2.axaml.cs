@@ -9,7 +9,6 @@ using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using EldeVex.DesignSystem;
-using EldeVex.Features.MenuManager;
 using EldeVex.Features.Store.Kit;
 using EldeVex.Services;
 
@@ -17,40 +16,6 @@ namespace EldeVex.Features.Settings;
 
 public partial class SettingsView : UserControl
 {
-    public SettingsView()
-    {
-        // Set before the markup loads, so anything in it bound to PortPool starts from the stored
-        // port instead of null.
-        PortPool = AppServices.Settings.Port.ToString();
-        AvaloniaXamlLoader.Load(this);
-        // Runs after Load, since the named controls exist only once the markup is built.
-        _portBox = this.FindControl<TextBox>("PortBox");
-        _lanConnectButton = this.FindControl<Button>("LanConnectButton");
-        SetPortState(use_default: true);
-    }
-
-    public static readonly StyledProperty<string> PortPoolProperty =
-        AvaloniaProperty.Register<SettingsView, string>(nameof(PortPool));
-
-    public string PortPool
-    {
-        get => GetValue(PortPoolProperty);
-        set => SetValue(PortPoolProperty, value);
-    }
-
-    /// <summary>
-    /// Blank input counts as valid. Otherwise the trimmed text must parse to 0–65535 inclusive, so
-    /// " 8080 " passes and "70000" or "80a" fails.
-    /// </summary>
-    private static bool IsValidPortPattern(string? s)
-    {
-        if (string.IsNullOrWhiteSpace(s))
-            return true;
-        if (!int.TryParse(s.Trim(), out var p))
-            return false;
-        return p is >= 0 and <= 65535;
-    }
-
     // Command on the view model of the hosting ItemsControl.
     private static Binding ItemsHostCommand(string commandName) => new($"DataContext.{commandName}")
     {
@@ -66,7 +31,7 @@ public partial class SettingsView : UserControl
         row.Bind(ChoiceRow.CaptionProperty, new Binding("Caption"));
         row.Bind(ChoiceRow.IsSelectedProperty, new Binding("IsSelected"));
         row.Bind(AutomationProperties.NameProperty, new Binding("Title"));
-        row.Bind(Button.CommandProperty, ItemsHostCommand("SelectChoiceCommand"));
+        row.Bind(Button.CommandProperty, ItemsHostCommand("SelectCustomerDisplayModeCommand"));
         // An empty-path binding passes the row's own item, so the command receives the chosen
         // entry.
         row.Bind(Button.CommandParameterProperty, new Binding());
@@ -82,8 +47,8 @@ public partial class SettingsView : UserControl
         var chip = new Button();
         chip.Classes.Add("chip");
         chip.BindClass("selected", new Binding("IsSelected"), null!);
-        chip.Bind(ContentControl.ContentProperty, new Binding("Label"));
-        chip.Bind(Button.CommandProperty, ItemsHostCommand("SelectOptionCommand"));
+        chip.Bind(ContentControl.ContentProperty, new Binding("Name"));
+        chip.Bind(Button.CommandProperty, ItemsHostCommand("ToggleCategoryCommand"));
         chip.Bind(Button.CommandParameterProperty, new Binding());
         return chip;
     });
@@ -101,7 +66,7 @@ public partial class SettingsView : UserControl
         segment.Classes.Add("segment");
         // The shared group name keeps only one segment checked at a time.
         segment.GroupName = "settingsAppearance";
-        segment.Bind(ContentControl.ContentProperty, new Binding("Label"));
+        segment.Bind(ContentControl.ContentProperty, new Binding("Title"));
         // One-way, so a click never writes IsSelected back. The selection changes only through the
         // command, and the view model's state then sets the checked segment.
         segment.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected") { Mode = BindingMode.OneWay });
