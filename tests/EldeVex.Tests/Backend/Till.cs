@@ -6,6 +6,8 @@ using EldeVex.Core.Networking.Endpoints;
 using EldeVex.Core.Offline;
 using EldeVex.Core.Security;
 using EldeVex.Core.Services;
+using EldeVex.Features.Payment;
+using EldeVex.Features.Shift;
 using Microsoft.AspNetCore.Builder;
 
 namespace EldeVex.Tests.Backend;
@@ -67,6 +69,19 @@ internal sealed class Till : IAsyncDisposable
         if (paired) await till.Pairing.PairAsync(Code);
         return till;
     }
+
+    /// <summary>A paired till with the device's settings read and Анна's shift open with <paramref name="openingCash"/>.</summary>
+    public static async Task<Till> StartShiftAsync(decimal openingCash)
+    {
+        var till = await StartAsync();
+        await till.Config.RefreshAsync();
+        await till.Shift.OpenAsync("Анна", openingCash, null);
+        return till;
+    }
+
+    /// <summary>ShiftFiscal over this till's stores and the register stand-in, as ShellViewModel.2.cs joins it.</summary>
+    public ShiftFiscal FiscalOn(FiscalStand stand)
+        => new(new FiscalCheckout(Config, Menu, Shift, stand.Services), Shift, stand.Services);
 
     /// <summary>A copy of stubs/Backend/seed.json whose device lacks <paramref name="permission"/>; its path.</summary>
     public static string SeedWithout(string permission)
