@@ -1,10 +1,8 @@
-using System.Text.Json.Nodes;
 using EldeVex.Core.Fiscal;
 using EldeVex.Core.Formatting;
 using EldeVex.Core.Networking.Dto;
 using EldeVex.Core.Networking.Endpoints;
 using EldeVex.Core.Offline;
-using EldeVex.Features.Payment;
 using EldeVex.Features.Shift;
 using EldeVex.Tests.Backend;
 using Xunit;
@@ -29,7 +27,7 @@ public sealed class ShiftTests
             var till = await Till.StartAsync(seed: seed);
             var stand = await FiscalStand.StartAsync(new FiscalApi(till.Api));
             await till.Config.RefreshAsync();
-            var fiscal = new ShiftFiscal(new FiscalCheckout(till.Config, till.Menu, till.Shift, stand.Services), till.Shift, stand.Services);
+            var fiscal = till.FiscalOn(stand);
             var tab = new Tab { Till = till, Stand = stand, Shift = new ShiftViewModel(till.Shift, till.Settings, () => till.Config.RefreshAsync(), fiscal) };
             await tab.Shift.RefreshCommand.ExecuteAsync(null);
             return tab;
@@ -121,12 +119,7 @@ public sealed class ShiftTests
     [Fact]
     public async Task Opening_without_the_right_is_refused_and_the_button_goes_with_the_right()
     {
-        var seed = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")))!;
-        var rights = seed["device_config"]!["permissions"]!.AsArray();
-        rights.Remove(rights.First(p => p!.GetValue<string>() == "shift.open"));
-        var seedPath = Path.Combine(Directory.CreateTempSubdirectory("eldevex-seed-").FullName, "seed.json");
-        File.WriteAllText(seedPath, seed.ToJsonString());
-        await using var tab = await Tab.StartAsync(seedPath);
+        await using var tab = await Tab.StartAsync(Till.SeedWithout("shift.open"));
         // The right was taken away after the tab read the rights.
         tab.Till.Settings.ShiftOpenDenied = false;
 

@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using EldeVex.Core.Models;
 using EldeVex.Core.Services;
+using EldeVex.Features.Shell;
 using EldeVex.Services;
 
 namespace EldeVex.Features.Hall;
@@ -23,6 +24,9 @@ public sealed partial class HallViewModel : ObservableObject
         _service = service;
     }
 
+    /// <summary>Отправка накопленного без связи; оболочка передаёт свою.</summary>
+    public SyncStatusViewModel? Sync { get; init; }
+
     /// <summary>Столы, открытые со схемы зала.</summary>
     public event EventHandler<TableViewModel>? TableOpened;
 
@@ -31,9 +35,6 @@ public sealed partial class HallViewModel : ObservableObject
 
     /// <summary>Загружен список столов; второй аргумент — список отдал сервер, а не кэш.</summary>
     public event Action<IReadOnlyList<TableViewModel>, bool>? TablesLoaded;
-
-    /// <summary>Связь и очередь отправки, общие с оболочкой (null, если её собрали без них).</summary>
-    public Features.Shell.SyncStatusViewModel? Sync { get; init; }
 
     /// <summary>Все столы всех зон.</summary>
     public IReadOnlyList<TableViewModel> AllTables => _all;

@@ -1,10 +1,13 @@
 extern alias backend;
+using System.Text.Json.Nodes;
 using backend::EldeVex.Stubs.Backend;
 using EldeVex.Core.Networking;
 using EldeVex.Core.Networking.Endpoints;
 using EldeVex.Core.Offline;
 using EldeVex.Core.Security;
 using EldeVex.Core.Services;
+using EldeVex.Features.Payment;
+using EldeVex.Features.Shift;
 using Microsoft.AspNetCore.Builder;
 
 namespace EldeVex.Tests.Backend;
@@ -65,6 +68,30 @@ internal sealed class Till : IAsyncDisposable
         var till = new Till(await BackendHost.StartAsync("http://127.0.0.1:0", seed));
         if (paired) await till.Pairing.PairAsync(Code);
         return till;
+    }
+
+    /// <summary>A paired till with the device's settings read and Анна's shift open with <paramref name="openingCash"/>.</summary>
+    public static async Task<Till> StartShiftAsync(decimal openingCash)
+    {
+        var till = await StartAsync();
+        await till.Config.RefreshAsync();
+        await till.Shift.OpenAsync("Анна", openingCash, null);
+        return till;
+    }
+
+    /// <summary>ShiftFiscal over this till's stores and the register stand-in, as ShellViewModel.2.cs joins it.</summary>
+    public ShiftFiscal FiscalOn(FiscalStand stand)
+        => new(new FiscalCheckout(Config, Menu, Shift, stand.Services), Shift, stand.Services);
+
+    /// <summary>A copy of stubs/Backend/seed.json whose device lacks <paramref name="permission"/>; its path.</summary>
+    public static string SeedWithout(string permission)
+    {
+        var seed = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")))!;
+        var rights = seed["device_config"]!["permissions"]!.AsArray();
+        rights.Remove(rights.First(p => p!.GetValue<string>() == permission));
+        var path = Path.Combine(Directory.CreateTempSubdirectory("eldevex-seed-").FullName, "seed.json");
+        File.WriteAllText(path, seed.ToJsonString());
+        return path;
     }
 
     /// <summary>A loopback address where nothing listens: the server as a till without a connection sees it.</summary>
