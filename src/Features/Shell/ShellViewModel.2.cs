@@ -294,6 +294,15 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
         // Пока нет ответа — показывается зал, дальше всё решает сервер.
         _currentPage = PageFor(CashierTab.Hall);
         SyncTabSelection();
+        if (Sync is { } sync)
+        {
+            // Операции, отвергнутые сервером, разбирают в настройках: их число — на вкладке.
+            System.Collections.Specialized.NotifyCollectionChangedEventHandler onFailed =
+                (_, _) => TabOf(CashierTab.Settings).Badge = sync.Failed.Count;
+            sync.Failed.CollectionChanged += onFailed;
+            _teardown.Add(() => sync.Failed.CollectionChanged -= onFailed);
+            onFailed(null, null!);
+        }
         _shift.PropertyChanged += OnShiftChanged;
         Hall.TableOpened += OnTableOpened;
         Hall.TablePaymentRequested += OnTablePaymentRequested;
@@ -374,6 +383,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
                 break;
             case CashierTab.Orders:
                 Orders.RefreshCommand.ExecuteAsync(null);
+                TabOf(CashierTab.Orders).Badge = 0;
                 break;
             case CashierTab.Supplies:
                 _ = Supplies.ActivateAsync();
@@ -418,6 +428,8 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
         if (!ReferenceEquals(page, CurrentPage)) CurrentPage = page;
     }
 
+    private TabItemViewModel TabOf(CashierTab tab) => Tabs.First(t => t.Tab == tab);
+
     private void SyncTabSelection()
     {
         foreach (var tab in Tabs) tab.IsSelected = tab.Tab == SelectedTab;
@@ -443,7 +455,12 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
             HallBusy: Hall.IsBusy,
             OrdersVisible: SelectedTab == CashierTab.Orders,
             ShiftVisible: SelectedTab == CashierTab.Shift));
-        if (plan.Ring) _alerter.Notify();
+        if (plan.Ring)
+        {
+            _alerter.Notify();
+            // Новый заказ гостя ждёт на вкладке заказов, пока её не откроют.
+            if (SelectedTab != CashierTab.Orders) TabOf(CashierTab.Orders).Badge++;
+        }
         if (plan.Hall) _ = RefreshHallAsync(live, timer);
         if (plan.OpenTable && menu != null) menu.RefreshOrderAsync();
         if (plan.Orders) Orders.RefreshCommand.ExecuteAsync(null);

@@ -2,17 +2,16 @@ using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Markup.Xaml;
 using Avalonia.Styling;
-using Avalonia.Themes.Fluent;
 
 namespace EldeVex.Tests.DesignSystem;
 
 /// <summary>
-/// One headless Avalonia session for the UI tests, with the app's look: FluentTheme and
-/// DesignSystem/Theme.axaml (as App.axaml will include them).
+/// One headless Avalonia session for the UI tests, on the program's own App: its App.axaml gives
+/// the look (FluentTheme and DesignSystem/Theme.axaml). Each Run gets a fresh App.
 /// </summary>
 internal static class UiSession
 {
-    private static readonly Lazy<HeadlessUnitTestSession> Session = new(() => HeadlessUnitTestSession.StartNew(typeof(ThemedApp)));
+    private static readonly Lazy<HeadlessUnitTestSession> Session = new(() => HeadlessUnitTestSession.StartNew(typeof(App)));
 
     public static void Run(Action action) => Session.Value.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
 
@@ -25,14 +24,5 @@ internal static class UiSession
         // The avares address names the assembly; it must be loaded before it can be looked up.
         _ = typeof(EldeVex.DesignSystem.Icon).Assembly;
         return (Styles)AvaloniaXamlLoader.Load(new Uri("avares://EldeVex/DesignSystem/Theme.axaml"));
-    }
-
-    public sealed class ThemedApp : Application
-    {
-        public override void Initialize()
-        {
-            Styles.Add(new FluentTheme());
-            Styles.Add(LoadTheme());
-        }
     }
 }

@@ -16,9 +16,8 @@ public sealed class PairingViewTests
     /// sends the code: a code the backend refuses shows its message and the cells start afresh.
     /// </summary>
     [Fact]
-    public void A_typed_wrong_code_shows_the_servers_message_and_clears_the_cells()
-    {
-        UiSession.Run(async () =>
+    public Task A_typed_wrong_code_shows_the_servers_message_and_clears_the_cells()
+        => UiSession.RunAsync(async () =>
         {
             await using var till = await Till.StartAsync(paired: false);
             var model = new PairingViewModel(till.Pairing, till.Instances);
@@ -31,7 +30,7 @@ public sealed class PairingViewTests
             Assert.True(model.Cells[1].IsCurrent);
 
             window.KeyTextInput("00000");
-            await UiSession.Until(() => model.ShowError);
+            await TestServer.UntilAsync(() => model.ShowError);
 
             var error = window.GetVisualDescendants().OfType<TextBlock>()
                 .Single(t => t.IsEffectivelyVisible && t.Classes.Contains("errorText"));
@@ -40,5 +39,4 @@ public sealed class PairingViewTests
             Assert.False(till.Auth.IsPaired);
             window.Close();
         });
-    }
 }
