@@ -17,7 +17,7 @@ public static class CashierTabExtensions
         CashierTab.Hall => "Зал",
         CashierTab.Orders => "Заказы",
         CashierTab.Shift => "Смена",
-        CashierTab.Supplies => "Поставки",
+        CashierTab.Supplies => "Закуп",
         _ => "Настройки",
     };
 

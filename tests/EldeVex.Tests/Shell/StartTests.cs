@@ -67,7 +67,7 @@ public sealed class StartTests
             Shown<ShellView>(window);
             window.UpdateLayout();
             var tabs = window.GetVisualDescendants().OfType<Button>().Where(b => b.Classes.Contains("tab"));
-            Assert.Equal(["Зал", "Заказы", "Смена", "Поставки", "Настройки"],
+            Assert.Equal(["Зал", "Заказы", "Смена", "Закуп", "Настройки"],
                 tabs.Select(b => AutomationProperties.GetName(b)));
             Assert.Equal(CashierTab.Hall, shell.SelectedTab);
             // No shift is open on the stand-in: once the shift is known, the hall tab is the gate.
