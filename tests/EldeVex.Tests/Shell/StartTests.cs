@@ -55,7 +55,7 @@ public sealed class StartTests
     }
 
     [Fact]
-    public Task The_program_opens_on_pairing_and_a_code_brings_the_shell_with_its_tabs_and_the_shift_gate()
+    public Task The_program_opens_on_pairing_and_a_code_brings_the_shell_with_its_tabs_and_the_shift_gate_and_closes_after_its_checks()
         => UiSession.RunAsync(async () =>
         {
             await using var till = await Till.StartAsync(paired: false);
@@ -73,6 +73,11 @@ public sealed class StartTests
             // No shift is open on the stand-in: once the shift is known, the hall tab is the gate.
             await TestServer.UntilAsync(() => shell.CurrentPage is ShiftGateViewModel);
             Shown<ShiftGateView>(window);
+
+            // Closing waits for the print queue and the outbox, then closes.
+            window.Close();
+            Assert.True(window.IsVisible);
+            await TestServer.UntilAsync(() => !window.IsVisible);
             lifetime.TryShutdown();
         });
 
