@@ -297,11 +297,11 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
         if (Sync is { } sync)
         {
             // Операции, отвергнутые сервером, разбирают в настройках: их число — на вкладке.
+            TabOf(CashierTab.Settings).Badge = sync.Failed.Count;
             System.Collections.Specialized.NotifyCollectionChangedEventHandler onFailed =
                 (_, _) => TabOf(CashierTab.Settings).Badge = sync.Failed.Count;
             sync.Failed.CollectionChanged += onFailed;
             _teardown.Add(() => sync.Failed.CollectionChanged -= onFailed);
-            onFailed(null, null!);
         }
         _shift.PropertyChanged += OnShiftChanged;
         Hall.TableOpened += OnTableOpened;

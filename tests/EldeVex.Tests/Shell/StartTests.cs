@@ -3,10 +3,13 @@ using Avalonia.Controls;
 using Avalonia.Automation;
 using Avalonia.Controls.ApplicationLifetimes;
 using System.Net.Http.Json;
+using System.Text.Json;
 using Avalonia.Headless;
 using Avalonia.VisualTree;
 using EldeVex.Core.Models;
+using EldeVex.Core.Offline;
 using EldeVex.Core.Security;
+using EldeVex.Core.Serialization;
 using EldeVex.Core.Services;
 using EldeVex.Features.Auth;
 using EldeVex.Features.Hall;
@@ -84,7 +87,8 @@ public sealed class StartTests
     /// <summary>
     /// Which page and cover the shell shows: the hall tab is the shift gate while the shift is
     /// closed and the hall once it is open; a tapped table covers the tabs with its order until the
-    /// order screen closes; a guest's new order marks the orders tab until it is opened.
+    /// order screen closes; a guest's new order marks the orders tab until it is opened, and
+    /// operations the server refused mark the settings tab.
     /// </summary>
     [Fact]
     public Task The_shell_shows_the_gate_the_hall_and_a_tables_order_as_the_shift_and_the_table_say()
@@ -92,7 +96,13 @@ public sealed class StartTests
         {
             await using var till = await Till.StartAsync(paired: false);
             var (window, root, lifetime) = Start(till);
+            // An operation the server refused for good, left from an earlier run of this establishment.
+            File.WriteAllText(Outbox.PathFor("est-berezka"), JsonSerializer.Serialize(
+                new Outbox.OutboxFile { Rejected = [new OutboxOperation { Kind = OutboxKind.PayOrder, Title = "Стол 5", LastError = "Смена закрыта" }] },
+                AppJsonContext.Default.OutboxFile));
             var shell = await PairAsync(window, root);
+            // Refused operations are sorted out in Settings: their count is on its tab.
+            Assert.Equal(1, shell.Tabs.Single(t => t.Tab == CashierTab.Settings).Badge);
             await TestServer.UntilAsync(() => shell.CurrentPage is ShiftGateViewModel gate && gate.CanOpenShift);
 
             ((ShiftGateViewModel)shell.CurrentPage).GoToShiftCommand.Execute(null);
