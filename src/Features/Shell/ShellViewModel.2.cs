@@ -148,7 +148,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
             var source = new Settings.Printing.PrinterSectionSource(
                 () => catalog.SectionNames,
                 () => catalog.SectionDirectory,
-                async name => (await catalog.CreateSectionAsync(name)).Name);
+                async name => (await catalog.CreateSectionAsync(name)).Title);
             var installedPrinters = new Settings.Printing.PrintersViewModel(print, source);
             Printers = installedPrinters;
             _teardown.Add(installedPrinters.Release);
@@ -294,6 +294,15 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
         // Пока нет ответа — показывается зал, дальше всё решает сервер.
         _currentPage = PageFor(CashierTab.Hall);
         SyncTabSelection();
+        if (Sync is { } sync)
+        {
+            // Операции, отвергнутые сервером, разбирают в настройках: их число — на вкладке.
+            TabOf(CashierTab.Settings).Badge = sync.Failed.Count;
+            System.Collections.Specialized.NotifyCollectionChangedEventHandler onFailed =
+                (_, _) => TabOf(CashierTab.Settings).Badge = sync.Failed.Count;
+            sync.Failed.CollectionChanged += onFailed;
+            _teardown.Add(() => sync.Failed.CollectionChanged -= onFailed);
+        }
         _shift.PropertyChanged += OnShiftChanged;
         Hall.TableOpened += OnTableOpened;
         Hall.TablePaymentRequested += OnTablePaymentRequested;
@@ -374,6 +383,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
                 break;
             case CashierTab.Orders:
                 Orders.RefreshCommand.ExecuteAsync(null);
+                TabOf(CashierTab.Orders).Badge = 0;
                 break;
             case CashierTab.Supplies:
                 _ = Supplies.ActivateAsync();
@@ -418,6 +428,8 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
         if (!ReferenceEquals(page, CurrentPage)) CurrentPage = page;
     }
 
+    private TabItemViewModel TabOf(CashierTab tab) => Tabs.First(t => t.Tab == tab);
+
     private void SyncTabSelection()
     {
         foreach (var tab in Tabs) tab.IsSelected = tab.Tab == SelectedTab;
@@ -438,12 +450,17 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
         // Меню стола обновляется адресно: если открыт другой столик, перезагружать его незачем.
         var menu = Cover as Features.Menu.MenuViewModel;
         var plan = live.Take(new LiveScreen(
-            OpenTableId: menu?.TableServerId,
-            TableOpen: Cover != null,
+            MenuTableId: menu?.TableServerId,
+            HasCover: Cover != null,
             HallBusy: Hall.IsBusy,
-            OrdersOpen: SelectedTab == CashierTab.Orders,
-            ShiftOpen: SelectedTab == CashierTab.Shift));
-        if (plan.Ring) _alerter.Notify();
+            OrdersVisible: SelectedTab == CashierTab.Orders,
+            ShiftVisible: SelectedTab == CashierTab.Shift));
+        if (plan.Ring)
+        {
+            _alerter.Notify();
+            // Новый заказ гостя ждёт на вкладке заказов, пока её не откроют.
+            if (SelectedTab != CashierTab.Orders) TabOf(CashierTab.Orders).Badge++;
+        }
         if (plan.Hall) _ = RefreshHallAsync(live, timer);
         if (plan.OpenTable && menu != null) menu.RefreshOrderAsync();
         if (plan.Orders) Orders.RefreshCommand.ExecuteAsync(null);

@@ -16,8 +16,8 @@ namespace EldeVex.Features.Shell;
 public partial class SyncBanner : UserControl
 {
     /// <summary>
-    /// No DataContext is set here, so it must be inherited from the parent and be a ShellViewModel
-    /// for the compiled bindings.
+    /// No DataContext is set here, so it must be inherited from the parent and be a
+    /// SyncStatusViewModel for the compiled bindings.
     /// </summary>
     public SyncBanner()
     {
