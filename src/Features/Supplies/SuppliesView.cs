@@ -485,10 +485,11 @@ public partial class SuppliesView : UserControl
     {
         var host = new ContentControl();
         host.Bind(ContentControl.ContentProperty, new Binding(contentPath));
-        // The template matches only T, so content of another type falls through to other templates
-        // in scope. Every time the template builds, build() is called again and returns a fresh
-        // control.
-        host.DataTemplates.Add(new FuncDataTemplate<T>((_, _) => build()));
+        // The template matches only T (not null, which FuncDataTemplate<T> takes), so other
+        // content, such as an empty combo box's selection inside the sheet, falls through to other
+        // templates in scope. Every time the template builds, build() is called again and returns a
+        // fresh control.
+        host.DataTemplates.Add(new FuncDataTemplate(typeof(T), (_, _) => build()));
         return host;
     }
 }
