@@ -409,7 +409,8 @@ public sealed partial class BackendState
 
     /// <summary>
     /// A journal document, kept by its ExternalId (a repeat is not created twice). A refund closes
-    /// its task and, with cash, counts as a cash refund of the shift; a cash removal as a payout.
+    /// its task and, with cash, counts as a cash refund of the shift. A cash removal is only kept: the
+    /// till makes one for a supply, expense or purchase paid from the drawer, which counts already.
     /// </summary>
     public Reply FiscalDocument(FiscalDocumentRequestDto body)
     {
@@ -421,7 +422,6 @@ public sealed partial class BackendState
             foreach (var task in _tasks.Where(t => t.Item.ExternalId == body.ExternalId)) task.Done = true;
             Move(MoneyMove.CashRefund, body.Cash ?? 0);
         }
-        else if (body.Kind == "REMOVE_CASH") Move(MoneyMove.CashPayout, body.Cash ?? 0);
         return Reply.Ok(new FiscalDocumentAckDto { Created = true, Id = body.ExternalId });
     }
 
