@@ -5,6 +5,7 @@ using EldeVex.Features.Payment;
 using EldeVex.Features.Shell;
 using EldeVex.Features.Shift;
 using EldeVex.Tests.Backend;
+using EldeVex.Tests.DesignSystem;
 using Xunit;
 
 namespace EldeVex.Tests;
@@ -18,7 +19,7 @@ public sealed class FiscalRefundTests
     [InlineData(Register.Answers)]
     [InlineData(Register.DrawerShort)]
     [InlineData(Register.FallsSilent)]
-    public async Task A_refund_task_shows_as_a_strip_and_the_refund_screen_prints_it_and_clears_it(Register register)
+    public Task A_refund_task_shows_as_a_strip_and_the_refund_screen_prints_it_and_clears_it(Register register) => UiSession.RunAsync(async () =>
     {
         // Once armed, from the refund receipt on (it is printed), no request gets an answer.
         bool armed = false, silent = false;
@@ -79,7 +80,7 @@ public sealed class FiscalRefundTests
         Assert.False(strips.HasStrips);
         await screen.NoticePrimaryCommand.ExecuteAsync(null);
         Assert.False(screen.IsOpen);
-    }
+    });
 
     private static readonly long Now = DateTimeOffset.Parse("2026-06-01T12:00:00Z").ToUnixTimeMilliseconds();
 

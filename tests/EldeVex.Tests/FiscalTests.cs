@@ -4,6 +4,7 @@ using EldeVex.Core.Networking.Dto;
 using EldeVex.Core.Networking.Endpoints;
 using EldeVex.Core.Offline;
 using EldeVex.Tests.Backend;
+using EldeVex.Tests.DesignSystem;
 using Xunit;
 
 namespace EldeVex.Tests;
@@ -221,7 +222,7 @@ public sealed class FiscalTests
     [InlineData(false)]
     // The drawer can't cover it: the task goes back to the queue, and adding the cash refunds it.
     [InlineData(true)]
-    public async Task A_refund_task_from_the_backend_is_claimed_printed_and_leaves_the_queue(bool drawerEmptied)
+    public Task A_refund_task_from_the_backend_is_claimed_printed_and_leaves_the_queue(bool drawerEmptied) => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         await using var stand = await FiscalStand.StartAsync(new FiscalApi(till.Api));
@@ -246,7 +247,7 @@ public sealed class FiscalTests
         Assert.Equal(0L, stand.Number("exchangeBalance"));
         await till.Shift.RefreshAsync();
         Assert.Equal(order.Total, till.Shift.Current!.Totals.CashRefunds);
-    }
+    });
 
     /// <summary>
     /// A cash sale of one dish in an open shift, fiscalized at the register and paid on the server,

@@ -18,7 +18,7 @@ namespace EldeVex.Tests;
 public class HallTablesTests
 {
     [Fact]
-    public async Task Tables_load_from_the_server_and_from_the_cache_while_it_is_out_of_reach()
+    public Task Tables_load_from_the_server_and_from_the_cache_while_it_is_out_of_reach() => UiSession.RunAsync(async () =>
     {
         using var server = new TestServer
         {
@@ -43,7 +43,7 @@ public class HallTablesTests
 
         var empty = new HttpTableService(new TablesApi(server.Client), new LocalCache(Path.Combine(server.Folder, "none")));
         await Assert.ThrowsAsync<ApiException>(() => empty.LoadAllAsync());
-    }
+    });
 
     [Fact]
     public void A_table_without_a_place_gets_its_zones_grid_cell_and_the_lowest_free_number()

@@ -1,7 +1,8 @@
+using Avalonia.Threading;
 using EldeVex.Core.Networking.Dto;
 using EldeVex.Core.Networking.Endpoints;
 using EldeVex.Core.Offline;
-using EldeVex.Core.Services;
+using EldeVex.Tests.DesignSystem;
 using Xunit;
 
 namespace EldeVex.Tests;
@@ -34,18 +35,19 @@ public class OutboxTests
     }
 
     /// <summary>
-    /// Flushes, then waits for the events the flush posted to the UI thread (posts run in order).
+    /// Flushes, then waits for the events the flush posted to the UI thread (posts run in order;
+    /// UiThread.Post would run this one at once, as the test is on the UI thread).
     /// </summary>
     private static async Task FlushAndSettleAsync(Outbox outbox)
     {
         await outbox.FlushAsync();
         var settled = new TaskCompletionSource();
-        UiThread.Post(() => settled.TrySetResult());
+        Dispatcher.UIThread.Post(() => settled.TrySetResult());
         await settled.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     [Fact]
-    public async Task Queue_survives_a_restart_and_replays_in_order_with_the_same_keys()
+    public Task Queue_survives_a_restart_and_replays_in_order_with_the_same_keys() => UiSession.RunAsync(async () =>
     {
         using var server = new TestServer { Answer = TestServer.Unreachable };
         OutboxOperation upsert, move;
@@ -71,10 +73,10 @@ public class OutboxTests
             server.Requests.Select(r => (r.Method, r.Path, r.Key)));
         Assert.Equal([OutboxKind.UpsertOrder, OutboxKind.MoveOrder], applied);
         Assert.False(second.HasPending);
-    }
+    });
 
     [Fact]
-    public async Task A_refused_operation_leaves_the_queue_for_the_failed_list_and_the_next_one_still_goes()
+    public Task A_refused_operation_leaves_the_queue_for_the_failed_list_and_the_next_one_still_goes() => UiSession.RunAsync(async () =>
     {
         using var server = new TestServer { Answer = TestServer.Unreachable };
         using var outbox = Open(server);
@@ -92,10 +94,10 @@ public class OutboxTests
         Assert.Equal([upsert.Id, move.Id], outbox.Failed.Select(op => op.Id));
         Assert.Equal("Стол занят", outbox.Failed[0].LastError);
         Assert.False(outbox.HasPending);
-    }
+    });
 
     [Fact]
-    public void A_newer_snapshot_replaces_the_queued_one_only_while_it_is_the_orders_last_operation()
+    public void A_newer_snapshot_replaces_the_queued_one_only_while_it_is_the_orders_last_operation() => UiSession.Run(() =>
     {
         using var server = new TestServer { Answer = TestServer.Unreachable };
         server.Net.ReportFailure("тест");
@@ -108,5 +110,5 @@ public class OutboxTests
         Assert.False(outbox.TryReplaceUpsert(new OutboxOperation { Kind = OutboxKind.UpsertOrder, OrderClientRequestId = "local-1" }));
         Assert.Equal(2, outbox.Pending.Count());
         Assert.True(outbox.HasPendingFor("k1"));
-    }
+    });
 }

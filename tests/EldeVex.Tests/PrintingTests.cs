@@ -5,6 +5,7 @@ using EldeVex.Core.Printing;
 using EldeVex.Features.Settings.Printing;
 using EldeVex.Stubs.Printer;
 using Makaretu.Dns;
+using EldeVex.Tests.DesignSystem;
 using Xunit;
 
 namespace EldeVex.Tests;
@@ -139,7 +140,7 @@ public sealed class PrintingTests : IDisposable
     }
 
     [Fact]
-    public async Task Printer_set_up_in_settings_is_saved_and_the_print_service_prints_to_it_until_deleted()
+    public Task Printer_set_up_in_settings_is_saved_and_the_print_service_prints_to_it_until_deleted() => UiSession.RunAsync(async () =>
     {
         var port = TestServer.FreePort();
         var jobs = StartPrinter(port);
@@ -172,7 +173,7 @@ public sealed class PrintingTests : IDisposable
         printers.Editor!.ConfirmDeleteCommand.Execute(null);
         Assert.Empty(print.Printers.Profiles);
         Assert.False(printers.HasPrinters);
-    }
+    });
 
     [Fact]
     public async Task Once_and_interactive_jobs_fail_at_once_with_the_printers_message()
@@ -194,7 +195,7 @@ public sealed class PrintingTests : IDisposable
 public sealed class PrintingRulesTests
 {
     [Fact]
-    public async Task Section_missing_from_the_admin_directory_is_flagged_until_created_there_under_its_new_name()
+    public Task Section_missing_from_the_admin_directory_is_flagged_until_created_there_under_its_new_name() => UiSession.RunAsync(async () =>
     {
         var directory = new List<MenuSectionDto> { new() { Id = "s1", Title = "Кухня" } };
         var source = new PrinterSectionSource(() => ["Кухня"], () => directory, name =>
@@ -214,7 +215,7 @@ public sealed class PrintingRulesTests
 
         Assert.False(editor.HasLocalOnly);
         Assert.Equal(["кухня", "Кальянная 2"], print.Printers.Profiles.Single().SectionNames);
-    }
+    });
 
     [Fact]
     public void Wrap_keeps_the_indent_and_cuts_words_longer_than_the_line()

@@ -5,6 +5,7 @@ using EldeVex.Core.Networking.Endpoints;
 using EldeVex.Core.Offline;
 using EldeVex.Features.Shift;
 using EldeVex.Tests.Backend;
+using EldeVex.Tests.DesignSystem;
 using Xunit;
 
 namespace EldeVex.Tests;
@@ -77,7 +78,7 @@ public sealed class ShiftTests
     }
 
     [Fact]
-    public async Task A_shift_opens_with_the_cashier_and_change_counts_its_cash_and_closes_with_the_difference_and_the_z_report()
+    public Task A_shift_opens_with_the_cashier_and_change_counts_its_cash_and_closes_with_the_difference_and_the_z_report() => UiSession.RunAsync(async () =>
     {
         await using var tab = await Tab.StartAsync();
         var shift = tab.Shift;
@@ -114,10 +115,10 @@ public sealed class ShiftTests
         Assert.Equal("Недостача " + Money.Rub(50m), shift.LastShiftCashDiffValue);
         Assert.Equal("чеков 1 на " + ShiftFiscal.Money(39000), shift.ZReportLine);
         Assert.Equal((false, 1L), (tab.RegisterShiftOpen, tab.Stand.Number("zReports")));
-    }
+    });
 
     [Fact]
-    public async Task Opening_without_the_right_is_refused_and_the_button_goes_with_the_right()
+    public Task Opening_without_the_right_is_refused_and_the_button_goes_with_the_right() => UiSession.RunAsync(async () =>
     {
         await using var tab = await Tab.StartAsync(Till.SeedWithout("shift.open"));
         // The right was taken away after the tab read the rights.
@@ -129,10 +130,10 @@ public sealed class ShiftTests
         Assert.True(tab.Shift.IsOpenDenied);
         Assert.False(tab.Shift.ShowPrimaryAction);
         Assert.False(tab.RegisterShiftOpen);
-    }
+    });
 
     [Fact]
-    public async Task A_receipt_printed_but_not_paid_holds_the_close_even_without_the_register_until_the_cashier_marks_it()
+    public Task A_receipt_printed_but_not_paid_holds_the_close_even_without_the_register_until_the_cashier_marks_it() => UiSession.RunAsync(async () =>
     {
         await using var tab = await Tab.StartAsync();
         await tab.OpenAsync("Ирина", "0");
@@ -152,10 +153,10 @@ public sealed class ShiftTests
 
         Assert.False(tab.Till.Shift.IsOpen);
         Assert.Equal("чеков 1 на " + ShiftFiscal.Money(39000), tab.Shift.ZReportLine);
-    }
+    });
 
     [Fact]
-    public async Task A_register_that_does_not_answer_keeps_the_shift_open_until_the_cashier_closes_without_it()
+    public Task A_register_that_does_not_answer_keeps_the_shift_open_until_the_cashier_closes_without_it() => UiSession.RunAsync(async () =>
     {
         await using var tab = await Tab.StartAsync();
         await tab.OpenAsync("Ирина", "0");
@@ -173,5 +174,5 @@ public sealed class ShiftTests
         Assert.False(tab.Till.Shift.IsOpen);
         Assert.False(tab.Shift.HasZReport);
         Assert.True(tab.RegisterShiftOpen);
-    }
+    });
 }

@@ -4,6 +4,7 @@ using EldeVex.Core.Networking.Dto;
 using EldeVex.Core.Networking.Endpoints;
 using EldeVex.Core.Offline;
 using EldeVex.Core.Services;
+using EldeVex.Tests.DesignSystem;
 using Xunit;
 
 namespace EldeVex.Tests.Backend;
@@ -12,7 +13,7 @@ namespace EldeVex.Tests.Backend;
 public class CoreJobsTests
 {
     [Fact]
-    public async Task Pairing_with_a_code_stores_the_key_and_later_calls_pass()
+    public Task Pairing_with_a_code_stores_the_key_and_later_calls_pass() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync(paired: false);
 
@@ -22,10 +23,10 @@ public class CoreJobsTests
         Assert.Equal("Кофейня «Берёзка»", till.Auth.EstablishmentName);
         Assert.Equal(session.ApiKey, till.Auth.DeviceKey);
         Assert.Equal(10, (await till.Tables.ListAsync()).Count());
-    }
+    });
 
     [Fact]
-    public async Task A_wrong_code_shows_the_servers_message_and_leaves_the_till_unpaired()
+    public Task A_wrong_code_shows_the_servers_message_and_leaves_the_till_unpaired() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync(paired: false);
 
@@ -36,10 +37,10 @@ public class CoreJobsTests
         Assert.False(till.Auth.IsPaired);
         var unpaired = await Assert.ThrowsAsync<ApiException>(() => till.Tables.ListAsync());
         Assert.True(unpaired.IsUnauthorized);
-    }
+    });
 
     [Fact]
-    public async Task A_shift_opens_and_closes_with_its_totals()
+    public Task A_shift_opens_and_closes_with_its_totals() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         await till.Shift.RefreshAsync();
@@ -53,10 +54,10 @@ public class CoreJobsTests
         Assert.False(till.Shift.IsOpen);
         Assert.Equal(-10m, till.Shift.Current!.Totals.CashDiff);
         Assert.Equal(1, till.Shift.Current.ShiftNumber);
-    }
+    });
 
     [Fact]
-    public async Task The_menu_loads_and_is_kept_for_offline()
+    public Task The_menu_loads_and_is_kept_for_offline() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
 
@@ -73,10 +74,10 @@ public class CoreJobsTests
         await offline.EnsureLoadedAsync();
         Assert.Equal(till.Menu.Categories.Select(c => c.Name), offline.Categories.Select(c => c.Name));
         Assert.NotNull(offline.DishById("dish-latte"));
-    }
+    });
 
     [Fact]
-    public async Task An_order_written_offline_reaches_the_server_once_when_the_connection_is_back()
+    public Task An_order_written_offline_reaches_the_server_once_when_the_connection_is_back() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         till.Settings.ApiBaseUrl = Till.DeadAddress();
@@ -107,10 +108,10 @@ public class CoreJobsTests
         Assert.Equal("local-1", order.ClientRequestId);
         Assert.Equal(540m, order.Total);
         Assert.Equal(order.Id, (await till.Tables.CurrentOrderAsync("tbl-3"))!.Id);
-    }
+    });
 
     [Fact]
-    public async Task The_orders_list_shows_the_tills_orders_and_filters_by_status()
+    public Task The_orders_list_shows_the_tills_orders_and_filters_by_status() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         var first = await till.Tables.UpsertOrderAsync("tbl-1", Snapshot("a", "dish-espresso", 1), default, "key-a");
@@ -125,10 +126,10 @@ public class CoreJobsTests
         var cancelled = Assert.Single(till.OrderList.Orders);
         Assert.Equal(first.Id, cancelled.Id);
         Assert.True(cancelled.ClosedOnServer);
-    }
+    });
 
     [Fact]
-    public async Task Device_config_brings_permissions_and_fiscal_settings()
+    public Task Device_config_brings_permissions_and_fiscal_settings() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
 
@@ -141,7 +142,7 @@ public class CoreJobsTests
         Assert.Equal("inpas", till.Config.Acquiring!.NormalizedProvider);
         Assert.False(till.Settings.ShiftCloseDenied);
         Assert.True(File.Exists(Path.Combine(till.Folder, "fiscal-config.json")));
-    }
+    });
 
     private static UpsertTableOrderRequestDto Snapshot(string localId, string dishId, int quantity) => new()
     {

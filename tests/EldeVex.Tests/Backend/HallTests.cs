@@ -3,6 +3,7 @@ using EldeVex.Core.Networking.Dto;
 using EldeVex.Core.Offline;
 using EldeVex.Features.Hall;
 using EldeVex.Services;
+using EldeVex.Tests.DesignSystem;
 using Xunit;
 
 namespace EldeVex.Tests.Backend;
@@ -20,7 +21,7 @@ public class HallTests
     };
 
     [Fact]
-    public async Task The_hall_shows_its_tables_by_zone_with_their_state()
+    public Task The_hall_shows_its_tables_by_zone_with_their_state() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         var order = await till.Tables.UpsertOrderAsync("tbl-2", Order("a"), default, "key-a");
@@ -46,10 +47,10 @@ public class HallTests
 
         Assert.Equal([1, 2], hall.Tables.Select(t => t.Number));
         Assert.All(hall.Tables, t => Assert.Equal(TableZone.Takeaway, t.Zone));
-    }
+    });
 
     [Fact]
-    public async Task A_tap_opens_a_table_a_hold_pays_one_with_an_order_and_in_editing_a_tap_selects()
+    public Task A_tap_opens_a_table_a_hold_pays_one_with_an_order_and_in_editing_a_tap_selects() => UiSession.RunAsync(async () =>
     {
         using var server = new TestServer();
         var hall = new HallViewModel(new InMemoryTableService(), server.Settings);
@@ -73,10 +74,10 @@ public class HallTests
         hall.EditLayoutCommand.Execute(null);
         Assert.Null(hall.SelectedTable);
         Assert.False(hall.RemoveTableCommand.CanExecute(null));
-    }
+    });
 
     [Fact]
-    public async Task A_moved_added_or_removed_table_is_kept_by_the_backend()
+    public Task A_moved_added_or_removed_table_is_kept_by_the_backend() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         await till.Tables.UpsertOrderAsync("tbl-4", Order("a"), default, "key-a");
@@ -101,10 +102,10 @@ public class HallTests
         Assert.Equal((0.5, 0.45), (reloaded.Tables[0].NormalizedX, reloaded.Tables[0].NormalizedY));
         Assert.Equal(TableLayout.GridPosition(9, TableZone.Hall), (reloaded.Tables[^1].NormalizedX, reloaded.Tables[^1].NormalizedY));
         Assert.Equal(hall.Tables.Select(t => t.Number), reloaded.Tables.Select(t => t.Number));
-    }
+    });
 
     [Fact]
-    public async Task Offline_the_last_loaded_hall_comes_from_the_cache_and_a_move_waits_for_the_server()
+    public Task Offline_the_last_loaded_hall_comes_from_the_cache_and_a_move_waits_for_the_server() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         await Hall(till).LoadCommand.ExecuteAsync(null);
@@ -130,5 +131,5 @@ public class HallTests
         await till.Outbox.FlushAsync();
         Assert.True(await hall.RefreshFromServerAsync());
         Assert.Equal((0.3, 0.7), (hall.Tables[0].NormalizedX, hall.Tables[0].NormalizedY));
-    }
+    });
 }

@@ -6,6 +6,7 @@ using EldeVex.Core.Networking.Dto;
 using EldeVex.Core.Networking.Endpoints;
 using EldeVex.Core.Printing;
 using EldeVex.Stubs.Printer;
+using EldeVex.Tests.DesignSystem;
 using Xunit;
 
 namespace EldeVex.Tests.Backend;
@@ -14,7 +15,7 @@ namespace EldeVex.Tests.Backend;
 public class KitchenTicketsTests
 {
     [Fact]
-    public async Task A_waiters_kitchen_ticket_prints_once_and_not_again_after_a_reconnect()
+    public Task A_waiters_kitchen_ticket_prints_once_and_not_again_after_a_reconnect() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         // The printer stand-in stops with the test, or after 30 s if the test ends early.
@@ -76,5 +77,5 @@ public class KitchenTicketsTests
         Assert.DoesNotContain("Медовик", sent[1]);
         Assert.Empty((await api.PendingAsync()).Results);
         stop.Cancel();
-    }
+    });
 }

@@ -15,7 +15,7 @@ namespace EldeVex.Tests.Backend;
 public sealed class OrdersTabTests
 {
     [Fact]
-    public async Task The_feed_lists_filters_searches_refreshes_and_opens_orders_and_shows_the_snapshot_offline()
+    public Task The_feed_lists_filters_searches_refreshes_and_opens_orders_and_shows_the_snapshot_offline() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         await till.Shift.OpenAsync("Анна", 0m, null);
@@ -66,10 +66,10 @@ public sealed class OrdersTabTests
         await offline.RefreshCommand.ExecuteAsync(null);
         Assert.Equal(3, offline.Rows.Count);
         Assert.StartsWith("3 заказа · снимок от ", offline.FooterText);
-    }
+    });
 
     [Fact]
-    public async Task On_a_wide_window_the_picked_order_stays_beside_the_feed_and_an_order_that_failed_to_reload_says_so()
+    public Task On_a_wide_window_the_picked_order_stays_beside_the_feed_and_an_order_that_failed_to_reload_says_so() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         var first = await Upsert(till, "tbl-1", "dish-espresso", 1);
@@ -94,10 +94,10 @@ public sealed class OrdersTabTests
         tab.OpenOrderCommand.Execute(tab.Rows[0]);
         await TestServer.UntilAsync(() => !tab.Selected!.IsLoading);
         Assert.Equal("Не удалось обновить — показаны данные из списка", tab.Selected!.LoadError);
-    }
+    });
 
     [Fact]
-    public async Task The_view_shows_the_feed_and_the_card_over_it_on_a_narrow_window_and_beside_it_on_a_wide_one()
+    public Task The_view_shows_the_feed_and_the_card_over_it_on_a_narrow_window_and_beside_it_on_a_wide_one() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         await Upsert(till, "tbl-1", "dish-espresso", 1);
@@ -125,7 +125,7 @@ public sealed class OrdersTabTests
             Assert.Contains(Texts(window), t => t == "Заказ #1");
             window.Close();
         });
-    }
+    });
 
     private static IEnumerable<string?> Texts(Window window)
         => window.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text);

@@ -13,6 +13,7 @@ using EldeVex.Features.Hall;
 using EldeVex.Features.Payment;
 using EldeVex.Stubs.CardTerminal;
 using EldeVex.Stubs.Printer;
+using EldeVex.Tests.DesignSystem;
 using Xunit;
 
 namespace EldeVex.Tests.Backend;
@@ -108,7 +109,7 @@ public sealed class PaymentTests : IAsyncLifetime
     private long Receipt(string field) => _fiscal!.Number(field);
 
     [Fact]
-    public async Task Cash_with_a_discount_and_change_is_paid_with_a_fiscal_receipt_and_the_drawer_opens()
+    public Task Cash_with_a_discount_and_change_is_paid_with_a_fiscal_receipt_and_the_drawer_opens() => UiSession.RunAsync(async () =>
     {
         var payment = await StartAsync();
         PaymentResult? closed = null;
@@ -134,10 +135,10 @@ public sealed class PaymentTests : IAsyncLifetime
             await Task.Delay(50);
         }
         Assert.Contains("\u001Bp", Encoding.Latin1.GetString(File.ReadAllBytes(Directory.GetFiles(_jobs)[0])));
-    }
+    });
 
     [Fact]
-    public async Task A_card_paid_on_the_terminal_is_registered_as_non_cash()
+    public Task A_card_paid_on_the_terminal_is_registered_as_non_cash() => UiSession.RunAsync(async () =>
     {
         var payment = await StartAsync();
         Select(payment, PaymentMethod.Card);
@@ -150,10 +151,10 @@ public sealed class PaymentTests : IAsyncLifetime
         Assert.Equal((1L, 300000L), (Receipt("receiptNumber"), Receipt("exchangeBalance")));
         await _till.Shift.RefreshAsync();
         Assert.Equal(930m, _till.Shift.Current!.Totals.Card);
-    }
+    });
 
     [Fact]
-    public async Task A_declined_card_leaves_the_order_unpaid_and_a_mixed_split_then_pays_it()
+    public Task A_declined_card_leaves_the_order_unpaid_and_a_mixed_split_then_pays_it() => UiSession.RunAsync(async () =>
     {
         var payment = await StartAsync();
         Select(payment, PaymentMethod.Mixed);
@@ -173,10 +174,10 @@ public sealed class PaymentTests : IAsyncLifetime
         var order = await PaidOrderAsync(payment.Receipt!);
         Assert.Equal([("cash", 200m), ("card", 730m)], order.Payments!.Select(p => (p.Method, p.Amount)));
         Assert.Equal((1L, 300000L + 20000L), (Receipt("receiptNumber"), Receipt("exchangeBalance")));
-    }
+    });
 
     [Fact]
-    public async Task A_receipt_printed_but_not_recorded_is_offered_again_with_its_pay_and_not_printed_twice()
+    public Task A_receipt_printed_but_not_recorded_is_offered_again_with_its_pay_and_not_printed_twice() => UiSession.RunAsync(async () =>
     {
         var payment = await StartAsync();
         await _till.Shift.CloseAsync(3000m, null);
@@ -195,10 +196,10 @@ public sealed class PaymentTests : IAsyncLifetime
         await again.PayCommand.ExecuteAsync(null);
         Assert.Equal(837m, (await PaidOrderAsync(again.Receipt!)).Payments![0].Amount);
         Assert.Equal(1L, Receipt("receiptNumber"));
-    }
+    });
 
     [Fact]
-    public async Task Discount_and_split_arithmetic_decide_what_can_be_paid()
+    public Task Discount_and_split_arithmetic_decide_what_can_be_paid() => UiSession.RunAsync(async () =>
     {
         var payment = await StartAsync(fiscal: false);
 
@@ -219,10 +220,10 @@ public sealed class PaymentTests : IAsyncLifetime
         Split(payment, "500", "290,50");
         Assert.True(payment.CanPay);
         Assert.Equal(["Наличные", "Карта"], payment.ReceiptParts.Select(p => p.Title));
-    }
+    });
 
     [Fact]
-    public async Task An_order_changed_on_the_server_is_shown_afresh_and_paid_at_its_new_total()
+    public Task An_order_changed_on_the_server_is_shown_afresh_and_paid_at_its_new_total() => UiSession.RunAsync(async () =>
     {
         var payment = await StartAsync(fiscal: false);
         using var http = new HttpClient { BaseAddress = new Uri(_till.Address) };
@@ -236,10 +237,10 @@ public sealed class PaymentTests : IAsyncLifetime
         Assert.Equal(1080m, payment.Subtotal);
         await payment.PayCommand.ExecuteAsync(null);
         Assert.Equal(1080m, (await PaidOrderAsync(payment.Receipt!)).Payments![0].Amount);
-    }
+    });
 
     [Fact]
-    public async Task A_payment_taken_offline_is_queued_and_reaches_the_server_once()
+    public Task A_payment_taken_offline_is_queued_and_reaches_the_server_once() => UiSession.RunAsync(async () =>
     {
         var payment = await StartAsync(fiscal: false);
         _till.Settings.ApiBaseUrl = Till.DeadAddress();
@@ -258,15 +259,15 @@ public sealed class PaymentTests : IAsyncLifetime
         Assert.Single(order.Payments!);
         await _till.Shift.RefreshAsync();
         Assert.Equal((930m, 1), (_till.Shift.Current!.Totals.Cash, _till.Shift.Current.Totals.Orders));
-    }
+    });
 
     public Task InitializeAsync() => Task.CompletedTask;
 
-    public async Task DisposeAsync()
+    public Task DisposeAsync() => UiSession.RunAsync(async () =>
     {
         _stop.Cancel();
         if (_fiscal is not null) await _fiscal.DisposeAsync();
         if (_till is not null) await _till.DisposeAsync();
         try { Directory.Delete(_jobs, recursive: true); } catch (IOException) { }
-    }
+    });
 }

@@ -21,7 +21,7 @@ namespace EldeVex.Tests.Backend;
 public sealed class SettingsTests
 {
     [Fact]
-    public async Task Server_address_must_be_http_and_an_applied_one_is_checked_against_the_server()
+    public Task Server_address_must_be_http_and_an_applied_one_is_checked_against_the_server() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         var page = new SettingsViewModel(till.Settings, till.Auth, till.Config,
@@ -48,10 +48,10 @@ public sealed class SettingsTests
         Assert.Equal(till.Address, till.Settings.ApiBaseUrl);
         Assert.True(page.ConnectionOk, page.ConnectionStatus);
         Assert.Matches(@"^Сервер отвечает · \d+ мс$", page.ConnectionStatus);
-    }
+    });
 
     [Fact]
-    public async Task Settings_page_shows_its_sections_saves_a_tapped_appearance_and_removes_a_refused_operation()
+    public Task Settings_page_shows_its_sections_saves_a_tapped_appearance_and_removes_a_refused_operation() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         // An operation the server refused for good, left from an earlier run.
@@ -93,10 +93,10 @@ public sealed class SettingsTests
             Assert.Contains(editor.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Кириллица");
             window.Close();
         });
-    }
+    });
 
     [Fact]
-    public async Task Menu_board_edits_stay_dirty_until_saved_and_the_server_keeps_what_was_saved()
+    public Task Menu_board_edits_stay_dirty_until_saved_and_the_server_keeps_what_was_saved() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         await till.Config.RefreshAsync();
@@ -132,10 +132,10 @@ public sealed class SettingsTests
         board.Activate();
         Assert.Equal("Завтраки", board.Title);
         Assert.False(board.IsDirty);
-    }
+    });
 
     [Fact]
-    public async Task Menu_board_without_the_owners_right_is_read_only()
+    public Task Menu_board_without_the_owners_right_is_read_only() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync(seed: Till.SeedWithout("settings.edit"));
         await till.Config.RefreshAsync();
@@ -149,10 +149,10 @@ public sealed class SettingsTests
         board.Title = "Завтраки";
         Assert.False(board.Categories[0].IsSelected);
         Assert.False(board.SaveCommand.CanExecute(null));
-    }
+    });
 
     [Fact]
-    public async Task Fiscal_card_checks_the_register_opens_and_closes_its_shift_and_forgets_it()
+    public Task Fiscal_card_checks_the_register_opens_and_closes_its_shift_and_forgets_it() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         await using var stand = await FiscalStand.StartAsync();
@@ -183,7 +183,7 @@ public sealed class SettingsTests
         card.AcceptConfirmCommand.Execute(null);
         Assert.False(card.HasSavedAddress);
         Assert.Null(fiscal.Device.Profile);
-    }
+    });
 
     private static async Task Until(Func<bool> condition)
     {

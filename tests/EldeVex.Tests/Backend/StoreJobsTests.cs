@@ -4,6 +4,7 @@ using EldeVex.Core.Networking.Endpoints;
 using EldeVex.Core.Services;
 using EldeVex.Features.Shift;
 using EldeVex.Features.Store;
+using EldeVex.Tests.DesignSystem;
 using Xunit;
 
 namespace EldeVex.Tests.Backend;
@@ -15,7 +16,7 @@ public sealed class StoreJobsTests
     private const string Roastery = "sup-roast";
 
     [Fact]
-    public async Task An_order_placed_from_the_cart_is_received_paid_from_the_till_and_cashed_out_on_the_register()
+    public Task An_order_placed_from_the_cart_is_received_paid_from_the_till_and_cashed_out_on_the_register() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartShiftAsync(0m);
         await using var stand = await FiscalStand.StartAsync();
@@ -81,10 +82,10 @@ public sealed class StoreJobsTests
         // The cash-out runs in the background.
         for (var i = 0; i < 100 && stand.Number("exchangeBalance") != 0; i++) await Task.Delay(50);
         Assert.Equal(0L, stand.Number("exchangeBalance"));
-    }
+    });
 
     [Fact]
-    public async Task A_new_order_is_cancelled_from_its_card_and_a_shipped_one_offers_no_cancel()
+    public Task A_new_order_is_cancelled_from_its_card_and_a_shipped_one_offers_no_cancel() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         var store = new StoreStore(new StoreApi(till.Api));
@@ -111,10 +112,10 @@ public sealed class StoreJobsTests
         Assert.Equal("CANCELLED", shop.Orders.Single(o => o.Id == kept.Id).Status);
         await store.LoadOrdersAsync();
         Assert.Equal("CANCELLED", store.Orders.Single(o => o.Id == kept.Id).Status);
-    }
+    });
 
     [Fact]
-    public async Task The_cart_holds_one_supplier_and_submits_only_from_the_suppliers_minimum()
+    public Task The_cart_holds_one_supplier_and_submits_only_from_the_suppliers_minimum() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         var store = new StoreStore(new StoreApi(till.Api));
@@ -146,10 +147,10 @@ public sealed class StoreJobsTests
         for (var i = 0; i < 3; i++) cart.Lines[0].DecrementCommand.Execute(null);
         Assert.Null(store.CartSupplier);
         Assert.True(cart.IsEmpty);
-    }
+    });
 
     [Fact]
-    public async Task A_catalog_answer_without_its_supplier_shows_that_the_supplier_is_unavailable()
+    public Task A_catalog_answer_without_its_supplier_shows_that_the_supplier_is_unavailable() => UiSession.RunAsync(async () =>
     {
         using var server = new TestServer { Answer = _ => TestServer.Json(200, """{"supplier":null,"categories":[]}""") };
         using var catalog = new StoreCatalogViewModel(Farm, "Ферма", new StoreStore(new StoreApi(server.Client)),
@@ -158,5 +159,5 @@ public sealed class StoreJobsTests
         await catalog.LoadAsync();
 
         Assert.Equal(("Поставщик недоступен", true), (catalog.Error, catalog.ShowErrorState));
-    }
+    });
 }

@@ -4,6 +4,7 @@ using EldeVex.Core.Networking.Endpoints;
 using EldeVex.Core.Services;
 using EldeVex.Features.Shift;
 using EldeVex.Features.Supplies;
+using EldeVex.Tests.DesignSystem;
 using Xunit;
 
 namespace EldeVex.Tests.Backend;
@@ -25,7 +26,7 @@ public sealed class SuppliesJobsTests
     }
 
     [Fact]
-    public async Task A_supply_of_a_stock_item_and_a_new_item_is_paid_from_the_till_through_the_shortage_confirmation_and_opens_as_a_card()
+    public Task A_supply_of_a_stock_item_and_a_new_item_is_paid_from_the_till_through_the_shortage_confirmation_and_opens_as_a_card() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartShiftAsync(0m);
         await using var stand = await FiscalStand.StartAsync();
@@ -77,10 +78,10 @@ public sealed class SuppliesJobsTests
         Assert.Equal(150, stock.Single(s => s.Id == "stk-eggs").Quantity);
         Assert.Equal((2, 60000L), stock.Where(s => s.Name == "Сироп ванильный").Select(s => (s.Quantity, s.CostPerUnit)).Single());
         await Until(() => stand.Number("exchangeBalance") == 0);
-    }
+    });
 
     [Fact]
-    public async Task Picking_an_item_in_one_row_keeps_another_rows_entry_and_the_totals_follow_packs_and_base_units()
+    public Task Picking_an_item_in_one_row_keeps_another_rows_entry_and_the_totals_follow_packs_and_base_units() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         await till.Shift.RefreshAsync();
@@ -112,10 +113,10 @@ public sealed class SuppliesJobsTests
         napkins.Selected = Pick(napkins, null);
         (napkins.NewName, napkins.PackLabel, napkins.PackSizeText, napkins.PriceRubText) = ("Салфетки", "пачка", "3", "100");
         Assert.Equal((3333, 9999, "1 × пачка 3 шт = 3 шт"), (napkins.BaseCostKopecks, napkins.LineKopecks, napkins.PackMathText));
-    }
+    });
 
     [Fact]
-    public async Task A_write_off_of_two_items_with_a_reason_lists_under_the_shift_and_takes_the_stock()
+    public Task A_write_off_of_two_items_with_a_reason_lists_under_the_shift_and_takes_the_stock() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         var tab = Tab(till);
@@ -141,10 +142,10 @@ public sealed class SuppliesJobsTests
         Assert.Contains(tab.WriteOffRows, r => r.Title == "Сливки 33%" && r.Subtitle.StartsWith("0,5 л · Порча") && r.Comment == "Скисло");
         var stock = (await new SuppliesApi(till.Api).StockItemsAsync()).ToList();
         Assert.Equal((22.0, 2.5), (stock.Single(s => s.Id == "stk-milk").Quantity, stock.Single(s => s.Id == "stk-cream").Quantity));
-    }
+    });
 
     [Fact]
-    public async Task A_cash_expense_with_a_category_lists_under_the_shift_and_an_empty_name_or_amount_is_not_sent()
+    public Task A_cash_expense_with_a_category_lists_under_the_shift_and_an_empty_name_or_amount_is_not_sent() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartShiftAsync(5000m);
         var supplies = new SuppliesStore(new SuppliesApi(till.Api));
@@ -171,5 +172,5 @@ public sealed class SuppliesJobsTests
         Assert.True(tab.HasShiftActivity);
         await till.Shift.RefreshAsync();
         Assert.Equal(350m, till.Shift.Current!.Totals.CashExpenses);
-    }
+    });
 }

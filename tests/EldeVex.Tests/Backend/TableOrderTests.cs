@@ -43,7 +43,7 @@ public sealed class TableOrderTests
     }
 
     [Fact]
-    public async Task An_order_is_taken_sent_moved_and_cancelled_through_the_menu()
+    public Task An_order_is_taken_sent_moved_and_cancelled_through_the_menu() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         using var stop = new CancellationTokenSource();
@@ -116,10 +116,10 @@ public sealed class TableOrderTests
         Assert.Equal("CANCELLED", (await till.Orders.GetAsync(order.Id)).Status);
         Assert.False(second.IsOccupied);
         await JobsAsync(jobs, 3);
-    }
+    });
 
     [Fact]
-    public async Task An_order_sent_without_a_connection_is_queued_reaches_the_backend_once_and_so_does_its_cancel()
+    public Task An_order_sent_without_a_connection_is_queued_reaches_the_backend_once_and_so_does_its_cancel() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         var orders = Store(till);
@@ -153,10 +153,10 @@ public sealed class TableOrderTests
         await till.Outbox.FlushAsync();
         Assert.False(till.Outbox.HasPending);
         Assert.Equal("CANCELLED", (await till.Orders.GetAsync(order.Id)).Status);
-    }
+    });
 
     [Fact]
-    public async Task Leaving_with_typing_not_added_asks_first_and_then_keeps_only_what_was_added()
+    public Task Leaving_with_typing_not_added_asks_first_and_then_keeps_only_what_was_added() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         var orders = Store(till);
@@ -178,10 +178,10 @@ public sealed class TableOrderTests
         Assert.True(closed);
         Assert.Equal(1, Assert.Single(orders.Lines(table)).Quantity);
         Assert.Equal(1, Assert.Single((await till.Tables.CurrentOrderAsync("tbl-8"))!.Items).Quantity);
-    }
+    });
 
     [Fact]
-    public async Task A_draft_not_yet_sent_survives_a_restart_and_is_sent_from_the_restarted_till()
+    public Task A_draft_not_yet_sent_survives_a_restart_and_is_sent_from_the_restarted_till() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         await till.Menu.EnsureLoadedAsync();
@@ -200,10 +200,10 @@ public sealed class TableOrderTests
         Assert.True(restarted.IsDirty(table));
         Assert.Null((await restarted.FlushAsync(table)).Error);
         Assert.Equal(719m, (await till.Tables.CurrentOrderAsync("tbl-4"))!.Total);
-    }
+    });
 
     [Fact]
-    public async Task Lines_sent_to_an_order_closed_on_another_device_are_split_off_and_sent_as_a_new_order()
+    public Task Lines_sent_to_an_order_closed_on_another_device_are_split_off_and_sent_as_a_new_order() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         await till.Menu.EnsureLoadedAsync();
@@ -229,10 +229,10 @@ public sealed class TableOrderTests
         Assert.NotEqual(closedId, fresh.Id);
         Assert.Equal("dish-medovik", Assert.Single(fresh.Items).DishId);
         Assert.Null(orders.LeftoverNotice(table));
-    }
+    });
 
     [Fact]
-    public async Task Cancel_is_refused_without_the_right_once_the_order_is_on_the_server()
+    public Task Cancel_is_refused_without_the_right_once_the_order_is_on_the_server() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         await till.Menu.EnsureLoadedAsync();
@@ -252,10 +252,10 @@ public sealed class TableOrderTests
         orders.AddDish(typed, medovik);
         Assert.Null((await orders.CancelAsync(typed)).Error);
         Assert.True(orders.IsEmpty(typed));
-    }
+    });
 
     [Fact]
-    public async Task The_menu_view_shows_the_dishes_and_its_code_built_panels_reach_the_view_model()
+    public Task The_menu_view_shows_the_dishes_and_its_code_built_panels_reach_the_view_model() => UiSession.RunAsync(async () =>
     {
         await using var till = await Till.StartAsync();
         await till.Menu.EnsureLoadedAsync();
@@ -286,5 +286,5 @@ public sealed class TableOrderTests
             Assert.Same(menu.MovePick!.SelectTableCommand, tile.Command);
             window.Close();
         });
-    }
+    });
 }

@@ -14,10 +14,31 @@ internal static class UiSession
 {
     private static readonly Lazy<HeadlessUnitTestSession> Session = new(() => HeadlessUnitTestSession.StartNew(typeof(ThemedApp)));
 
-    public static void Run(Action action) => Session.Value.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
+    /// <summary>Set inside <see cref="RunAsync"/>: the flow is already on the UI thread.</summary>
+    private static readonly AsyncLocal<bool> OnUiThread = new();
 
-    /// <summary>An async flow on the UI thread, where the program's view models and services run.</summary>
-    public static Task RunAsync(Func<Task> action) => Session.Value.Dispatch(async () => { await action(); return true; }, CancellationToken.None);
+    /// <summary>
+    /// Runs on the UI thread; inside <see cref="RunAsync"/> at once, as the session runs one test at
+    /// a time and a second dispatch would wait for the first.
+    /// </summary>
+    public static void Run(Action action)
+    {
+        if (OnUiThread.Value) action();
+        else Session.Value.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
+    }
+
+    /// <summary>
+    /// An async flow on the UI thread, where the program's view models and services run. A test
+    /// that drives them runs whole through here (or <see cref="Run"/>): while any test is on the
+    /// UI thread, Application.Current is set and UiThread.Post queues their work there, which a
+    /// test thread would race.
+    /// </summary>
+    public static Task RunAsync(Func<Task> action) => Session.Value.Dispatch(async () =>
+    {
+        OnUiThread.Value = true;
+        await action();
+        return true;
+    }, CancellationToken.None);
 
     /// <summary>The theme file as the program loads it, by its avares address.</summary>
     public static Styles LoadTheme()
