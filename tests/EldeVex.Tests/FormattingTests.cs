@@ -1,5 +1,6 @@
 using EldeVex.Core.Formatting;
 using EldeVex.Core.Utilities;
+using EldeVex.Tests.DesignSystem;
 using Xunit;
 
 namespace EldeVex.Tests;
@@ -17,8 +18,12 @@ public class FormattingTests
         Assert.Equal(expected.Replace('_', Nbsp), Money.Rub(decimal.Parse(value, System.Globalization.CultureInfo.InvariantCulture)));
     }
 
+    /// <summary>
+    /// On the UI thread: the shell reformats on the change through UiThread.Post, and the symbol is
+    /// shared with the UI tests, which the session runs one at a time.
+    /// </summary>
     [Fact]
-    public void Money_symbol_change_reformats_and_receipt_suffix_follows()
+    public void Money_symbol_change_reformats_and_receipt_suffix_follows() => UiSession.Run(() =>
     {
         var raised = 0;
         void OnChanged() => raised++;
@@ -39,7 +44,7 @@ public class FormattingTests
         }
 
         Assert.Equal("р.", Money.ReceiptSuffix(Money.Symbol));
-    }
+    });
 
     [Theory]
     [InlineData("1 234,567", "1234,56")]
