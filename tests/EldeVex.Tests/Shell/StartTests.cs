@@ -82,6 +82,8 @@ public sealed class StartTests
             Assert.True(window.IsVisible);
             await TestServer.UntilAsync(() => !window.IsVisible);
             lifetime.TryShutdown();
+            // The process would end here; the test disposes the shell so its services stop posting.
+            (root.Content as IDisposable)?.Dispose();
         });
 
     /// <summary>
@@ -133,5 +135,7 @@ public sealed class StartTests
             Assert.IsType<OrdersViewModel>(shell.CurrentPage);
             Assert.Equal(0, ordersTab.Badge);
             lifetime.TryShutdown();
+            // The process would end here; the test disposes the shell so its services stop posting.
+            (root.Content as IDisposable)?.Dispose();
         });
 }
