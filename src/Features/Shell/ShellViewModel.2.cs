@@ -401,6 +401,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
             Hall.LoadCommand.ExecuteAsync(null),
             Shift.RefreshCommand.ExecuteAsync(null),
             _deviceConfig.RefreshAsync(),
+            _paymentSettings.RefreshAsync(),
             _catalog.EnsureLoadedAsync());
         // This runs only if every load above succeeded, because WhenAll rethrows once all of them
         // finish.

@@ -15,6 +15,7 @@ using EldeVex.Features.Auth;
 using EldeVex.Features.Hall;
 using EldeVex.Features.Menu;
 using EldeVex.Features.Orders;
+using EldeVex.Features.Payment;
 using EldeVex.Features.Shell;
 using EldeVex.Features.Shift;
 using EldeVex.Tests.Backend;
@@ -88,7 +89,7 @@ public sealed class StartTests
     /// Which page and cover the shell shows: the hall tab is the shift gate while the shift is
     /// closed and the hall once it is open; a tapped table covers the tabs with its order until the
     /// order screen closes; a guest's new order marks the orders tab until it is opened, and
-    /// operations the server refused mark the settings tab.
+    /// operations the server refused mark the settings tab; a held table with an order opens its payment.
     /// </summary>
     [Fact]
     public Task The_shell_shows_the_gate_the_hall_and_a_tables_order_as_the_shift_and_the_table_say()
@@ -132,6 +133,12 @@ public sealed class StartTests
             shell.SelectTabCommand.Execute(CashierTab.Orders);
             Assert.IsType<OrdersViewModel>(shell.CurrentPage);
             Assert.Equal(0, ordersTab.Badge);
+
+            // Holding a table with an order opens its payment, with the establishment's methods read at start.
+            await TestServer.UntilAsync(() => shell.Hall.AllTables.Any(t => t.ServerId == "tbl-2" && t.IsFilled));
+            shell.Hall.HoldTable(shell.Hall.AllTables.Single(t => t.ServerId == "tbl-2"));
+            var payment = Assert.IsType<PaymentViewModel>(shell.Cover);
+            Assert.Contains(payment.MethodOptions, o => o.Method == PaymentMethod.Transfer);
             lifetime.TryShutdown();
         });
 }
