@@ -190,8 +190,8 @@ public sealed partial class ShiftViewModel : ObservableObject
     public bool HasCashBreakdown =>
         Totals?.CashRefunds is not null || Totals?.CashPayouts is not null || Totals?.CashExpenses is not null;
 
-    /// <summary>Блок «Наличными / Возвраты / Выплаты / Расходы»; скрыт вместе с выручкой.</summary>
-    public bool ShowCashBreakdown => ShowRevenue && HasCashBreakdown;
+    /// <summary>Блок «Наличными / Возвраты / Выплаты / Расходы» открытой смены; скрыт вместе с выручкой.</summary>
+    public bool ShowCashBreakdown => IsOpen && ShowRevenue && HasCashBreakdown;
     public string CashRefundsFormatted => Money.Rub(Totals?.CashRefunds ?? 0m);
     public string CashPayoutsFormatted => Money.Rub(Totals?.CashPayouts ?? 0m);
     public string CashExpensesFormatted => Money.Rub(Totals?.CashExpenses ?? 0m);
