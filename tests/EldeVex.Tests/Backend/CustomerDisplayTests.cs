@@ -1,3 +1,5 @@
+using Avalonia.Controls;
+using Avalonia.VisualTree;
 using EldeVex.Core.Models;
 using EldeVex.Core.Networking;
 using EldeVex.Core.Networking.Endpoints;
@@ -53,7 +55,13 @@ public class CustomerDisplayTests
 
         service.ShowOrder(table);
         await UntilAsync(display, () => display.Sources.Count == 1);
-        display.SelectSourceCommand.Execute(display.Sources[0]);
+        // The till is picked on the display's own list, as its window shows it.
+        var window = new Window { Content = new RemoteDisplayView { DataContext = display } };
+        window.Show();
+        window.UpdateLayout();
+        var row = window.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, display.Sources[0].SourceName));
+        row.Command!.Execute(row.CommandParameter);
+        window.Close();
         Assert.Equal(till.Auth.DeviceId, settings.CustomerDisplaySource);
         await UntilAsync(display, () => display.Screen.Stage == "order");
         var line = Assert.Single(display.Screen.Lines);
