@@ -197,6 +197,7 @@ public partial class PrinterEditorView : UserControl
             CreateSegment("printerPaper", "58 мм", "IsNarrow", "SelectPaperCommand", "32"),
             CreateSegment("printerPaper", "80 мм", "IsWide", "SelectPaperCommand", "48"));
         paperTrack.SetValue(Layoutable.WidthProperty, Resource("FieldMaxWidth"));
+        paperTrack.HorizontalAlignment = HorizontalAlignment.Left;
 
         var hint = CreateFootnote();
         hint.Text = "Ошиблись с шириной — строки переносятся не там, где надо, а итог уезжает за край.";
