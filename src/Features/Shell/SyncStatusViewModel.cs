@@ -51,15 +51,17 @@ public sealed partial class SyncStatusViewModel : ObservableObject
     public bool CanFlushNow => !IsOffline && PendingCount > 0;
 
     public string StatusText => PendingCount == 0
-        ? "Всё отправлено на сервер"
+        ? HasStuck ? StuckText : "Всё отправлено на сервер"
         : $"В очереди {PendingCount} {Plural.Pick(PendingCount, "операция", "операции", "операций")}"
           + (IsOffline ? " · ждут связи" : string.Empty);
 
     public string SyncBannerText => HasStuck
-        ? $"Сервер не принял {Failed.Count} {Plural.Pick(Failed.Count, "операцию", "операции", "операций")}"
+        ? StuckText
         : HasOfflineReceipts
             ? "Оплаты без связи ещё не отправлены"
             : StatusText;
+
+    private string StuckText => $"Сервер не принял {Failed.Count} {Plural.Pick(Failed.Count, "операцию", "операции", "операций")}";
 
     public string SyncBannerDetail => HasStuck
         ? "Посмотреть и убрать их можно в Настройках, раздел «Офлайн-данные»."

@@ -74,6 +74,8 @@ public sealed class SettingsTests
             window.UpdateLayout();
             var texts = window.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToHashSet();
             Assert.Superset(new HashSet<string?> { "Оформление", "Экран гостя", "Меню на ТВ", "Принтеры", "Журнал", "Офлайн-данные" }, texts);
+            // A refused operation still listed is not "all sent".
+            Assert.Contains("Сервер не принял 1 операцию", texts);
 
             var dark = window.GetVisualDescendants().OfType<RadioButton>().Single(r => Equals(r.Content, "Тёмное"));
             dark.Command!.Execute(dark.CommandParameter);
