@@ -191,6 +191,9 @@ public sealed partial class PaymentViewModel : ObservableObject
     {
         if (option is null || IsProcessing) return;
         Method = option.Method;
+        // A refusal told of the method left behind, as a new attempt clears it.
+        Error = null;
+        CanSkipReceipt = false;
         MarkSelection();
     }
 

@@ -166,6 +166,10 @@ public sealed class PaymentTests : IAsyncLifetime
         Assert.Contains("ОТКАЗАНО (код 05)", payment.Error);
         Assert.False((await _till.Tables.CurrentOrderAsync("tbl-1"))!.IsPaid);
         Assert.Equal(0L, Receipt("receiptNumber"));
+        // Another method drops the card's refusal.
+        Select(payment, PaymentMethod.Cash);
+        Assert.Null(payment.Error);
+        Select(payment, PaymentMethod.Mixed);
 
         Split(payment, "200", "730");
         await payment.PayCommand.ExecuteAsync(null);
