@@ -39,6 +39,8 @@ public sealed class GuestScreen(CustomerDisplayBranding branding) : ObservableOb
             l.Modifiers is { Count: > 0 } mods ? string.Join(", ", mods) : null }.Where(p => p is not null)),
         Money.RubFromKopecks(l.Total))).ToList();
 
+    /// <summary>Сумма — это сумма строк; снимок чека строк не несёт, и под ним остаётся одно «Итого».</summary>
+    public bool HasSubtotal => State.Lines.Count > 0;
     public string SubtotalText => Money.RubFromKopecks(State.Subtotal);
     public bool HasDiscount => State.Discount > 0;
     public string DiscountText => "−" + Money.RubFromKopecks(State.Discount);
