@@ -258,7 +258,7 @@ public partial class SuppliesView : UserControl
         var detailTitle = new TextBlock { TextWrapping = TextWrapping.Wrap };
         detailTitle.Classes.Add("blockTitle");
         detailTitle.Classes.Add("ink");
-        // FallbackValue null clears the text while Detail is null, instead of leaving a failed
+        // FallbackValue null clears the text while Selected is null, instead of leaving a failed
         // binding's default in place.
         detailTitle.Bind(TextBlock.TextProperty, new Binding("Selected.SupplierTitle") { FallbackValue = null });
         detailHeading.Children.Add(detailTitle);

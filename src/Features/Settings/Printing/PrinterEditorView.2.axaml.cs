@@ -167,7 +167,7 @@ public partial class PrinterEditorView : UserControl
             "При добавлении на стол",
             "Уходят только новые позиции — повар не приготовит дважды.",
             "PrintOnAdd");
-        // Shares ShowAutoPrint with the payment toggle below, so both automatic triggers show and
+        // Shares ShowAutoTriggers with the payment toggle below, so both automatic triggers show and
         // hide together.
         onAdd.Bind(Visual.IsVisibleProperty, new Binding("ShowAutoTriggers"));
 
@@ -191,7 +191,7 @@ public partial class PrinterEditorView : UserControl
 
     private static Control CreatePaperBlock()
     {
-        // The parameters "32" and "48" go to SetPaperCommand, and only the "58 мм" and "80 мм"
+        // The parameters "32" and "48" go to SelectPaperCommand, and only the "58 мм" and "80 мм"
         // labels are shown to the user.
         var paperTrack = CreateSegmentTrack(
             CreateSegment("printerPaper", "58 мм", "IsNarrow", "SelectPaperCommand", "32"),
@@ -268,7 +268,7 @@ public partial class PrinterEditorView : UserControl
         hint.Text = "Иероглифы вместо русских букв — почти всегда неверный номер страницы, а не «плохой» принтер. Не знаете номер: напечатайте подбор — принтер выдаст «АБВГДЕ» каждым номером, останется вбить тот, что читается. Сервисный чек можно получить и без кассы: выключите принтер и включите с зажатой кнопкой Feed. Если в строке «Chinese character mode» стоит не NO — принтер печатает иероглифы независимо от настроек кассы.";
 
         var block = CreateBlock("Кириллица", CreateStack("SpacingL", charsetField, codePageField, probePanel, hint));
-        // The whole Cyrillic block, test prints included, depends on ShowCharset.
+        // The whole Cyrillic block, test prints included, depends on IsTextMode.
         block.Bind(Visual.IsVisibleProperty, new Binding("IsTextMode"));
         return block;
     }
@@ -357,7 +357,7 @@ public partial class PrinterEditorView : UserControl
         };
         chevron.Classes.Add("disclosure");
         Grid.SetColumn(chevron, 1);
-        // Adds the "open" class to the chevron while IsAdvancedOpen is true and removes it
+        // Adds the "open" class to the chevron while IsAdvancedExpanded is true and removes it
         // otherwise.
         chevron.BindClass("open", new Binding("IsAdvancedExpanded"), null!);
         chevron.SetValue(Icon.DataProperty, Resource("IconChevronDown"));
