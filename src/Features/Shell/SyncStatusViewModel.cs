@@ -69,7 +69,7 @@ public sealed partial class SyncStatusViewModel : ObservableObject
             ? "Касса работает без связи: всё сохранено и уйдёт на сервер, когда она появится."
             : "Отправляем по порядку.";
 
-    /// <summary>«Повторить»: проверить связь; если она есть, очередь уйдёт сама.</summary>
+    /// <summary>«Повторить»: проверить связь; если она есть, отправить очередь.</summary>
     [RelayCommand]
     private async Task EmptyRetryAsync()
     {
