@@ -359,8 +359,8 @@ public sealed partial class PaymentViewModel : ObservableObject
     {
         Lines.Clear();
         foreach (var line in _orders.Lines(Table)) Lines.Add(line);
+        // A new subtotal rebuilds the cash chips through OnSubtotalChanged.
         Subtotal = _orders.Total(Table);
-        BuildCashChips();
         OnPropertyChanged(nameof(CanPay));
     }
 
