@@ -371,15 +371,19 @@ public sealed partial class PaymentViewModel : ObservableObject
         if (restored.CashReceived is { } received) CashReceivedText = MoneyInput.Format(received);
         if (restored.Split is { } split)
             foreach (var line in SplitLines)
-                line.AmountText = MoneyInput.Format(line.Method switch
-                {
-                    PaymentMethod.Cash => split.Cash,
-                    PaymentMethod.Card => split.Card,
-                    PaymentMethod.Transfer => split.Transfer,
-                    _ => split.QrCode,
-                });
+                line.AmountText = MoneyInput.Format(PartOf(split, line.Method));
         MarkSelection();
     }
+
+    /// <summary>Доля способа в смешанной оплате; у смешанной самой — 0.</summary>
+    private static decimal PartOf(MixedPaymentSplit split, PaymentMethod method) => method switch
+    {
+        PaymentMethod.Cash => split.Cash,
+        PaymentMethod.Card => split.Card,
+        PaymentMethod.Transfer => split.Transfer,
+        PaymentMethod.QrCode => split.QrCode,
+        _ => 0m,
+    };
 
     private MixedPaymentSplit Split()
     {
@@ -450,14 +454,7 @@ public sealed partial class PaymentViewModel : ObservableObject
         MixedPaymentSplit split, IEnumerable<PaymentMethodOptionViewModel> options)
     {
         if (method == PaymentMethod.Mixed)
-            return options.Select(o => (o.Method, Amount: o.Method switch
-                {
-                    PaymentMethod.Cash => split.Cash,
-                    PaymentMethod.Card => split.Card,
-                    PaymentMethod.Transfer => split.Transfer,
-                    PaymentMethod.QrCode => split.QrCode,
-                    _ => 0m,
-                }))
+            return options.Select(o => (o.Method, Amount: PartOf(split, o.Method)))
                 .Where(p => p.Amount > 0)
                 .Select(p => new ReceiptPart(PaymentMethods.Title(p.Method), Money.Rub(p.Amount))).ToList();
         var parts = new List<ReceiptPart> { new(PaymentMethods.Title(method), Money.Rub(payable)) };
