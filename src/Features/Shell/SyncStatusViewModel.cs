@@ -23,8 +23,8 @@ public sealed partial class SyncStatusViewModel : ObservableObject
         {
             if (e.PropertyName == nameof(Connectivity.IsOnline)) Core.Services.UiThread.Post(Refresh);
         };
+        // Every change to the queue or the refused list, a flush's included, raises QueueChanged.
         _outbox.QueueChanged += Refresh;
-        _outbox.FlushCompleted += _ => Refresh();
         Refresh();
     }
 
