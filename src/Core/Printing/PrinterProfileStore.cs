@@ -80,15 +80,7 @@ public sealed class PrinterProfileStore
             var list = new List<PrinterProfile>(_profiles.Count);
             foreach (var profile in _profiles)
             {
-                var names = new List<string>(profile.SectionNames.Count);
-                foreach (var name in profile.SectionNames)
-                {
-                    var renamed = renames.FirstOrDefault(r =>
-                        string.Equals(r.Key.Trim(), name.Trim(), StringComparison.CurrentCultureIgnoreCase)).Value ?? name;
-                    if (!names.Any(n => string.Equals(n.Trim(), renamed.Trim(), StringComparison.CurrentCultureIgnoreCase)))
-                        names.Add(renamed);
-                }
-
+                var names = Renamed(profile.SectionNames, renames);
                 if (names.SequenceEqual(profile.SectionNames, StringComparer.Ordinal))
                 {
                     list.Add(profile);
@@ -106,6 +98,20 @@ public sealed class PrinterProfileStore
             AppLog.Info("printer", $"разделы принтеров переименованы: {renames.Count}");
             ScheduleSave();
         }
+    }
+
+    /// <summary>Имена разделов после переименования: старое имя (без регистра и пробелов по краям) заменяется новым, повторы схлопываются.</summary>
+    public static List<string> Renamed(IReadOnlyList<string> names, IReadOnlyDictionary<string, string> renames)
+    {
+        var result = new List<string>(names.Count);
+        foreach (var name in names)
+        {
+            var renamed = renames.FirstOrDefault(r =>
+                string.Equals(r.Key.Trim(), name.Trim(), StringComparison.CurrentCultureIgnoreCase)).Value ?? name;
+            if (!result.Any(n => string.Equals(n.Trim(), renamed.Trim(), StringComparison.CurrentCultureIgnoreCase)))
+                result.Add(renamed);
+        }
+        return result;
     }
 
     /// <summary>Записать справочник сейчас, на вызывающем потоке. На выходе из программы.</summary>

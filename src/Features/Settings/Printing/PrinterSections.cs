@@ -1,3 +1,4 @@
+using EldeVex.Core.Printing;
 using EldeVex.Core.Networking.Dto;
 
 namespace EldeVex.Features.Settings.Printing;
@@ -16,15 +17,7 @@ public static class PrinterSections
 
     /// <summary>Имена после создания разделов: старое имя заменяется новым, повторы схлопываются.</summary>
     public static IEnumerable<string> ApplyRenames(List<string> names, Dictionary<string, string> renames)
-    {
-        var result = new List<string>(names.Count);
-        foreach (var name in names)
-        {
-            var renamed = renames.TryGetValue(name, out var now) ? now : name;
-            if (!result.Any(kept => Same(kept, renamed))) result.Add(renamed);
-        }
-        return result;
-    }
+        => PrinterProfileStore.Renamed(names, renames);
 
     private static bool Same(string a, string b) =>
         string.Equals(a.Trim(), b.Trim(), StringComparison.CurrentCultureIgnoreCase);
