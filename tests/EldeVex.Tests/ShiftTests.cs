@@ -1,3 +1,6 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using EldeVex.Core.Fiscal;
 using EldeVex.Core.Formatting;
 using EldeVex.Core.Networking.Dto;
@@ -174,5 +177,33 @@ public sealed class ShiftTests
         Assert.False(tab.Till.Shift.IsOpen);
         Assert.False(tab.Shift.HasZReport);
         Assert.True(tab.RegisterShiftOpen);
+    });
+
+    [Fact]
+    public Task The_opening_balance_prompt_keeps_a_wrong_amount_and_returns_a_comma_amount() => UiSession.RunAsync(async () =>
+    {
+        var owner = new Window();
+        owner.Show();
+        OpenShiftDialog? dialog = null;
+        using var opened = Window.WindowOpenedEvent.AddClassHandler<OpenShiftDialog>((shown, _) => dialog = shown);
+        var prompt = OpenShiftDialog.PromptAsync(owner);
+        Assert.NotNull(dialog);
+        var amount = dialog.GetVisualDescendants().OfType<TextBox>().Single(t => t.Name == "Amount");
+        var error = dialog.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Name == "Error");
+        var button = dialog.GetVisualDescendants().OfType<Button>().Single();
+        Assert.False(error.IsVisible);
+
+        amount.Text = "abc";
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.True(error.IsVisible);
+        Assert.False(string.IsNullOrEmpty(error.Text));
+        Assert.True(dialog.IsVisible);
+        Assert.False(prompt.IsCompleted);
+
+        amount.Text = "1,5";
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal(1.5m, await prompt);
+        Assert.False(dialog.IsVisible);
+        owner.Close();
     });
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using Avalonia.Controls;
-using Avalonia.Markup.Xaml;
 
 namespace EldeVex.Features.Shift;
 
@@ -54,10 +53,5 @@ public partial class OpenShiftDialog : Window
             return;
         }
         Close();
-    }
-
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
     }
 }
