@@ -8,7 +8,7 @@
 // Two small routes outside /api/ help tests reach the program's recovery paths:
 //   POST /stub/drop-next  the next /api/ request (?method=addCash: the next of that method) is carried
 //                         out, then the connection is cut with no reply (the driver sees DROPPED and
-//                         asks getFDByExternalID / the cash report);
+//                         asks getFDByExternalID / the cash report); each call drops one more reply;
 //   GET  /stub/state      the register's state as JSON.
 //
 // Usage: dotnet run --project stubs/FiscalRegister -- [--port 8002] [--busy 1] [--shift-hours 24]

@@ -2,6 +2,7 @@
 // two helper routes POST /stub/drop-next and GET /stub/state (see Program.cs). Program.cs starts it
 // from the command line; tests start it in-process on a free loopback port (port 0).
 
+using System.Collections.Concurrent;
 using System.Net;
 using System.Text;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -12,8 +13,8 @@ namespace EldeVex.Stubs.FiscalRegister;
 public sealed class RegisterServer : IAsyncDisposable
 {
     private readonly WebApplication _app;
-    /// <summary>Whose reply to drop next: a method name, "*" for any, null for none.</summary>
-    private string? _drop;
+    /// <summary>Whose replies to drop, in turn: a method name, or "*" for any.</summary>
+    private readonly ConcurrentQueue<string> _drops = new();
 
     private RegisterServer(WebApplication app, Register register)
     {
@@ -44,9 +45,9 @@ public sealed class RegisterServer : IAsyncDisposable
 
     /// <summary>
     /// The next /api/ request (of <paramref name="method"/>, or any with "*") is carried out, then
-    /// its connection is cut with no reply.
+    /// its connection is cut with no reply. Each call drops one more reply, after those asked before.
     /// </summary>
-    public void DropNextReply(string method = "*") => Volatile.Write(ref _drop, method);
+    public void DropNextReply(string method = "*") => _drops.Enqueue(method);
 
     public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
 
@@ -64,8 +65,7 @@ public sealed class RegisterServer : IAsyncDisposable
             var text = await reader.ReadToEndAsync();
             var answer = Register.Handle(method, text);
             log($"fiscal register stand-in: {method} -> {answer.Rc}");
-            var drop = Volatile.Read(ref _drop);
-            if (drop is not null && (drop == "*" || drop == method) && Interlocked.CompareExchange(ref _drop, null, drop) == drop)
+            if (_drops.TryPeek(out var drop) && (drop == "*" || drop == method) && _drops.TryDequeue(out _))
             {
                 log("fiscal register stand-in: reply dropped on purpose");
                 context.Abort();

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -39,12 +40,12 @@ public sealed partial class PaymentViewModel : ObservableObject
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(DiscountAmount), nameof(PayableTotal), nameof(DiscountText), nameof(PayableText),
-        nameof(Change), nameof(ChangeText), nameof(SplitRemaining), nameof(SplitRemainingText), nameof(ReceiptParts), nameof(CanPay))]
+        nameof(CashGivenText), nameof(Change), nameof(ChangeText), nameof(SplitRemaining), nameof(SplitRemainingText), nameof(ReceiptParts), nameof(CanPay))]
     private int _discountPercent;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(DiscountAmount), nameof(PayableTotal), nameof(SubtotalText), nameof(DiscountText),
-        nameof(PayableText), nameof(Change), nameof(ChangeText), nameof(SplitRemaining), nameof(SplitRemainingText),
+        nameof(PayableText), nameof(CashGivenText), nameof(Change), nameof(ChangeText), nameof(SplitRemaining), nameof(SplitRemainingText),
         nameof(ReceiptParts), nameof(CanPay))]
     private decimal _subtotal;
 
@@ -62,7 +63,7 @@ public sealed partial class PaymentViewModel : ObservableObject
     private bool _isProcessing;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasError))]
+    [NotifyPropertyChangedFor(nameof(HasError), nameof(PayText))]
     private string? _error;
 
     [ObservableProperty]
@@ -149,6 +150,20 @@ public sealed partial class PaymentViewModel : ObservableObject
 
     public bool CanPay => !IsLoading && !IsProcessing && Lines.Count > 0 && Problem() is null;
 
+    /// <summary>Почему «Пробить» недоступна; <c>null</c> — сумма в порядке.</summary>
+    public string? ProblemText => Problem();
+
+    /// <summary>«Осталось разложить» — пока части не больше суммы к оплате; перебор называет <see cref="ProblemText"/>.</summary>
+    public bool HasSplitRemaining => IsMixed && SplitRemaining >= 0;
+
+    /// <summary>Кнопка оплаты называется так, как её называет показанное сообщение ФР.</summary>
+    public string PayText => Error switch
+    {
+        FiscalSaleStep.MessageUnknown => "Проверить ещё раз",
+        FiscalSaleStep.MessagePaper => "Повторить",
+        _ => "Пробить",
+    };
+
     /// <summary>Прочитать заказ стола, подставить параметры прерванной оплаты.</summary>
     public async Task ActivateAsync()
     {
@@ -176,13 +191,22 @@ public sealed partial class PaymentViewModel : ObservableObject
         FiscalWait?.Dispose();
     }
 
+    /// <summary>Всё, что меняет <see cref="CanPay"/>, меняет и то, что экран говорит о сумме.</summary>
+    protected override void OnPropertyChanged(PropertyChangedEventArgs e)
+    {
+        base.OnPropertyChanged(e);
+        if (e.PropertyName != nameof(CanPay)) return;
+        OnPropertyChanged(nameof(ProblemText));
+        OnPropertyChanged(nameof(HasSplitRemaining));
+    }
+
     /// <summary>Знак валюты сменился: пересобрать подписи сумм.</summary>
     public void ApplyCurrencySign()
     {
         BuildCashChips();
         FiscalWait?.ApplyCurrencySign();
         foreach (var name in new[] { nameof(SubtotalText), nameof(DiscountText), nameof(PayableText), nameof(CashGivenText),
-                     nameof(ChangeText), nameof(SplitRemainingText), nameof(ReceiptParts) })
+                     nameof(ChangeText), nameof(SplitRemainingText), nameof(ProblemText), nameof(ReceiptParts) })
             OnPropertyChanged(name);
     }
 
@@ -277,7 +301,8 @@ public sealed partial class PaymentViewModel : ObservableObject
             if (_released) return;
             if (result.Result is { } paid)
             {
-                if (printed is not null) _fiscal!.PaymentRecorded(printed.ExternalId);
+                // A sale that went on without a known receipt (card charged) keeps the receipt's id too.
+                if (fiscal?.Pay?.ExternalId is { } receiptId) _fiscal!.PaymentRecorded(receiptId);
                 Receipt = paid;
                 Closed?.Invoke(this, paid);
                 return;

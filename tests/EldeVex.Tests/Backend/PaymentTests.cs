@@ -154,6 +154,24 @@ public sealed class PaymentTests : IAsyncLifetime
     });
 
     [Fact]
+    public Task A_charged_card_whose_receipt_the_register_leaves_unknown_is_recorded_and_leaves_no_pending_receipt() => UiSession.RunAsync(async () =>
+    {
+        var payment = await StartAsync();
+        Select(payment, PaymentMethod.Card);
+        _fiscal!.Server.DropNextReply("formReceipt");
+        _fiscal.Server.DropNextReply("getFDByExternalID");
+
+        await payment.PayCommand.ExecuteAsync(null);
+
+        await PaidOrderAsync(payment.Receipt!);
+        Assert.Equal(1L, Receipt("receiptNumber"));
+        // The next start asks the register and finds the receipt printed.
+        var restarted = new FiscalCheckout(_till.Config, _till.Menu, _till.Shift, _fiscal.Restart(new FiscalApi(_till.Api)));
+        await restarted.OnStartAsync();
+        Assert.Null(restarted.PendingFor(TableOrderStore.KeyOf(_table)));
+    });
+
+    [Fact]
     public Task A_declined_card_leaves_the_order_unpaid_and_a_mixed_split_then_pays_it() => UiSession.RunAsync(async () =>
     {
         var payment = await StartAsync();
@@ -220,9 +238,10 @@ public sealed class PaymentTests : IAsyncLifetime
         Split(payment, "500", "");
         Assert.Equal((290.50m, false), (payment.SplitRemaining, payment.CanPay));
         Split(payment, "500", "300");
-        Assert.Equal((-9.50m, false), (payment.SplitRemaining, payment.CanPay));
+        Assert.Equal((-9.50m, false, false), (payment.SplitRemaining, payment.CanPay, payment.HasSplitRemaining));
+        Assert.StartsWith("Части больше суммы к оплате на 9", payment.ProblemText);
         Split(payment, "500", "290,50");
-        Assert.True(payment.CanPay);
+        Assert.Equal((true, null), (payment.CanPay, payment.ProblemText));
         Assert.Equal(["Наличные", "Карта"], payment.ReceiptParts.Select(p => p.Title));
     });
 
