@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Data;
 using Avalonia.Fonts.Inter;
 using Avalonia.Markup.Xaml;
 using Avalonia.Styling;
@@ -24,6 +25,20 @@ namespace EldeVex;
 
 public class App : Application
 {
+    static App()
+    {
+        // A view model that tidies typed text (money, a code page) sets it back while the box is
+        // still writing what was typed, and the box doesn't take a value during its own write: it
+        // goes on showing the raw text. Once the write is done, the box reads its bound value
+        // again, the caret at the end of a tidied text.
+        TextBox.TextChangedEvent.AddClassHandler<TextBox>((box, _) => Dispatcher.UIThread.Post(() =>
+        {
+            var typed = box.Text;
+            BindingOperations.GetBindingExpressionBase(box, TextBox.TextProperty)?.UpdateTarget();
+            if (box.Text != typed) box.CaretIndex = box.Text?.Length ?? 0;
+        }));
+    }
+
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using EldeVex.Core.Fiscal;
@@ -205,5 +206,24 @@ public sealed class ShiftTests
         Assert.Equal(1.5m, await prompt);
         Assert.False(dialog.IsVisible);
         owner.Close();
+    });
+
+    [Fact]
+    public Task Cash_typed_into_the_opening_box_reads_back_as_the_shift_will_take_it() => UiSession.RunAsync(async () =>
+    {
+        await using var tab = await Tab.StartAsync();
+        var window = new Window { Content = new ShiftView { DataContext = tab.Shift } };
+        window.Show();
+        var box = window.GetVisualDescendants().OfType<TextBox>().Single(t => t.PlaceholderText == "0" && t.IsEffectivelyVisible);
+        box.Focus();
+
+        window.KeyTextInput("abc");
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Equal("", box.Text);
+        window.KeyTextInput("3000");
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Equal(MoneyInput.Display("3000"), box.Text);
+        Assert.NotEqual("3000", box.Text);
+        window.Close();
     });
 }

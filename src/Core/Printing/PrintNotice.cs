@@ -19,7 +19,7 @@ public sealed record PrintNotice(string Text, bool Urgent)
         var count = $"{state.Waiting} {Sheets(state.Waiting)}";
         return state.Failures < StuckAfter
             ? new PrintNotice($"{printers} {(many ? "не ответили" : "не ответил")} — повторяем печать ({count})", false)
-            : new PrintNotice($"{printers} {(many ? "не печатают" : "не печатает")}: {state.Error}. Ждут печати: {count}", true);
+            : new PrintNotice($"{printers} {(many ? "не печатают" : "не печатает")}: {state.Error?.TrimEnd('.')}. Ждут печати: {count}", true);
     }
 
     /// <summary>Касса закрывается, а в очереди остались листы; null — выходить можно.</summary>
