@@ -409,8 +409,9 @@ public sealed partial class BackendState
 
     /// <summary>
     /// A journal document, kept by its ExternalId (a repeat is not created twice). A refund closes
-    /// its task and, with cash, counts as a cash refund of the shift. A cash removal is only kept: the
-    /// till makes one for a supply, expense or purchase paid from the drawer, which counts already.
+    /// its task, cancels the task's order with its payments refunded and, with cash, counts as a cash
+    /// refund of the shift. A cash removal is only kept: the till makes one for a supply, expense or
+    /// purchase paid from the drawer, which counts already.
     /// </summary>
     public Reply FiscalDocument(FiscalDocumentRequestDto body)
     {
@@ -419,7 +420,17 @@ public sealed partial class BackendState
         _documents[body.ExternalId] = body;
         if (body.Kind == "REFUND")
         {
-            foreach (var task in _tasks.Where(t => t.Item.ExternalId == body.ExternalId)) task.Done = true;
+            foreach (var task in _tasks.Where(t => t.Item.ExternalId == body.ExternalId))
+            {
+                task.Done = true;
+                if (_orders.Find(o => o.Order.Id == task.Item.Order?.Id) is not { } row) continue;
+                row.Order = row.Order with
+                {
+                    Status = "CANCELLED", IsPaid = false, ClosedOnServer = true, UpdatedAt = Now(),
+                    Payments = row.Order.Payments?.Select(p => p with { Status = "refunded" }).ToList(),
+                };
+                Note("order.cancelled", row.TableId);
+            }
             Move(MoneyMove.CashRefund, body.Cash ?? 0);
         }
         return Reply.Ok(new FiscalDocumentAckDto { Created = true, Id = body.ExternalId });

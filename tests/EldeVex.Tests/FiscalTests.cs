@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using EldeVex.Core.Fiscal;
+using EldeVex.Core.Models;
 using EldeVex.Core.Networking.Dto;
 using EldeVex.Core.Networking.Endpoints;
 using EldeVex.Core.Offline;
@@ -247,6 +248,8 @@ public sealed class FiscalTests
         Assert.Equal(0L, stand.Number("exchangeBalance"));
         await till.Shift.RefreshAsync();
         Assert.Equal(order.Total, till.Shift.Current!.Totals.CashRefunds);
+        var refunded = await new OrdersApi(till.Api).GetAsync(order.Id);
+        Assert.Equal(("Отменён", "Возврат"), (OrderStatuses.BadgeTitle(refunded.Status), PaymentMethods.StatusTitle(Assert.Single(refunded.Payments!).Status)));
     });
 
     /// <summary>
