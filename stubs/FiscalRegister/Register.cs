@@ -9,8 +9,9 @@
 // formReceipt with the document it made (a repeat makes no new document: it answers
 // DUPLICATED_EXTERNAL_ID, which the program settles through getFDByExternalID, and carries the
 // first document in "data"); cash in the drawer (cash sales add, refunds and cash removals take,
-// a Z-report zeroes it); the shift's cash operations; the shift's receipt totals; X and Z report
-// numbers. After every printed document the next --busy requests are answered "busy".
+// a Z-report zeroes it); the shift's manual cash operations (additions and removals: the cash
+// report lists these alone); the shift's receipt totals; X and Z report numbers. After every
+// printed document the next --busy requests are answered "busy".
 
 using System.Globalization;
 using System.Security.Cryptography;
@@ -246,8 +247,6 @@ public sealed class Register(int busyAfterPrint, TimeSpan shiftLimit)
             _drawer -= cash;
         }
 
-        if (cash > 0)
-            _cashOperations.Add(new JsonObject { ["operation"] = type, ["amount"] = cash, ["timestamp"] = Now });
         return Ok(new JsonObject { ["receiptNumber"] = _receiptNumber });
     }
 
