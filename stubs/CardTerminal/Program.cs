@@ -1,10 +1,10 @@
 // Stand-in for the INPAS DualConnector ("DC1000SB") card terminal service, as
 // src/Core/Acquiring/AcquiringTerminalFactory.cs (InpasDcCodec) builds its requests and parses its
-// replies. The class that carries them (InpasDualConnectorTerminal) is not in src yet, so the
-// transport is taken from what the codec implies: InpasDcCodec.Parse(body, charset) takes a body and
-// a separately declared charset, i.e. an HTTP body with a Content-Type charset. The stand-in
-// therefore answers an HTTP/1.1 POST on any path (body: the windows-1251 XML request, Content-Length
-// framing) with the XML reply as text/xml; charset=windows-1251. A connection that starts straight
+// replies. The class that carries them (src/Core/Acquiring/InpasDualConnectorTerminal.cs) POSTs the
+// windows-1251 XML request over HTTP to the service address and hands the reply's body with its
+// Content-Type charset to InpasDcCodec.Parse(body, charset). The stand-in therefore answers an
+// HTTP/1.1 POST on any path (body: the windows-1251 XML request, Content-Length framing) with the
+// XML reply as text/xml; charset=windows-1251. A connection that starts straight
 // with the XML ('<') instead of a request line is answered the same way without HTTP: the request
 // ends at </request>, the reply is the bare XML, then the connection is closed.
 //
