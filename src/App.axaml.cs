@@ -30,9 +30,11 @@ public class App : Application
         // A view model that tidies typed text (money, a code page) sets it back while the box is
         // still writing what was typed, and the box doesn't take a value during its own write: it
         // goes on showing the raw text. Once the write is done, the box reads its bound value
-        // again, the caret at the end of a tidied text.
+        // again, the caret at the end of a tidied text. Text the binding couldn't take (an empty
+        // or non-numeric port) stays as typed, so such a box can be emptied and retyped.
         TextBox.TextChangedEvent.AddClassHandler<TextBox>((box, _) => Dispatcher.UIThread.Post(() =>
         {
+            if (DataValidationErrors.GetHasErrors(box)) return;
             var typed = box.Text;
             BindingOperations.GetBindingExpressionBase(box, TextBox.TextProperty)?.UpdateTarget();
             if (box.Text != typed) box.CaretIndex = box.Text?.Length ?? 0;

@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using EldeVex.Core.Fiscal;
@@ -7,6 +8,8 @@ using EldeVex.Core.Formatting;
 using EldeVex.Core.Networking.Dto;
 using EldeVex.Core.Networking.Endpoints;
 using EldeVex.Core.Offline;
+using EldeVex.Core.Printing;
+using EldeVex.Features.Settings.Printing;
 using EldeVex.Features.Shift;
 using EldeVex.Tests.Backend;
 using EldeVex.Tests.DesignSystem;
@@ -209,7 +212,7 @@ public sealed class ShiftTests
     });
 
     [Fact]
-    public Task Cash_typed_into_the_opening_box_reads_back_as_the_shift_will_take_it() => UiSession.RunAsync(async () =>
+    public Task Typed_text_reads_back_as_the_view_model_tidies_it_and_a_port_box_can_be_emptied() => UiSession.RunAsync(async () =>
     {
         await using var tab = await Tab.StartAsync();
         var window = new Window { Content = new ShiftView { DataContext = tab.Shift } };
@@ -224,6 +227,26 @@ public sealed class ShiftTests
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
         Assert.Equal(MoneyInput.Display("3000"), box.Text);
         Assert.NotEqual("3000", box.Text);
+
+        // A box bound to a number can still be emptied and retyped.
+        var editor = new PrinterEditorViewModel(new PrinterProfile { Name = "Бар" },
+            new PrintService(new PrinterProfileStore(path: null), () => ReceiptContext.Empty),
+            new PrinterSectionSource(() => [], () => [], null), () => { }, (_, _) => { }, () => { }, _ => { });
+        window.Content = new PrinterEditorView { DataContext = editor };
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        var port = window.GetVisualDescendants().OfType<TextBox>().Single(t => t.PlaceholderText == "9100");
+        port.Focus();
+        port.CaretIndex = port.Text!.Length;
+        for (var i = 0; i < 4; i++)
+        {
+            window.KeyPressQwerty(PhysicalKey.Backspace, RawInputModifiers.None);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        }
+        Assert.Equal("", port.Text);
+        window.KeyTextInput("9100");
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Equal("9100", port.Text);
+        Assert.Equal(9100, editor.Port);
         window.Close();
     });
 }
