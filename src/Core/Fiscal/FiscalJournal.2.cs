@@ -37,6 +37,7 @@ public sealed class FiscalJournal
     private readonly Dictionary<string, FiscalIntent> _items = new(StringComparer.Ordinal);
     private int _appendsSinceCompact;
     private bool _tailBroken;
+    private bool _loadFailed;
 
     /// <summary>Сменилось состояние хотя бы одной операции — чтобы оболочка обновила открытые экраны.
     /// Сам журнал об экранах не знает.</summary>
@@ -252,6 +253,8 @@ public sealed class FiscalJournal
     private bool TryCompact()
     {
         if (_path is null) return true;
+        // Memory holds only part of the file, so rewriting from it would drop unread entries.
+        if (_loadFailed) return false;
         try
         {
             // The cutoff is now minus three days, 259,200,000 ms. For now = 1,000,000,000 it is
@@ -321,6 +324,7 @@ public sealed class FiscalJournal
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // A read failure leaves whatever was loaded so far; the constructor does not throw.
+            _loadFailed = true;
             Services.AppLog.Error("fiscal", "журнал ФР не прочитан: " + ex.Message);
         }
     }
