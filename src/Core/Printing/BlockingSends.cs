@@ -96,5 +96,13 @@ internal sealed class BlockingSends
             work.ContinueWith(done => done.Exception, TaskContinuationOptions.OnlyOnFaulted);
             throw new PrintException($"{what} не принял данные за {(int)budget.TotalSeconds} с — проверьте, что принтер включён и подключён");
         }
+        catch (OperationCanceledException) when (!work.IsCompleted)
+        {
+            // The caller gave up but the write goes on: track it like a timed-out one.
+            lock (_gate)
+                _late[key] = (data, work);
+            work.ContinueWith(done => done.Exception, TaskContinuationOptions.OnlyOnFaulted);
+            throw;
+        }
     }
 }
