@@ -163,7 +163,9 @@ public sealed class PrintedItems
     {
         Dictionary<string, int>? map;
         lock (_gate)
-            map = _printed.GetValueOrDefault(Key(printerId, orderId));
+            map = _printed.GetValueOrDefault(Key(printerId, Resolve(orderId))) is { } current
+                ? new Dictionary<string, int>(current, StringComparer.Ordinal)
+                : null;
 
         if (map == null) return items;
 
@@ -191,7 +193,7 @@ public sealed class PrintedItems
     {
         lock (_gate)
         {
-            var key = Key(printerId, orderId);
+            var key = Key(printerId, Resolve(orderId));
             if (!_printed.TryGetValue(key, out var map))
             {
                 map = new(StringComparer.Ordinal);
