@@ -27,11 +27,16 @@ public partial class OpenShiftDialog : Window
     {
         var dialog = new OpenShiftDialog();
         // Modal display needs a visible owner; otherwise the window opens modeless and this
-        // returns without waiting.
+        // waits for it to close.
         if (owner is { IsVisible: true })
             await dialog.ShowDialog(owner);
         else
+        {
+            var closed = new TaskCompletionSource<bool>();
+            dialog.Closed += (_, _) => closed.TrySetResult(true);
             dialog.Show();
+            await closed.Task;
+        }
         return dialog._result;
     }
 
