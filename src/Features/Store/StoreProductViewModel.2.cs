@@ -103,7 +103,7 @@ public partial class StoreProductViewModel : ObservableObject
     partial void OnQtyChanged(int value)
     {
         CartQtyText = value > 0 ? $"{value} в корзине" : "";
-        LineTotalText = value > 0 ? $"Итого: {PriceText.Format(Price * value)} грн" : "";
+        LineTotalText = value > 0 ? $"Итого: {global::EldeVex.Features.Supplies.PriceText.Format(Price * value)} грн" : "";
     }
 
     /// <summary>
