@@ -38,7 +38,7 @@ public sealed partial class SupplyDraftRowViewModel : ObservableObject
     public ObservableCollection<string> Units { get; }
     public ObservableCollection<string?> PackLabels { get; }
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsNew), nameof(UnitName), nameof(EntryUnit), nameof(Pack), nameof(HasPack), nameof(UsesPacks),
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsNew), nameof(UnitName), nameof(EntryUnit), nameof(Pack), nameof(HasPack), nameof(UsesPacks), nameof(HasPackSize), nameof(PackSizeLabel),
         nameof(UnitSwitchTitle), nameof(PackEntryTitle), nameof(BaseEntryTitle), nameof(PriceLabel), nameof(LineTotalFormatted),
         nameof(PackMathText), nameof(HasPackMath))]
     private StockOption? _selected;
