@@ -314,4 +314,20 @@ public sealed class PrintingRulesTests
             [new DiscoveredPrinter("EPSON TM-T20", "192.0.2.7", 9100, "RAW"), new DiscoveredPrinter("Office", "office.local", 631, "IPP")],
             found);
     }
+
+    [Fact]
+    public async Task A_send_whose_caller_gave_up_holds_its_printer_until_it_ends()
+    {
+        var sends = new BlockingSends();
+        using var started = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        using var cancel = new CancellationTokenSource();
+        var first = sends.RunAsync("usb:POS-58", [1], () => { started.Set(); release.Wait(); }, TimeSpan.FromMinutes(1), "Принтер", cancel.Token);
+        started.Wait();
+        cancel.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => first);
+
+        await Assert.ThrowsAsync<PrintException>(() => sends.RunAsync("usb:POS-58", [2], () => { }, TimeSpan.FromMinutes(1), "Принтер"));
+        release.Set();
+    }
 }
