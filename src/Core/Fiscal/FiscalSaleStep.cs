@@ -145,7 +145,7 @@ public sealed class FiscalSaleStep
             {
                 // Пробит ли чек, знает только ФР.
                 var settled = driver is null
-                    ? (FiscalSettled)new FiscalSettled.Silent(NoDevice())
+                    ? new FiscalSettled.Silent(NoDevice())
                     : await _settler.SettleAsync(driver, current).ConfigureAwait(false);
                 switch (settled)
                 {

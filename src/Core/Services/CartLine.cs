@@ -8,5 +8,5 @@ public sealed record CartLine(StoreProductDto Product, decimal Qty)
     /// <summary>
     /// Midpoints round away from zero: price 3 times qty 2.5 gives 8.
     /// </summary>
-    public int LineTotal => (int)Math.Round((decimal)Product.Price * Qty, MidpointRounding.AwayFromZero);
+    public int LineTotal => (int)Math.Round(Product.Price * Qty, MidpointRounding.AwayFromZero);
 }

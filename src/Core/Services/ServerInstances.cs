@@ -258,7 +258,7 @@ public static class ServerInstances
             var rows = instances.EnumerateArray()
                 .Take(MaxRawEntries)
                 .Select(item => item.ValueKind != JsonValueKind.Object
-                    ? (Code: (string?)null, Name: (string?)null, ApiUrl: (string?)null)
+                    ? (Code: null, Name: null, ApiUrl: null)
                     : (Code: StringProperty(item, "code"), Name: StringProperty(item, "name"),
                         ApiUrl: StringProperty(item, "apiUrl")))
                 .ToList();
