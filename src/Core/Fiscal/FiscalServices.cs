@@ -196,7 +196,7 @@ public sealed class FiscalSettingsStore
 
         // A missing port defaults to 8002. A port outside 1..65535 rejects the whole file instead
         // of being clamped.
-        var port = FiscatJson.Whole(json, "port") ?? 8002;
+        var port = FiscatJson.Whole(json, "port") ?? FiscalDeviceProfile.DefaultPort;
         if (port is < 1 or > 65535)
         {
             return null;

@@ -32,7 +32,7 @@ public sealed class FiscatDriver
     /// </summary>
     private static readonly ConcurrentDictionary<string, SemaphoreSlim> Lanes = new(StringComparer.Ordinal);
 
-    public FiscatDriver(string host, int port = 8002, FiscatTiming? timing = null)
+    public FiscatDriver(string host, int port = FiscatProtocol.DefaultPort, FiscatTiming? timing = null)
     {
         // A null host throws here.
         _host = host.Trim();
@@ -253,7 +253,7 @@ public sealed class FiscatDriver
         // The message is cut to at most 1024 UTF-8 bytes before sending.
         Exchange answer = await SendAsync(FiscatMethod.WriteCustomLog, quick: true, new JsonObject
         {
-            ["message"] = FiscatProtocol.TruncateUtf8(message, 1024),
+            ["message"] = FiscatProtocol.TruncateUtf8(message, FiscatProtocol.CustomLogMaxBytes),
         }, ct).ConfigureAwait(false);
         return OnDone(answer);
     }
@@ -613,7 +613,7 @@ public sealed class FiscatDriver
             return copy; // нет или не строка — ФР откажет входными данными, не скрываем дефект формы
         }
 
-        string cut = FiscatProtocol.TruncateUtf8(name, 128);
+        string cut = FiscatProtocol.TruncateUtf8(name, FiscatProtocol.ProductNameMaxBytes);
         // The name is replaced only when truncation actually shortened it.
         if (cut != name)
         {

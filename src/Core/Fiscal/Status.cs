@@ -227,7 +227,7 @@ public static class FiscalTexts
         FiscatNoAnswer { Kind: FiscatNoAnswerKind.Busy } =>
             "ФР занят: его сейчас использует другая касса. Повторите через несколько секунд.",
         FiscatNoAnswer =>
-            $"По адресу {address} отвечает не фискальный регистратор. Проверьте адрес; порт ФР — {Number(8002)}.",
+            $"По адресу {address} отвечает не фискальный регистратор. Проверьте адрес; порт ФР — {Number(FiscatProtocol.DefaultPort)}.",
         _ => string.Empty,
     };
 
