@@ -147,7 +147,7 @@ public sealed class HttpTableService : ITableService
         RequireOnline("Добавить стол");
 
         int number;
-        // The number comes from the local snapshot. The server's reply wins at 149 if it parses.
+        // The number comes from the local snapshot. The server's number wins below if it parses.
         lock (_gate) number = TableLayout.NextFreeNumber(_snapshot, zone);
         var (gridX, gridY) = TableLayout.GridPosition(number, zone);
 

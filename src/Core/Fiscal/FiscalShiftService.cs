@@ -452,10 +452,10 @@ public sealed class FiscalShiftService
         long value = amount.Value;
 
         var before = await driver.CashReportAsync(false).ConfigureAwait(false);
-        int? base_ = before.IsSuccess ? before.Data.Operations.Count : null;
+        int? opsBefore = before.IsSuccess ? before.Data.Operations.Count : null;
         long now = _nowMs();
         var request = new JsonObject { ["amount"] = value };
-        if (base_ is { } b) request[OpsBefore] = b;
+        if (opsBefore is { } b) request[OpsBefore] = b;
         var entry = new FiscalIntent
         {
             ExternalId = _newId(), Kind = kind, OrderKey = "", RequestJson = FiscatJson.Text(request),
@@ -464,7 +464,7 @@ public sealed class FiscalShiftService
         };
         // Without a count of operations before the command, a lost reply could never be
         // reconciled, so the operation is journaled as NOT_SENT and not sent at all.
-        if (base_ is not { } count)
+        if (opsBefore is not { } count)
         {
             _journal.Record(entry with { State = "REJECTED", Rc = RcNotSent });
             EldeVex.Core.Services.AppLog.Warn("fiscal", $"ФР: отчёт по наличным не прочитан, операция {kind} на {value} не отправлена");
