@@ -9,7 +9,7 @@ namespace EldeVex.Features.Settings;
 
 public partial class SettingsView : UserControl
 {
-    private partial class XamlClosure_20
+    private partial class FailedOperationRow
     {
         /// <summary>
         /// Builds the row for one queued entry, which is the row's data context, so Title, Kind,
@@ -17,7 +17,7 @@ public partial class SettingsView : UserControl
         /// ItemsControl to reach its view model's RemoveFromQueueCommand, and its empty Binding
         /// passes the entry itself as the command parameter.
         /// </summary>
-        public static object Build_16(global::System.IServiceProvider serviceProvider)
+        public static object Build(global::System.IServiceProvider serviceProvider)
         {
             // The star column gives the text whatever width is left, and the Auto column sizes to
             // the button, so the button keeps its full width. MinHeight is a dynamic resource, so
