@@ -223,8 +223,8 @@ public partial class PrinterEditorView : UserControl
         // CodePageChipViewModel chips: Title, IsSelected, SelectPageCommand.
         var codePageChips = new ItemsControl
         {
-            ItemsPanel = CategoryItemsPanel,
-            ItemTemplate = CategoryItemTemplate,
+            ItemsPanel = CodePageChipsPanel,
+            ItemTemplate = CodePageChipTemplate,
         };
         codePageChips.Bind(ItemsControl.ItemsSourceProperty, new Binding("PageChips"));
 
@@ -278,8 +278,8 @@ public partial class PrinterEditorView : UserControl
         // SectionChipViewModel chips: Name, IsSelected, IsLocalOnly, ToggleSectionCommand.
         var sectionChips = new ItemsControl
         {
-            ItemsPanel = HallItemsPanel,
-            ItemTemplate = HallItemTemplate,
+            ItemsPanel = SectionChipsPanel,
+            ItemTemplate = SectionChipTemplate,
         };
         sectionChips.Bind(ItemsControl.ItemsSourceProperty, new Binding("Sections"));
         sectionChips.Bind(Visual.IsVisibleProperty, new Binding("HasSections"));

@@ -12,10 +12,10 @@ public partial class PrinterEditorView : UserControl
     /// Each use of this template builds a new WrapPanel, so one static instance can serve every
     /// list.
     /// </summary>
-    private static readonly ITemplate<Panel?> CategoryItemsPanel =
+    private static readonly ITemplate<Panel?> CodePageChipsPanel =
         new FuncTemplate<Panel?>(() => new WrapPanel { ItemSpacing = 8 });
 
-    private static readonly IDataTemplate CategoryItemTemplate =
+    private static readonly IDataTemplate CodePageChipTemplate =
         new FuncDataTemplate<object>((item, _) =>
         {
             var button = CreateChip("SelectPageCommand");
@@ -23,10 +23,10 @@ public partial class PrinterEditorView : UserControl
             return button;
         });
 
-    private static readonly ITemplate<Panel?> HallItemsPanel =
+    private static readonly ITemplate<Panel?> SectionChipsPanel =
         new FuncTemplate<Panel?>(() => new WrapPanel { ItemSpacing = 8 });
 
-    private static readonly IDataTemplate HallItemTemplate =
+    private static readonly IDataTemplate SectionChipTemplate =
         new FuncDataTemplate<object>((item, _) =>
         {
             var button = CreateChip("ToggleSectionCommand");
