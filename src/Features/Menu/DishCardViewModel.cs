@@ -42,7 +42,7 @@ public sealed partial class DishCardViewModel : ObservableObject
 
     /// <summary>Была ли цена до скидок — если да, показываем её зачёркнутой.</summary>
     public bool HasBasePrice => Dish.HasDiscountedPrice;
-    public string BasePriceFormatted => Dish.BasePrice is { } base_ ? Money.Rub(base_) : string.Empty;
+    public string BasePriceFormatted => Dish.BasePrice is { } basePrice ? Money.Rub(basePrice) : string.Empty;
 
     public string? Weight => Dish.Weight;
     /// <summary>

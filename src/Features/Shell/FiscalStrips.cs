@@ -67,9 +67,9 @@ public static class FiscalStrips
         }
 
         // The rest needs a registrar that is set up and switched on.
-        var device_ = device.Profile;
+        var profile = device.Profile;
         // The unpaid-receipt strip survives this return, even with no registrar.
-        if (device_ is null || !device_.Enabled)
+        if (profile is null || !profile.Enabled)
             return strips;
         if (refunds is { Count: > 0 })
         {
