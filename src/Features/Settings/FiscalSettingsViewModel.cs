@@ -428,7 +428,7 @@ public sealed partial class FiscalSettingsViewModel : ObservableObject, IDisposa
     }
 
     internal static string DisplayAddress(FiscalDeviceProfile profile)
-        => profile.Port == 8002 ? profile.Host : profile.Address;
+        => profile.Port == FiscalDeviceProfile.DefaultPort ? profile.Host : profile.Address;
 
     partial void OnAddressChanged(string value)
     {
