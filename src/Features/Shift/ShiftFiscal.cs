@@ -77,9 +77,9 @@ namespace EldeVex.Features.Shift
 
             try
             {
-                // 600000 ms is the ten minutes. Any failure is only logged, so this method does
+                // StaleAfterMs is the ten minutes. Any failure is only logged, so this method does
                 // not throw to its callers. The default token means the wait cannot be cancelled.
-                await _fiscal.Registrar.RefreshIfStaleAsync(600000L, default(CancellationToken));
+                await _fiscal.Registrar.RefreshIfStaleAsync(FiscalRegistrar.StaleAfterMs, default(CancellationToken));
             }
             catch (System.Exception e)
             {
