@@ -244,10 +244,10 @@ public sealed partial class FiscalSettingsViewModel : ObservableObject, IDisposa
             : Array.Empty<FiscalRemovalDue>();
         // At most five rows are shown, and the rest become a count. With 8 removals due, there are
         // 5 rows and RemovalsMore covers 3.
-        Replace(Removals, [.. removalsDue.Take(5).Select(due => new FiscalRemovalRow(
+        Replace(Removals, [.. removalsDue.Take(ShiftFiscal.RemovalRows).Select(due => new FiscalRemovalRow(
             due, ShiftFiscal.RemovalRowText(due), ShiftFiscal.RemovalActionTitle(due)))]);
-        RemovalsMore = removalsDue.Count > 5
-            ? ShiftFiscal.RemovalsMoreText(removalsDue.Count - 5)
+        RemovalsMore = removalsDue.Count > ShiftFiscal.RemovalRows
+            ? ShiftFiscal.RemovalsMoreText(removalsDue.Count - ShiftFiscal.RemovalRows)
             : null;
     }
 
