@@ -266,7 +266,7 @@ public sealed partial class SupplyDraftRowViewModel : ObservableObject
             InPacks = true;
             if (item.CostPerUnit > 0)
             {
-                var perBase = (decimal)item.CostPerUnit / KopecksPerRub;
+                var perBase = item.CostPerUnit / KopecksPerRub;
                 var size = item.Pack is { } pack ? (decimal)pack.Size : 1m;
                 PriceRubText = RubText(perBase * size);
             }
