@@ -8,7 +8,7 @@ using EldeVex.Core.Utilities;
 
 namespace EldeVex.Features.Supplies;
 
-/// <summary>One row of <see cref="AddStockSupplyWindowViewModel"/>: a position received into
+/// <summary>One row of <see cref="NewSupplyViewModel"/>: a position received into
 /// stock, and the price and quantity it was received at. A position is either an item from
 /// the stock — its unit and its pack come with it — or a new one, entered wholly by hand.</summary>
 public sealed partial class SupplyDraftRowViewModel : ObservableObject
