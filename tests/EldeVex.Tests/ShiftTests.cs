@@ -21,7 +21,7 @@ namespace EldeVex.Tests;
 public sealed class ShiftTests
 {
     /// <summary>
-    /// The tab as ShellViewModel.2.cs joins it (the checkout and ShiftFiscal over the till's stores and
+    /// The tab as ShellViewModel.cs joins it (the checkout and ShiftFiscal over the till's stores and
     /// the register), with both stand-ins; disposing stops them.
     /// </summary>
     private sealed class Tab : IAsyncDisposable

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace EldeVex.Tests.Backend;
 
-/// <summary>The Supplies tab through SuppliesViewModel as ShellViewModel.2.cs builds it, against the backend stand-in's stock.</summary>
+/// <summary>The Supplies tab through SuppliesViewModel as ShellViewModel.cs builds it, against the backend stand-in's stock.</summary>
 public sealed class SuppliesJobsTests
 {
     private static SuppliesViewModel Tab(Till till, SuppliesStore? supplies = null, ShiftFiscal? fiscal = null)

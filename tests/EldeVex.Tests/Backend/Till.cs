@@ -79,7 +79,7 @@ internal sealed class Till : IAsyncDisposable
         return till;
     }
 
-    /// <summary>ShiftFiscal over this till's stores and the register stand-in, as ShellViewModel.2.cs joins it.</summary>
+    /// <summary>ShiftFiscal over this till's stores and the register stand-in, as ShellViewModel.cs joins it.</summary>
     public ShiftFiscal FiscalOn(FiscalStand stand)
         => new(new FiscalCheckout(Config, Menu, Shift, stand.Services), Shift, stand.Services);
 
