@@ -113,6 +113,12 @@ public sealed class SuppliesJobsTests
         napkins.Selected = Pick(napkins, null);
         (napkins.NewName, napkins.PackLabel, napkins.PackSizeText, napkins.PriceRubText) = ("Салфетки", "пачка", "3", "100");
         Assert.Equal((3333, 9999, "1 × пачка 3 шт = 3 шт"), (napkins.BaseCostKopecks, napkins.LineKopecks, napkins.PackMathText));
+        // A stock item picked in that row then hides its pack-size field.
+        var raised = new List<string?>();
+        napkins.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        napkins.Selected = Pick(napkins, "stk-flour");
+        Assert.Contains(nameof(napkins.HasPackSize), raised);
+        Assert.False(napkins.HasPackSize);
     });
 
     [Fact]
